@@ -1,0 +1,33 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using TelleZo.Audio;
+using TelleZo.Contracts;
+using TelleZo.Core;
+using TelleZo.Export;
+using TelleZo.Localization;
+using TelleZo.Platform;
+using TelleZo.Project;
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Collections.Frozen;
+using System.IO.Pipes;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using AvInitializer = Avalonia.AppBuilder;
+using TelleZo.Metadata;
+using TelleZo.Analyzer;
+using Avalonia.Controls.Primitives;
+using Avalonia.Automation.Peers;
+using Avalonia.Input.Platform;
+using System.Threading.Channels;
+namespace TelleZo.App;
+public sealed partial class MainWindow : Window {
+}

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+
+using TelleZo.Core;
+
+namespace TelleZo.App;
+
+/// <summary>
+/// Preview-local shape update for one source section.
+/// </summary>
+public sealed record ManualVolumeDragProjection(
+    System.Guid SongInstanceId,
+    System.Guid PointId,
+    double SourceTimeSeconds,
+    double Gain)
+{
+    /// <summary>
+    /// Null means no neighbouring gains are previewed, only the dragged point itself.
+    /// </summary>
+    public IReadOnlyDictionary<System.Guid, double>? SegmentGains { get; init; }
+
+    public IReadOnlyList<VolumeAutomationPoint>? SegmentPoints { get; init; }
+}
+
+/// <summary>
+/// Preview-local shape update for one transition section.
+/// </summary>
+public sealed record TransitionVolumeDragProjection(
+    TelleZo.Core.TransitionId TransitionId,
+    TelleZo.Core.VolumePointId PointId,
+    double RelativeBeat,
+    double Gain)
+{
+    public IReadOnlyDictionary<TelleZo.Core.VolumePointId, double>? SegmentGains { get; init; }
+
+    public TelleZo.Core.TransitionVolumePoint Project(
+        TelleZo.Core.TransitionId transition, TelleZo.Core.TransitionVolumePoint point)
+    {
+        double gain;
+        // A gain listed in SegmentGains takes precedence over the dragged point's own position and
+        // gain, so a point in the map keeps its beat and only its gain changes.
+        if (SegmentGains?.TryGetValue(point.Id, out gain) == true)
+        {
+            return point with { Gain = gain };
+        }
+
+        // Only the dragged point on this transition moves; every other point passes through
+        // unchanged.
+        return transition == TransitionId && point.Id == PointId
+            ? point with { RelativeBeat = RelativeBeat, Gain = Gain }
+            : point;
+    }
+}
