@@ -167,21 +167,10 @@ public sealed class App : Avalonia.Application
         });
         Add(Loc.T("Ui.RecoverAutosave"), async () =>
         {
-            var recovery = new ProjectRecovery(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelleZo", "Recovery"));
-            var candidates = recovery.Candidates(); if (candidates.Count == 0) { text.Text = Loc.T("Ui.NoAutosaveIsAvailable"); return null; }
-            // The list order matches candidates, so the selected index maps straight back to the
-            // file path.
-            var list = new ListBox { ItemsSource = candidates.Select(p => File.GetLastWriteTime(p).ToString("dd/MM HH:mm") + " · " + Path.GetFileName(p)).ToArray(), SelectedIndex = 0 };
-            var ok = new Button { Content = Loc.T("Ui.OpenRecoveredCopy") };
-            var dock = new DockPanel(); DockPanel.SetDock(ok, Dock.Bottom); dock.Children.Add(ok); dock.Children.Add(list);
-            var dialog = new Window { Title = Loc.T("Ui.RecoverAutosave"), Width = 580, Height = 300, Content = dock };
-            ok.Click += (_, _) => dialog.Close(list.SelectedIndex);
-            // Closing the dialog with the window button yields null, and an empty selection yields
-            // -1. Both cancel.
-            var index = await dialog.ShowDialog<int?>(window); if (index is null or < 0) return null;
+            var recovery = new ProjectRecovery(Environment.GetEnvironmentVariable("TELLEZO_RECOVERY_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelleZo", "Recovery"));
+            if (recovery.Candidates().Count == 0) { text.Text = Loc.T("Ui.NoAutosaveIsAvailable"); return null; }
             // No ProjectFilePath is set, so the recovered copy is not tied to a file on disk.
-            var recovered = new MainWindow(await Task.Run(() => recovery.Recover(candidates[index.Value]))) { PreserveProjectGrid = true };
-            recovered.MarkRecoveredCopy(); return recovered;
+            return await MainWindow.RecoverAsync(recovery, window);
         });
         Add(Loc.T("Startup.Retry"), async () =>
         {

@@ -165,7 +165,7 @@ public static class ClassPlaylistWorkflow
         };
         var finalFade = new TimelineLayout(project, 1600, null).PlannedOutVolume;
         // A planned fade-out replaces the out-side volume points while the in-side ramp stays.
-        if (finalFade is not null) transition = transition with { VolumeEnvelope = new(transition.VolumeEnvelope.Points.Where(p => p.Side == TransitionVolumeSide.In)
+        if (finalFade is not null) transition = transition with { VolumeEnvelope = new(transition.VolumeEnvelope.Points.Where(p => p.Side == TransitionVolumeSide.Incoming)
             .Concat(finalFade.Envelope.Points.Select(p => p with { RelativeBeat = p.RelativeBeat * finalFade.WindowBeats / 32d })).ToArray()) };
         var result = project with { Version = ProjectVersion.V8, Playlist = new(songs, project.Playlist.Transitions.Append(transition).ToArray()) };
         // Pasted layouts place the transition by project beat rather than seconds so it stays on

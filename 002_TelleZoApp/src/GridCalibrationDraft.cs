@@ -1,6 +1,7 @@
 using TelleZo.Core;
 using TelleZo.Localization;
 namespace TelleZo.App;
+public sealed record GridCalibrationSnapshot(IReadOnlyList<double> References,IReadOnlyList<Guid> ReferenceIds,BeatGrid Grid,BeatGrid Baseline,bool CanApply,string? Error,bool GridVisible);
 /// <summary>
 /// Editable state of a beat-grid correction. References and ReferenceIds are kept index-aligned, so
 /// every add, remove and restore touches both lists together.

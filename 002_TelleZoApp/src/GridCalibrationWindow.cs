@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 namespace TelleZo.App;
+public sealed record GridCalibrationResult(BeatGrid Grid,double Bpm);
 public sealed class GridCalibrationWindow:Window
 {
     public event Action<BeatGrid>? GridPreviewChanged;

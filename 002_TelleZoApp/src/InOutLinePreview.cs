@@ -16,8 +16,8 @@ public sealed record InOutLinePreview(
     /// other curve gets zero.
     /// </summary>
     public double VolumeOffset(TransitionId id, TransitionVolumeSide side) =>
-        EditedTransitionId == id && Side == TransitionSide.Out && side == TransitionVolumeSide.Out ? OutVolumeOffsetSeconds :
-        EditedTransitionId == id && Side == TransitionSide.In && side == TransitionVolumeSide.In ? InVolumeOffsetSeconds : 0;
+        EditedTransitionId == id && Side == TransitionSide.Out && side == TransitionVolumeSide.Outgoing ? OutVolumeOffsetSeconds :
+        EditedTransitionId == id && Side == TransitionSide.In && side == TransitionVolumeSide.Incoming ? InVolumeOffsetSeconds : 0;
 
     /// <summary>
     /// The layout is rebuilt from the moved project with the existing waveforms, so volumes follow

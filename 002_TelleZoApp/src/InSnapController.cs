@@ -13,7 +13,7 @@ public sealed class InSnapController
     private double fixedPlacement;
     private int incomingSongIndex;
     private MusicalTuple? candidate;
-    public InDragState State { get; private set; }
+    public OutControlState State { get; private set; }
     public InDragPreview? Preview { get; private set; }
     /// <summary>
     /// A pointer within 11 units either side of the handle counts as a hit, so the grab zone is 22
@@ -30,12 +30,12 @@ public sealed class InSnapController
         // + 1.
         incomingSongIndex = i + 1;
         candidate = original;
-        State = InDragState.Active;
+        State = OutControlState.Active;
         Preview = new(id, original, fixedPlacement, 0);
     }
     public InDragPreview Update(PremierProject project, double desiredProjectSeconds, bool snapEnabled = true, int beatStep = 1)
     {
-        if (State != InDragState.Active) throw new InvalidOperationException("IN drag is not active.");
+        if (State != OutControlState.Active) throw new InvalidOperationException("IN drag is not active.");
         var incomingSong = project.Playlist.Songs[incomingSongIndex];
         // Pointer time is in project seconds; it is mapped into the incoming song's own source
         // time before snapping, because the beat grid lives in source time.
@@ -54,7 +54,7 @@ public sealed class InSnapController
     }
     public InEditCommit Commit(PremierProject project)
     {
-        if (State != InDragState.Active || candidate is null) throw new InvalidOperationException();
+        if (State != OutControlState.Active || candidate is null) throw new InvalidOperationException();
         var delta = Preview?.ProjectDeltaSeconds;
         // Without any Update there is no project delta, so the exact target is passed as null
         // rather than as the placement itself.
@@ -65,5 +65,5 @@ public sealed class InSnapController
         return result;
     }
     public void Cancel() => Reset();
-    private void Reset() { State = InDragState.Idle; Preview = null; candidate = null; }
+    private void Reset() { State = OutControlState.Idle; Preview = null; candidate = null; }
 }

@@ -186,7 +186,7 @@ classTotal=new TextBlock{Text=Loc.T("Ui.ClassDuration0",FormatClassDuration(layo
    }
    // Only an active controller has a candidate to commit; a drag that never began or was canceled
    // ends here.
-   if(outDrag.State!=OutDragState.Active)return;
+   if(outDrag.State!=OutControlState.Active)return;
    // The mutation is started, then the sibling IN session is synchronized and the layout refreshed
    // before awaiting, so the timeline shows the committed OUT point at once instead of after the
    // preview render finishes.
@@ -200,7 +200,7 @@ classTotal=new TextBlock{Text=Loc.T("Ui.ClassDuration0",FormatClassDuration(layo
    // project instance and the preview is current.
    if(!ReferenceEquals(edits.Project, committedProject)
     || !ReferenceEquals(inEdits.Project, committedProject)
-    || edits.PreviewState != OutPreviewState.Current)
+    || edits.PreviewState != PreviewState.Ready)
     return;
    if(edits.PreviewPath is not { } outPreviewPath)
     return;
@@ -245,7 +245,7 @@ classTotal=new TextBlock{Text=Loc.T("Ui.ClassDuration0",FormatClassDuration(layo
     UpdateStatus();
     return;
    }
-   if(inDrag.State!=InDragState.Active)return;
+   if(inDrag.State!=OutControlState.Active)return;
    // Mirrors the OUT commit: the IN session applies, the OUT session is synchronized to the same
    // project instance, and the layout refreshes before the await.
    var mutation = inEdits.ApplyAsync(inDrag.Commit(inEdits.Project));
@@ -258,7 +258,7 @@ classTotal=new TextBlock{Text=Loc.T("Ui.ClassDuration0",FormatClassDuration(layo
    // preview.
    if(!ReferenceEquals(inEdits.Project, committedProject)
     || !ReferenceEquals(edits.Project, committedProject)
-    || inEdits.PreviewState != InPreviewState.Current)
+    || inEdits.PreviewState != PreviewState.Ready)
     return;
    if(inEdits.PreviewPath is not { } inPreviewPath)
     return;
@@ -319,11 +319,11 @@ classPlay.Click+=(_,_)=>ToggleClassPlayback();
  snapVolume.PropertyChanged+=(_,e)=>{if(e.Property==ToggleButton.IsCheckedProperty)timeline.VolumeSnapEnabled=snapVolume.IsChecked!=false;};
   syncViewportControls=()=>zoom.Value=layout.Zoom;
   // Zoom 1 is the 100% view; the slider range is 1 to 256.
-  zoomReset.Click+=(_,_)=>{layout.SetZoom(1,timeline.Bounds.Width);zoom.Value=1;ws();};
+  zoomReset.Click+=(_,_)=>{layout.SetZoom(1,timeline.Bounds.Width);zoom.Value=1;syncViewportControls();};
   // The syncingViewport check stops a programmatic zoom update from re-entering the layout. Zoom
   // anchors on the insertion marker when it is finite and otherwise keeps the existing viewport
   // origin; the width has a 100 px floor as elsewhere.
-  zoom.PropertyChanged+=(_,e)=>{if(e.Property==RangeBase.ValueProperty&&!syncingViewport){var width=Math.Max(100,timeline.Bounds.Width);if(timeline.InsertionMarkerX is { } anchorX&&double.IsFinite(anchorX))layout.SetZoomAround(zoom.Value,anchorX,width);else layout.SetZoom(zoom.Value,width);ws();}};
+  zoom.PropertyChanged+=(_,e)=>{if(e.Property==RangeBase.ValueProperty&&!syncingViewport){var width=Math.Max(100,timeline.Bounds.Width);if(timeline.InsertionMarkerX is { } anchorX&&double.IsFinite(anchorX))layout.SetZoomAround(zoom.Value,anchorX,width);else layout.SetZoom(zoom.Value,width);syncViewportControls();}};
 var menu=new StackPanel{Name="StudioToolbar",Orientation=Orientation.Horizontal,Spacing=8,Margin=new(10,6)};
      menu.Children.Add(CreateProjectMenu());
      menu.Children.Add(CreateHelpMenu());

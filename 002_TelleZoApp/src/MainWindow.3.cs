@@ -1,4 +1,3 @@
-using Premier.Platform.Audio;
 using TelleZo.Audio.Interop;
 using TelleZo.Analyzer;
 using TelleZo.Core;
@@ -6,7 +5,6 @@ using TelleZo.Export;
 using TelleZo.Localization;
 using TelleZo.Metadata;
 using TelleZo.Project;
-using TelleZo.Verification;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;

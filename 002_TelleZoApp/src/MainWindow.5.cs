@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
   RefreshLayout(project??edits.Project);
   return Task.CompletedTask;
  }
- async Task<string> PublishRealtimeAsync(PremierProject project,CancellationToken token)
+ async Task<string> PublishRealtimeAsync(PremierProject project,CancellationToken token=default)
  {
   if(closed)throw new OperationCanceledException();
   token.ThrowIfCancellationRequested();
@@ -99,15 +99,15 @@ public sealed partial class MainWindow : Window
   engine.InitializeDevice();
   var paths=project.Playlist.Songs.Select(song=>song.SourceReference).ToArray();
   var bpms=project.Playlist.Songs.Select(s=>s.OriginalBpm).ToArray();
-  var placements=project.Playlist.Transitions.Select(t=>F(t.PlacementSeconds)).ToArray();
-  var inOffsets=project.Playlist.Transitions.Select((t,i)=>InOffset(i)).ToArray();
-  var outOffsets=project.Playlist.Transitions.Select((t,i)=>OutOffset(i)).ToArray();
+  var placements=project.Playlist.Transitions.Select(t=>Frames(t.PlacementSeconds)).ToArray();
+  var inOffsets=project.Playlist.Transitions.Select((t,i)=>(long)Math.Round((t.In.Current.SourceTimeSeconds-480.0/project.Playlist.Songs[i+1].OriginalBpm)*48000.0)).ToArray();
+  var outOffsets=project.Playlist.Transitions.Select((t,i)=>(long)Math.Round((t.Out.Current.SourceTimeSeconds-480.0/project.Playlist.Songs[i].OriginalBpm)*48000.0)).ToArray();
   var volumes=NativeVolumes(project);
   var stateLayout=new TimelineLayout(project,1);
   var frames=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(x=>stateLayout.MusicalBridgeFrames(x)).ToArray();
   // Side is sent to native code as 1 for the out side and 0 for the in side, tagged with the
   // transition index.
-  var volumePoints=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new Audio.Interop.NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionEdit.OutTransition?1u:0u,p.RelativeBeat,p.Gain))).ToArray();
+  var volumePoints=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new Audio.Interop.NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Outgoing?1u:0u,p.RelativeBeat,p.Gain))).ToArray();
   var beats=project.Playlist.Songs.Select(s=>(IReadOnlyList<double>)s.BeatGrid.Beats.Select(b=>b.SourceTime.TotalSeconds).ToArray()).ToArray();
   var inAnchors=project.Playlist.Transitions.Select(t=>t.In.Current.BeatIndex).ToArray();
   var outAnchors=project.Playlist.Transitions.Select(t=>t.Out.Current.BeatIndex).ToArray();
@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
     },async()=>{
       await Task.Yield();
       var provider=StorageProvider;
-      var save=await provider.SaveFilePickerAsync(new FilePickerSaveOptions{Title="Exportar MP3 → File",SuggestedFileName=ExportDestination.DefaultFileName(snapshot.Name),SuggestedStartLocation=initialFolder==null?null:await provider.TryGetFolderFromPathAsync(initialFolder),DefaultExtension="mp3",FileTypeChoices=new[]{new FilePickerFileType("MP3 audio"){Patterns=new[]{"*.mp3"},MimeTypes=new[]{"audio/mpeg"}}},ShowOverwritePrompt=true});
+      var save=await provider.SaveFilePickerAsync(new FilePickerSaveOptions{Title="Exportar MP3 → File",SuggestedFileName=ExportDestination.DefaultFileName(Path.GetFileNameWithoutExtension(ProjectFilePath)),SuggestedStartLocation=initialFolder==null?null:await provider.TryGetFolderFromPathAsync(initialFolder),DefaultExtension="mp3",FileTypeChoices=new[]{new FilePickerFileType("MP3 audio"){Patterns=new[]{"*.mp3"},MimeTypes=new[]{"audio/mpeg"}}},ShowOverwritePrompt=true});
       return save?.TryGetLocalPath();
     });
     string? path=await current;

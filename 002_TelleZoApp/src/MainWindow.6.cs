@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         // a localized message and no partial WAV is written.
         if(source.Any(p=>!File.Exists(p)))throw new FileNotFoundException(Loc.T("Ui.AnOriginalTrackWasNotFoundRestoreTheFileBeforeExporting"));
         double[] bpm=project.Playlist.Songs.Select(s=>s.OriginalBpm).ToArray();
-        ulong[] mix=project.Playlist.Transitions.Select(t=>F(t.PlacementSeconds)).ToArray();
+        ulong[] mix=project.Playlist.Transitions.Select(t=>Frames(t.PlacementSeconds)).ToArray();
         // Each offset is in 48 kHz samples, measured from 480/BPM seconds before the IN point,
         // which is 8 beats at the track's own tempo. At 120 BPM that is 4 s, so an IN at 30 s
         // gives (30-4)*48000 = 1,248,000. Transition i's incoming track is Songs[i+1], so
@@ -53,10 +53,10 @@ public sealed partial class MainWindow : Window
         var state=new TimelineLayout(project);
         // Each transition gets 33 timeline instants, one per beat from 0 through 32 inclusive,
         // taken from its gain envelope. That covers a 32-beat window including both end points.
-        var mask=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(i=>(IReadOnlyList<ulong>)Enumerable.Range(0,33).Select(beat=>F(TimelineTransitionGain.Envelope(state,i).TimeAtBeat(beat))).ToArray()).ToArray();
+        var mask=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(i=>(IReadOnlyList<ulong>)Enumerable.Range(0,33).Select(beat=>Frames(TimelineTransitionGain.Envelope(state,i).TimeAtBeat(beat))).ToArray()).ToArray();
         // Side is flattened to 1 for Out and 0 for any other side. Points keep the index of the
         // transition that owns them, so the renderer can regroup them.
-        var mixes=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Out?1:0,p.RelativeBeat,p.Gain))).ToArray();
+        var mixes=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Outgoing?1:0,p.RelativeBeat,p.Gain))).ToArray();
         var grids=project.Playlist.Songs.Select(s=>(IReadOnlyList<double>)s.BeatGrid.Beats.Select(b=>b.SourceTime.TotalSeconds).ToArray()).ToArray();
         int[] incoming=project.Playlist.Transitions.Select(t=>t.In.Current.BeatIndex).ToArray();
         int[] outgoing=project.Playlist.Transitions.Select(t=>t.Out.Current.BeatIndex).ToArray();
@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
     /// drags) and while a history step is being applied, so an undo can't land in the middle of an
     /// edit.
     /// </summary>
-    bool CanUseHistory()=>!timeline.IsTrimmingEdge && !timeline.IsPlanningOut && CanEdit() && !historyApplying && tempoGestureBefore is null && outDrag.State==OutDragState.Idle && inDrag.State==InDragState.Idle;
+    bool CanUseHistory()=>!timeline.IsTrimmingEdge && !timeline.IsPlanningOut && CanEdit() && !historyApplying && tempoGestureBefore is null && outDrag.State==OutControlState.Idle && inDrag.State==OutControlState.Idle;
     void InitializeGlobalHistory()
     {
         tempoLane.MoveCanceled+=()=>

@@ -303,10 +303,17 @@ public sealed partial class MainWindow : Window
             Item(Loc.T("Ui.RecoverAutosave_BD7420"), RecoverProjectAsync),
             Item(Loc.T("Ui.ExportMP3_4BDF52"), ExportProjectAsync),
             Item(Loc.T("Export.ExcelMenu"), ExportLabelsExcelAsync),
-            Item(Loc.T("Ui.AboutPremier360Studio"), () => { new AboutWindow().ShowDialog(this); return Task.CompletedTask; })
+            Item(Loc.T("Ui.AboutPremier360Studio"), () => StudioBranding.CreateAbout().ShowDialog(this))
         } };
         button.Click += (_, _) => { button.ContextMenu.Open(button); };
         return button;
+    }
+
+    private MenuItem Item(string header, Func<Task> action)
+    {
+        var item = new MenuItem { Header = header };
+        item.Click += (_, _) => _ = GuardUiAsync(action, Loc.T("Ui.FileOperationWasNotCompleted"));
+        return item;
     }
 
     private void InitializeProjectFiles()

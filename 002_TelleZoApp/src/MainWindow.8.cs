@@ -22,19 +22,6 @@ namespace TelleZo.App;
 
 public sealed partial class MainWindow : Window
 {
-    private TimelineLayout layout;
-    private readonly TimelineControl timeline;
-    private readonly TextBlock status;
-    private readonly OutEditSession edits;
-    private readonly InEditSession inEdits;
-    private bool loadingPreview;
-    private string nextHistoryName;
-    private ProjectRecovery recovery;
-    private PremierProject lastSavedProject;
-    private bool savingProject;
-    public string ProjectFilePath { get; set; }
-    public bool PreserveProjectGrid { get; set; }
-
     private async Task<bool> SaveProjectCoreAsync(bool saveAs)
     {
         savingProject = true;
@@ -104,6 +91,18 @@ public sealed partial class MainWindow : Window
             status.Text = Loc.T("Ui.NoAutosaveIsAvailable");
             return;
         }
+        var recovered = await RecoverAsync(recovery, this);
+        if (recovered is null) return;
+        recovered.Show();
+        status.Text = Loc.T("Ui.RecoveredCopyOpenedUseSaveAsToChooseADestination");
+    }
+
+    /// <summary>
+    /// Shows the autosave candidates and opens the chosen one as an unsaved copy; null when the
+    /// dialog is cancelled. Used by the File menu and by the offline start window.
+    /// </summary>
+    internal static async Task<MainWindow?> RecoverAsync(ProjectRecovery recovery, Window owner)
+    {
         var candidates = recovery.Candidates();
         var list = new ListBox
         {
@@ -128,32 +127,13 @@ public sealed partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.CenterOwner
         };
         open.Click += (_, _) => dialog.Close(list.SelectedIndex);
-        var index = await dialog.ShowDialog<int?>(this);
+        var index = await dialog.ShowDialog<int?>(owner);
         // A null result means the dialog was closed without pressing Open, and -1 means nothing
         // was selected.
-        if (index is null or < 0) return;
-        new MainWindow(await Task.Run(() => recovery.Recover(candidates[index.Value])))
-        { PreserveProjectGrid = true, lastSavedProject = null }.Show();
-        status.Text = Loc.T("Ui.RecoveredCopyOpenedUseSaveAsToChooseADestination");
+        if (index is null or < 0) return null;
+        return new MainWindow(await Task.Run(() => recovery.Recover(candidates[index.Value])))
+        { PreserveProjectGrid = true, lastSavedProject = null };
     }
-
-    private EmbeddedProPreview embeddedPreview;
-    private Border previewOverlay;
-    private Process proPreview;
-    private DispatcherTimer proPreviewTimer;
-    private string proPreviewSnapshot;
-    private PremierProject proPreviewProject;
-    private bool proPreviewCards;
-    private long proPreviewRevision;
-    private long proPreviewRendered;
-    private bool proPreviewCloseWired;
-    private int proPreviewFailures;
-    private DispatcherTimer proPreviewIdle;
-    private byte[] proPreviewPng;
-    private IReadOnlyList<PreviewChartPoint> proPreviewPoints;
-    private PremierProject proPreviewCachedProject;
-    private bool proPreviewCachedCards;
-    private double proPreviewCachedDuration;
 
     private void OpenProPreview()
     {
@@ -363,9 +343,9 @@ public sealed partial class MainWindow : Window
         // Without continuous volume, or without segments, volume points come from each playlist
         // song directly. Otherwise they follow the laid-out songs of the segment timeline.
         if (!project.ContinuousVolume || project.Segments is null)
-            return project.Playlist.Songs.SelectMany(song => AutomatedVolumeProjection.BySource(song, project.Volume).Select(p => new NativePlaylistRenderer.VolumePoint(song.Audio.BeatsToSeconds(p.Qn), p.Value))).ToArray();
+            return project.Playlist.Songs.SelectMany((song, index) => song.VolumeAutomation.Select(p => new NativePlaylistRenderer.VolumePoint(index, p.SourceTimeSeconds, p.Gain))).ToArray();
         var layout = new TimelineLayout(project, 1);
-        return layout.Songs.SelectMany(song => AutomatedVolumeProjection.BySource(song.Definition, project.Volume).Select(p => new NativePlaylistRenderer.VolumePoint(song.Definition.Audio.BeatsToSeconds(p.Qn), p.Value))).ToArray();
+        return layout.Songs.SelectMany((song, index) => song.Song.VolumeAutomation.Select(p => new NativePlaylistRenderer.VolumePoint(index, p.SourceTimeSeconds, p.Gain))).ToArray();
     }
 
     private void InitializeSegmentCommands()

@@ -11,7 +11,6 @@ using Avalonia.VisualTree;
 using System.Linq;
 using System.Runtime.InteropServices;
 using TelleZo.Audio;
-using TelleZo.Audio.Core;
 using TelleZo.Audio.Interop;
 using TelleZo.Core;
 using TelleZo.Export;
@@ -256,7 +255,7 @@ public sealed partial class MainWindow : Window
         if (suppressOutDrag) { suppressOutDrag = false; timeline.InvalidateVisual(); UpdateStatus(); return; }
         // Commit is attempted only for an active drag; any other state completes with just the
         // preview line cleared.
-        if (outDrag.State == OutDragState.Active)
+        if (outDrag.State == OutControlState.Active)
         {
             // The commit starts rendering before the opposite IN editor is synchronized, so layout
             // refreshes immediately while the audio render runs in the background.
@@ -270,7 +269,7 @@ public sealed partial class MainWindow : Window
             // the await makes this result stale and it is dropped.
             if (ReferenceEquals(edits.Project, committedProject) &&
                 ReferenceEquals(inEdits.Project, committedProject) &&
-                edits.PreviewState == TransitionPreviewState.Ready &&
+                edits.PreviewState == PreviewState.Ready &&
                 edits.PreviewPath is { } opposite)
             {
                 inEdits.AcceptPreview(committedProject, opposite);
@@ -314,7 +313,7 @@ public sealed partial class MainWindow : Window
     {
         timeline.PreviewLine = null;
         if (suppressInDrag) { suppressInDrag = false; timeline.InvalidateVisual(); UpdateStatus(); return; }
-        if (inDrag.State == InDragState.Active)
+        if (inDrag.State == OutControlState.Active)
         {
             // Mirror of the OUT commit: the IN editor applies and renders, the OUT editor is
             // synchronized to the same project before the await.
@@ -327,7 +326,7 @@ public sealed partial class MainWindow : Window
             // the committed project instance and the render reached Ready.
             if (ReferenceEquals(inEdits.Project, committedProject) &&
                 ReferenceEquals(edits.Project, committedProject) &&
-                inEdits.PreviewState == TransitionPreviewState.Ready &&
+                inEdits.PreviewState == PreviewState.Ready &&
                 inEdits.PreviewPath is { } opposite)
             {
                 edits.AcceptPreview(committedProject, opposite);

@@ -24,9 +24,6 @@ namespace TelleZo.App;
 public sealed partial class MainWindow:Window{
     Popup bpmPopup;
     bool closePending,closeApproved;
-    readonly MasterPeakMeter masterMeter;
-    readonly Stopwatch meterClock;
-    readonly Button classPlay;
     bool spaceHeld;
     TimelineLayout layout;
     readonly TimelineControl timeline;
@@ -46,36 +43,27 @@ public sealed partial class MainWindow:Window{
     Guid? auditionSong,auditionPoint;
     VolumePointId? auditionTransitionPoint;
     readonly Avalonia.Threading.DispatcherTimer timer;
-    readonly OutSnapController outDrag;
-    readonly InSnapController inDrag;
     readonly OutEditSession edits;
     readonly InEditSession inEdits;
     readonly VolumeEditHistory volumeEdits;
     IReadOnlyDictionary<Guid,WaveformPeaks> waveformCache;
-    bool musicalSnapEnabled,loadingPreview,suppressOutDrag,suppressInDrag;
+    bool loadingPreview,suppressOutDrag,suppressInDrag;
     double lastTempoDragSeconds;
-    readonly PlaybackDiagnostics playbackDiagnostics;
-    readonly PremierBackendClient metadataBackend;
     bool exporting;
     CancellationTokenSource exportCancellation;
-    readonly ProjectHistory globalHistory;
     bool historyReady,historyApplying;
     PremierProject tempoGestureBefore;
     SongSegmentClipboard historyClipboard;
     string nextHistoryName;
     GridHistoryChange nextHistoryGrid;
-    readonly TextBlock playbackStatus;
     string projectFilePath;
-    readonly Guid recoverySession;
     ProjectRecovery recovery;
     Avalonia.Threading.DispatcherTimer autosaveTimer;
     PremierProject lastSavedProject,lastRecoveryProject;
     bool savingProject;
     Task<bool> activeSave;
-    Task recoveryWrite;
     bool clearingRecovery;
     DurableProjectRecovery durableRecovery;
-    Task preservationReady,authorizationRefresh;
     DateTimeOffset nextAuthorizationRefresh;
     Process proPreview;
     Avalonia.Threading.DispatcherTimer proPreviewTimer;
@@ -87,7 +75,6 @@ public sealed partial class MainWindow:Window{
     int proPreviewFailures;
     Avalonia.Threading.DispatcherTimer proPreviewIdle;
     byte[] proPreviewPng;
-    IReadOnlyList<PreviewChartPoint> proPreviewPoints;
     PremierProject proPreviewCachedProject;
     bool proPreviewCachedCards;
     double proPreviewCachedDuration;
@@ -120,7 +107,7 @@ public sealed partial class MainWindow:Window{
         popup.Closed+=(_,_)=>result.TrySetResult(null);
         // Focus is posted at Input priority so it runs after the popup has been opened and laid
         // out.
-        popup.IsOpen=true;Avalonia.Threading.Dispatcher.UIThread.Post(()=>panel.FocusEditor(),Avalonia.Threading.DispatcherPriority.Input);
+        popup.IsOpen=true;Avalonia.Threading.Dispatcher.UIThread.Post(()=>panel.Input.Focus(),Avalonia.Threading.DispatcherPriority.Input);
         return result.Task;
     }
     /// <summary>

@@ -18,7 +18,7 @@ public sealed class OutSnapController
     private double originalPlacement;
     private int songIndex;
     private MusicalTuple? candidate;
-    public OutDragState State { get; private set; } = OutDragState.Idle;
+    public OutControlState State { get; private set; } = OutControlState.Idle;
     public OutDragPreview? Preview { get; private set; }
 
     public bool HitTest(double pointerX, double handleX) => Math.Abs(pointerX - handleX) <= 11;
@@ -30,7 +30,7 @@ public sealed class OutSnapController
         var transition = project.Playlist.Transitions[index];
         activeId = id; original = transition.Out.Current;
         originalPlacement = transition.PlacementSeconds; songIndex = index;
-        candidate = original; State = OutDragState.Active;
+        candidate = original; State = OutControlState.Active;
         Preview = new(id, original, originalPlacement, 0);
     }
 
@@ -40,7 +40,7 @@ public sealed class OutSnapController
         bool snapEnabled = true,
         int beatStep = 1)
     {
-        if (State != OutDragState.Active)
+        if (State != OutControlState.Active)
             throw new InvalidOperationException("OUT drag is not active.");
         var song = project.Playlist.Songs[songIndex];
         var source = SongSegmentEditing.MappingAt(project, songIndex, desiredProjectSeconds);
@@ -55,7 +55,7 @@ public sealed class OutSnapController
             activeId,
             candidate.Value,
             source.ProjectTime(candidate.Value.SourceTimeSeconds));
-        candidate = resolved.OutPoint;
+        candidate = resolved.Target;
         // Delta is measured from the placement captured in Begin, not from the last update, so
         // repeated updates never accumulate drift.
         var delta = resolved.ProjectSeconds - originalPlacement;
@@ -67,7 +67,7 @@ public sealed class OutSnapController
 
     public OutEditCommit Commit(PremierProject project)
     {
-        if (State != OutDragState.Active ||
+        if (State != OutControlState.Active ||
             candidate is null) throw new InvalidOperationException();
         var before = project;
         // The preview's project time, when present, is handed to the move so the committed
@@ -83,7 +83,7 @@ public sealed class OutSnapController
 
     public void Cancel() => Reset();
     private void Reset()
-    { State = OutDragState.Idle; Preview = null; candidate = null; }
+    { State = OutControlState.Idle; Preview = null; candidate = null; }
 }
 
 public sealed class OutEditSession
@@ -207,7 +207,7 @@ public sealed record PlannedOutVolume(
         var local=Clock.BeatsAt(seconds)-StartBeat;
         // Local beats are scaled onto a fixed 0–32 envelope axis: with an 8-beat window, beat 2
         // maps to 8.
-        return Envelope.GainAt(TransitionVolumeSide.Out,local*32.0/WindowBeats);
+        return Envelope.GainAt(TransitionVolumeSide.Outgoing,local*32.0/WindowBeats);
     }
     public NativePlaylistRenderer.FinalOut Native =>
         new(SongIndex,StartBeat,WindowBeats);

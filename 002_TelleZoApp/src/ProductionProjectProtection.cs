@@ -59,7 +59,7 @@ public static class ProductionProjectProtection
             // Called once up front so a missing connection or sign-in fails at startup rather than
             // on the first project open.
             identity();
-            ProjectProtection.Configure(new AuthorizedProjectKeys(new AccountBackend(new PremierAccountProcess()), cache, new ProjectGrantVerifier(verifier.ExportSubjectPublicKeyInfo()), identity, Time: time));
+            ProjectProtection.Configure(new AuthorizedProjectKeys(new AccountBackend(new PremierAccountProcess()), cache, new ProjectGrantVerifier(verifier.ExportSubjectPublicKeyInfo()), identity, timeAuthority: time));
         }
         catch { account.Dispose(); cacheOwner.Dispose(); throw; }
     }

@@ -32,7 +32,7 @@ public sealed class ProjectHistory
         // fields.
         if (a is SongSegmentClipboard ac && b is SongSegmentClipboard bc)
             return ac.SongInstanceId == bc.SongInstanceId && Same(ac.Parts, bc.Parts)
-            && Same(ac.Labels.Select(l => new { l.Label, l.Position }).ToArray(), bc.Labels.Select(l => new { l.Label, l.Position }).ToArray());
+            && Same(ac.Labels.Select(l => new { l.Label, l.QnOffset }).ToArray(), bc.Labels.Select(l => new { l.Label, l.QnOffset }).ToArray());
         // Labels are compared separately, since record equality on their collection would compare
         // references.
         if (a is PremierProject pa && b is PremierProject pb && SameNonLabelState(pa, pb)) return Same(pa.Labels, pb.Labels);

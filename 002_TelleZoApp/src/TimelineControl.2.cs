@@ -68,7 +68,7 @@ public sealed partial class TimelineControl : Control
             var point2 = Layout.Transitions[transitionIndex].Transition.VolumeEnvelope.Points.First(point => point.Id == transitionVolumeProjection.PointId);
             // Out points belong to the outgoing song at the transition's own index, in points to
             // the following song at index + 1.
-            var songIndex = point2.Side == TransitionVolumeSide.Out ? transitionIndex : transitionIndex + 1;
+            var songIndex = point2.Side == TransitionVolumeSide.Outgoing ? transitionIndex : transitionIndex + 1;
             var song = Layout.Songs[songIndex];
             var laneHeight = LaneHeight(song.Lane);
             var baselineY = LaneTop(song.Lane) + laneHeight - 22;
@@ -286,7 +286,7 @@ public sealed partial class TimelineControl : Control
             // 16 in an 8-beat window lands 4 beats after the start.
             var time = fade.Clock.TimeAtBeat(fade.StartBeat + envelope.RelativeBeat * fade.WindowBeats / 32);
             var source = TimelineVolumeCurve.GainAt(ProjectedManualPoints(song), TimelineVisualMetrics.SourceTimeAtProjectTime(song, time), song.DurationSeconds);
-            var companion = TimelineTransitionGain.CompanionGain(layout, fade.SongIndex, TransitionVolumeSide.Out, time);
+            var companion = TimelineTransitionGain.CompanionGain(layout, fade.SongIndex, TransitionVolumeSide.Outgoing, time);
             yield return (envelope, new(coordinates.TimeToX(time, width), baseline - source * companion * envelope.Gain * amplitude), time);
         }
     }

@@ -80,10 +80,10 @@ public sealed partial class TimelineControl : Control
             var boundary=TransitionVolumeSourceRange.New(Layout.Project,transition,side).Source.Start;
             var source=side==TransitionVolumeSide.Outgoing
                 ?Layout.SourceTimeAt(x)
-                :MidiQn.SourceSecondsForProjectQn(segment.Song.Song.SourceTempoBpm,
+                :MidiQn.SourceSecondsForProjectQn(segment.Song.Song.OriginalBpm,
                     MidiQn.SourceQn(Layout.Clock,x));
             if(Layout.PlannedOutVolume?.SongIndex==index)
-                source=transition.OutgoingPreRollSeconds+
+                source=transition.In.Current.SourceTimeSeconds+
                     Layout.SourceSecondsBetween(segment.Song.Song,
                         Layout.ProjectSongStart(segment.Song.Song),x);
             var manual=segment.Song.Song.VolumeAutomation
@@ -92,7 +92,7 @@ public sealed partial class TimelineControl : Control
             // it for this side.
             if(manual is null)return fallback??new(side,null,points2.First(p=>p.ProjectBeatAtSongStart==boundary).Id);
             if(side is TransitionVolumeSide.Outgoing&&manual.ProjectBeatAtSongStart==Layout.Song.ProjectBeat
-                ||side is TransitionVolumeSide.Incoming&&manual.ProjectBeatAtSongStart==adjusted.IncomingCurrentBeat)
+                ||side is TransitionVolumeSide.Incoming&&manual.ProjectBeatAtSongStart==adjusted.In.Current.BeatIndex)
                 return new(side,manual.Id,null);
             var id=new VolumePointId();
             points2=points2.Append(new(id,manual.ProjectBeatAtSongStart-boundary,
@@ -311,7 +311,7 @@ public sealed partial class TimelineControl : Control
         MoveEdgeTrim(pointer);var moved=edgeMoved;var seconds=edgeCandidate;CancelEdgeTrim();
         if(moved)
         {
-            var edit=gesture.Edit.Apply(seconds);
+            var edit=gesture.Edit.Apply(seconds,false);
             if(!ReferenceEquals(edit.Before,edit.After))
             {
                 SegmentActionName=Loc.T(gesture.Hit.Start?"Ui.TrimSongStart":"Ui.TrimSongEnd");

@@ -198,7 +198,7 @@ public sealed partial class TimelineControl : Control
                 var relativeSourceSeconds = source;
                 var volumeEnd = volume.Song.BeatGrid.Beats.LastOrDefault()?.SourceTime.TotalSeconds;
                 if (relativeSourceSeconds <= volumeEnd)
-                    source = MusicalSnapService.SnapSongSourceTime(song.Song.BeatGrid, source, allowOutOfBeatHold: true, stepBeats: SnapBeatStep);
+                    source = MusicalSnapService.SnapSongSourceTime(song.Song.BeatGrid, source, enabled: true, beatStep: SnapBeatStep);
                 // The gain is read before the click so a new point adds no step to the curve.
                 var gain = TimelineVolumeCurve.GainAt(song.Song.VolumeAutomation, source, volume.DurationSeconds);
                 var volumeItem = new MenuItem
@@ -227,7 +227,7 @@ public sealed partial class TimelineControl : Control
                         song.Song.BeatGrid,
                         TimelineVisualMetrics.SourceTimeAtProjectTime(song, time),
                         MusicalSnapEnabled,
-                        stepBeats: SnapBeatStep),
+                        beatStep: SnapBeatStep),
                     time);
                 var restorePlannedOut = new MenuItem
                 {

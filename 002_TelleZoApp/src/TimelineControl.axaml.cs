@@ -72,7 +72,7 @@ public sealed partial class TimelineControl:Control
    // The marker height follows the transition curve shape: out-side points fall as 1 minus the
    // position raised to 1/power, in-side points rise as the position raised to 1/power, then scale
    // by the point gain and the companion gain.
-   double value=(p.Side==TransitionVolumeSide.Out?1-Math.Pow(p.SourceTimeSeconds/song.DurationSeconds,1/player.Precise.MarkerPowerFor(song.Song.TransitionCurve??player.Precise)):Math.Pow(p.SourceTimeSeconds/song.DurationSeconds,1/player.Precise.MarkerPowerFor(song.Song.TransitionCurve??player.Precise)))*p.Gain*TimelineTransitionGain.CompanionGain(layout,songIndex,p.Side,p.ProjectSeconds,transitionVolumeProjection,sampleInOutPreview);
+   double value=(p.Side==TransitionVolumeSide.Outgoing?1-Math.Pow(p.SourceTimeSeconds/song.DurationSeconds,1/player.Precise.MarkerPowerFor(player.Precise)):Math.Pow(p.SourceTimeSeconds/song.DurationSeconds,1/player.Precise.MarkerPowerFor(player.Precise)))*p.Gain*TimelineTransitionGain.CompanionGain(layout,songIndex,p.Side,p.ProjectSeconds,transitionVolumeProjection,sampleInOutPreview);
    DrawPoint(context,coordinates.TimeToX(p.ProjectSeconds,width),baseY-value*amplitude,selectedTransitionPointId==p.PointId||transitionVolumeProjection?.PointId==p.PointId||transitionVolumeProjection?.SegmentGains?.ContainsKey(p.PointId)==true,hoverTransitionPointId==p.PointId,transitionVolumeProjection?.PointId==p.PointId,p.ProjectSeconds,transitionVolumeProjection?.PointId==p.PointId?transitionVolumeProjection.Gain:p.Gain);
   }
   foreach(var point in automation)
@@ -98,8 +98,8 @@ public sealed partial class TimelineControl:Control
  void AddTransitionSamples(TimelineLayout layout,int songIndex,List<double> destination,InOutLinePreview? inOutPreview=null)
  {
   // The first song has no incoming transition and the last has no outgoing one.
-  if(songIndex>0)Add(songIndex-1,TransitionVolumeSide.In);
-  if(songIndex<layout.Transitions.Count)Add(songIndex,TransitionVolumeSide.Out);
+  if(songIndex>0)Add(songIndex-1,TransitionVolumeSide.Incoming);
+  if(songIndex<layout.Transitions.Count)Add(songIndex,TransitionVolumeSide.Outgoing);
   void Add(int transitionIndex,TransitionVolumeSide side)
   {
    foreach(var point in TimelineTransitionVolumeCurve.Points(layout,transitionIndex,side,transitionVolumeProjection,inOutPreview))

@@ -48,12 +48,12 @@ public static class TimelineTransitionGain
         // side); the first song has no fade-in, so gain starts at 1.
         var incoming = songIndex == 0
             ? 1.0
-            : GainAt(layout, songIndex - 1, TransitionVolumeSide.Out, timelineSeconds, projection, inOutPreview);
+            : GainAt(layout, songIndex - 1, TransitionVolumeSide.Incoming, timelineSeconds, projection, inOutPreview);
         // The last song has no following transition and uses the planned out volume instead,
         // preferring the preview's layout only while no transition is being edited; with none at
         // all gain is 1.
         var outgoing = songIndex < layout.Transitions.Count
-            ? GainAt(layout, songIndex, TransitionVolumeSide.In, timelineSeconds, projection, inOutPreview)
+            ? GainAt(layout, songIndex, TransitionVolumeSide.Outgoing, timelineSeconds, projection, inOutPreview)
             : (inOutPreview?.EditedTransitionId is null && inOutPreview?.VolumeLayout is { } volumeLayout
                 ? volumeLayout.PlannedOutVolume
                 : layout.PlannedOutVolume)?.GainAt(timelineSeconds) ?? 1.0;
@@ -97,16 +97,16 @@ public static class TimelineTransitionGain
     {
         // Returns the gain of the other fade on the same song, so an edit on one side can be drawn
         // against the side it multiplies with.
-        if (editedSide == TransitionVolumeSide.Out)
+        if (editedSide == TransitionVolumeSide.Incoming)
         {
             if (songIndex >= layout.Transitions.Count)
             {
                 return layout.PlannedOutVolume?.GainAt(time) ?? 1;
             }
-            return GainAt(layout, songIndex, TransitionVolumeSide.In, time, projection, inOutPreview);
+            return GainAt(layout, songIndex, TransitionVolumeSide.Outgoing, time, projection, inOutPreview);
         }
         return songIndex <= 0
             ? 1
-            : GainAt(layout, songIndex - 1, TransitionVolumeSide.Out, time, projection, inOutPreview);
+            : GainAt(layout, songIndex - 1, TransitionVolumeSide.Incoming, time, projection, inOutPreview);
     }
 }

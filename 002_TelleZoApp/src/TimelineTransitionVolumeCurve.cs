@@ -29,12 +29,12 @@ public static class TimelineTransitionVolumeCurve
         var result = new List<TimelineTransitionVolumePoint>();
         if (songIndex > 0)
         {
-            Add(layout, songIndex - 1, TransitionVolumeSide.Out, songIndex, projection, result, inOutPreview);
+            Add(layout, songIndex - 1, TransitionVolumeSide.Incoming, songIndex, projection, result, inOutPreview);
         }
         // The last song has no outgoing transition, so it gets points only from the incoming side.
         if (songIndex < layout.Transitions.Count)
         {
-            Add(layout, songIndex, TransitionVolumeSide.In, songIndex, projection, result, inOutPreview);
+            Add(layout, songIndex, TransitionVolumeSide.Outgoing, songIndex, projection, result, inOutPreview);
         }
         // Points from two transitions are merged and sorted by project time so lines between them
         // are drawn left to right.

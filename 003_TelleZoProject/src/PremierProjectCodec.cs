@@ -87,7 +87,7 @@ public static class PremierProjectCodec
                 plannedOut.Points.Count < 2 ||
                 plannedOut.Points.Select(p => p.Id).Distinct().Count() != plannedOut.Points.Count ||
                 plannedOut.Points.Any(p => p.Id.Value == Guid.Empty ||
-                    p.Side is not TransitionVolumeSide.Out ||
+                    p.Side is not TransitionVolumeSide.Outgoing ||
                     !double.IsFinite(p.RelativeBeat) || p.RelativeBeat < 0 ||
                     p.RelativeBeat > 1_000_000 || !double.IsFinite(p.Gain) ||
                     p.Gain < 0 || p.Gain > 2)))
@@ -208,7 +208,7 @@ public static class PremierProjectCodec
                         point.Id.Value == Guid.Empty ? point with { Id = VolumePointId.New() } : point).ToArray());
             // A schema 6 or older envelope whose points are all automatic is replaced by the stock
             // automatic envelope, so point positions stored by older files are not kept.
-            if (envelope.SchemaVersion <= 6 && volumeEnvelope.Points.All(point => point.Mode is VolumePointMode.Automatic))
+            if (envelope.SchemaVersion <= 6 && volumeEnvelope.Points.All(point => point.Mode is VolumePointMode.Auto))
                 volumeEnvelope = TransitionVolumeEnvelope.Automatic();
             // Every loaded transition is forced to 32 beatmix beats, whatever the file stored.
             return transition with 

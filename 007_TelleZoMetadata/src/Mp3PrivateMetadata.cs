@@ -74,6 +74,37 @@ public static class Mp3PrivateMetadata
         return 10L + size + (h[3] == 4 && (h[5] & 0b00010000) != 0 ? 10 : 0);
     }
 
+    /// <summary>
+    /// Hashes the MPEG Layer III frames that follow any ID3v2 tag and sums their samples, so the
+    /// identity is unchanged when Embed replaces the tag. Anything after the last whole frame (an
+    /// ID3v1 or APE tag) is not audio and is left out.
+    /// </summary>
+    public static Mp3Identity Identify(string path)
+    {
+        using var stream = File.OpenRead(path);
+        long position = stream.Length < 10 ? 0 : AudioStart(stream), frames = 0;
+        double seconds = 0;
+        using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        var frame = new byte[1441];
+        while (position + 4 <= stream.Length)
+        {
+            stream.Position = position; stream.ReadExactly(frame, 0, 4);
+            int version = (frame[1] >> 3) & 3, bitrate = frame[2] >> 4, rate = (frame[2] >> 2) & 3;
+            // Only Layer III headers (sync, layer bits 01) with a known bitrate and sample rate count.
+            if (frame[0] != 0xFF || (frame[1] & 0xE0) != 0xE0 || version == 1 || ((frame[1] >> 1) & 3) != 1 || bitrate is 0 or 15 || rate == 3) break;
+            int sampleRate = new[] { 11025, 12000, 8000, 0, 22050, 24000, 16000, 0, 44100, 48000, 32000 }[version switch { 3 => 8, 2 => 4, _ => 0 } + rate];
+            int kbps = version == 3 ? new[] { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320 }[bitrate] : new[] { 0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160 }[bitrate];
+            // MPEG-1 frames carry 1152 samples, MPEG-2 and 2.5 frames 576.
+            int samples = version == 3 ? 1152 : 576, length = samples / 8 * kbps * 1000 / sampleRate + ((frame[2] >> 1) & 1);
+            if (position + length > stream.Length) break;
+            stream.ReadExactly(frame, 4, length - 4);
+            hash.AppendData(frame, 0, length);
+            seconds += (double)samples / sampleRate; position += length; frames++;
+        }
+        if (frames == 0) throw new InvalidDataException("No MPEG audio frames.");
+        return new Mp3Identity("sha256-mpeg-frames-v1:" + Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant(), seconds);
+    }
+
     public static byte[]? Extract(string path)
     {
         using var stream = File.OpenRead(path);

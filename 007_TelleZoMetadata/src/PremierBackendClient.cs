@@ -59,6 +59,12 @@ public sealed class PremierBackendClient : IPremierMetadataService, IDisposable
         // Caches whichever status was last fetched, whether it is active or not.
         return LastLicenseStatus = status;
     }
+    /// <summary>Fetches the licence status again and refuses unless it is active right now.</summary>
+    public async Task EnsureAuthorizedAsync(CancellationToken token = default)
+    {
+        if (!(await GetLicenseStatusAsync(token)).Active)
+            throw new InvalidOperationException("Sua licença Premier não está ativa.");
+    }
     private async Task<JsonElement> Send(string route, object body, bool authenticated,
         CancellationToken token)
     {

@@ -187,7 +187,7 @@ public static class SongSegmentEditing
         // the song's current grid before insertion.
         foreach (PasteSourceReference part in clipboard.Parts.Select(p => CurrentReference(p, owner)))
         {
-            state = local ? MusicalPaste.InsertLocal(state, part, at) : MusicalPaste.Insert(state, part, at, perfect: true);
+            state = local ? MusicalPaste.InsertLocal(state, part, at) : MusicalPaste.Insert(state, part, at, preserveOtherSongs: true);
             // Parts are laid end to end; at - pointQn ends up as the total inserted length, which
             // the volume and Out carry use.
             at += part.DurationQn();
@@ -212,7 +212,7 @@ public static class SongSegmentEditing
         var repeatedClipboard = new SongSegmentClipboard(range.SongInstanceId, repeated)
         {
             Labels = Enumerable.Range(0, additionalCopies).SelectMany(i =>
-                clipboard.Labels.Select(l => (l.Label, l.Beat + i * (range.EndQn - range.StartQn)))).ToArray()
+                clipboard.Labels.Select(l => (l.Label, l.QnOffset + i * (range.EndQn - range.StartQn)))).ToArray()
         };
         // Copies are pasted at the range end, so they follow the original directly.
         return Paste(project, repeatedClipboard, range.SongInstanceId, range.EndQn);

@@ -179,3 +179,6 @@ public sealed class NativeLivePlaylistEngine : IDisposable
         protected override bool ReleaseHandle() { Destroy(handle); return true; }
     }
 }
+
+/// <summary>State codes returned by the native players (live and preview) for <c>State</c>.</summary>
+public static class NativePlaybackState { public const int Stopped=0, Playing=1, Paused=2; }

@@ -71,6 +71,9 @@ public sealed class NativePreviewEngine : IDisposable
     public void Dispose() { if (handle != nint.Zero) { Destroy(handle); handle = nint.Zero; } GC.SuppressFinalize(this); }
 }
 
+/// <summary>Peaks and duration of the decoded source; the duration is that of the source file.</summary>
+public readonly record struct WaveformExtraction(float[] Peaks,double DurationSeconds){public double SourceDurationSeconds=>DurationSeconds;}
+
 public static class NativeWaveformExtractor
 {
     [DllImport("PremierAudioEngine", EntryPoint="premier_audio_extract_peaks_v2", CallingConvention=CallingConvention.Cdecl)]
@@ -92,7 +95,7 @@ public static class NativeWaveformExtractor
     /// The default asks for many more peaks than Extract, e.g. 32768 against 1600, and also returns
     /// the duration from the same native call.
     /// </summary>
-    public static (float[] peaks,double duration) ExtractDetailed(string sourcePath,int peakCount=32768)
+    public static WaveformExtraction ExtractDetailed(string sourcePath,int peakCount=32768)
     {
         float[] peaks=new float[peakCount];
         StringBuilder error=new(512);
@@ -100,7 +103,7 @@ public static class NativeWaveformExtractor
         // before it is returned.
         if(ExtractDetailedNative(sourcePath,peaks,peakCount,out double duration,error,error.Capacity)!=0)
             throw new InvalidOperationException(error.ToString());
-        return (peaks,duration);
+        return new(peaks,duration);
     }
 
     [DllImport("PremierAudioEngine", EntryPoint="premier_audio_extract_peaks", CallingConvention = CallingConvention.Cdecl)]

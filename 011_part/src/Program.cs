@@ -14,7 +14,7 @@ internal class Program
         // The request must be a single line of at most 2 MiB characters.
         if (request is null || request.Length > 2 * 1024 * 1024) throw new InvalidDataException();
         using var doc = JsonDocument.Parse(request);
-        var op = doc.RootElement.GetProperty("operation").GetString();
+        var op = doc.RootElement.GetProperty("command").GetString();
         var target = Path.Combine(AppContext.BaseDirectory, "Premier Account.exe");
         if (!File.Exists(target)) throw new FileNotFoundException();
         var channelName = "EvnelixAccount-" + Guid.NewGuid().ToString("N");
