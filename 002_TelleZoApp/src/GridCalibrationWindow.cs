@@ -92,7 +92,7 @@ public sealed class GridCalibrationWindow:Window
             {
                 audio??=(audioFactory??new NativeLibraryPreviewAudioFactory()).Create(source);
                 SyncMetronome();
-                if(audio.State==PreviewState.Playing)
+                if(audio.State==Audio.Interop.NativePlaybackState.Playing)
                 {
                     // The playhead is updated on pause so the next play resumes from the paused
                     // position.
@@ -110,7 +110,7 @@ public sealed class GridCalibrationWindow:Window
         bool wasPlaying=false;
         // One more tick after playback stops lets the playhead pick up the final position.
         timer.Tick+=(_,_)=>
-        {if(audio is not null&&(audio.State==PreviewState.Playing||wasPlaying))Waveform.UpdateTransport(audio.Position/48000d);wasPlaying=audio?.State==PreviewState.Playing;progress.Text=$"{TimeSpan.FromSeconds(Waveform.Playhead):mm\\:ss\\.fff} / {TimeSpan.FromSeconds(duration):mm\\:ss}";play.Content=wasPlaying?Loc.T("Ui.PauseSource"):Loc.T("Ui.PreviewSource");};
+        {if(audio is not null&&(audio.State==Audio.Interop.NativePlaybackState.Playing||wasPlaying))Waveform.UpdateTransport(audio.Position/48000d);wasPlaying=audio?.State==Audio.Interop.NativePlaybackState.Playing;progress.Text=$"{TimeSpan.FromSeconds(Waveform.Playhead):mm\\:ss\\.fff} / {TimeSpan.FromSeconds(duration):mm\\:ss}";play.Content=wasPlaying?Loc.T("Ui.PauseSource"):Loc.T("Ui.PreviewSource");};
         Opened+=(_,_)=>timer.Start();
         Closed+=(_,_)=>{timer.Stop();audio?.Dispose();};
         bool spaceHeld=false;

@@ -107,13 +107,13 @@ public sealed partial class MainWindow : Window
   var frames=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(x=>stateLayout.MusicalBridgeFrames(x)).ToArray();
   // Side is sent to native code as 1 for the out side and 0 for the in side, tagged with the
   // transition index.
-  var volumePoints=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new Audio.Interop.NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Outgoing?1u:0u,p.RelativeBeat,p.Gain))).ToArray();
+  var volumePoints=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new Audio.Interop.NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Outgoing?1:0,p.RelativeBeat,p.Gain))).ToArray();
   var beats=project.Playlist.Songs.Select(s=>(IReadOnlyList<double>)s.BeatGrid.Beats.Select(b=>b.SourceTime.TotalSeconds).ToArray()).ToArray();
   var inAnchors=project.Playlist.Transitions.Select(t=>t.In.Current.BeatIndex).ToArray();
   var outAnchors=project.Playlist.Transitions.Select(t=>t.Out.Current.BeatIndex).ToArray();
   var tempo=TimelineTempoCurve.Points(stateLayout).Select(p=>(p.ProjectSeconds,p.Bpm)).ToArray();
-  await Task.Run(()=>engine.PublishRevision(revision,paths,bpms,placements,inOffsets,outOffsets,inAnchors,outAnchors,
-   beats,0,volumes,frames,volumePoints,tempo),token);
+  await Task.Run(()=>Audio.Interop.NativePlaylistRenderer.Render(paths,bpms,placements,"","",inOffsets,outOffsets,volumes,tempo,frames,volumePoints,
+   beats,inAnchors,outAnchors,engine,revision),token);
   // A newer publish or a window close during the background call makes this result stale, so it is
   // reported as a cancellation rather than accepted.
   if(closed||liveRevision!=(long)revision||!ReferenceEquals(liveProject,project))throw new OperationCanceledException();
@@ -236,7 +236,8 @@ public sealed partial class MainWindow : Window
       var provider=StorageProvider;
       if(!provider.CanPickFolder)return null;
       var folders=await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions{Title="Exportar MP3 → Destination",AllowMultiple=false});
-      return folders.FirstOrDefault()?.TryGetLocalPath();
+      // A chosen folder takes the suggested file name; the export needs an .mp3 path.
+      return folders.FirstOrDefault()?.TryGetLocalPath() is { } folder?Path.Combine(folder,ExportDestination.DefaultFileName(Path.GetFileNameWithoutExtension(ProjectFilePath))):null;
     },async()=>{
       await Task.Yield();
       var provider=StorageProvider;
@@ -264,8 +265,10 @@ public sealed partial class MainWindow : Window
          using var account=new PremierAccountProcess();
          var saved=await account.SuiteStatusAsync(true,token);
          UserApprovalPresenter.AccessDecision(saved);
+         lastStage="Export.Rendering";
+         await Task.Run(()=>RenderExportWav(snapshot,stage,token),token);
         },
-       SuitePlatform.Services.Component(SuitePlatform.Paths,TelleZo.Platform.SuiteComponent.StudioExport),labels,cancellation.Token,progress:progress);
+       SuitePlatform.Services.Component(SuitePlatform.Paths,TelleZo.Platform.SuiteComponent.Mp3Encoder),labels,cancellation.Token,detailedProgress:progress);
     // The folder is remembered only after a successful export.
     DestinationPreferences.Remember(true,path);
     indicator.Finish("Export.Completed",true);

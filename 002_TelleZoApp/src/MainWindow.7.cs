@@ -211,6 +211,8 @@ public sealed partial class MainWindow : Window
         Activated += async (_, _) => { if (busy) return; busy = true; account.Content = Loc.T("Account.Updating"); var status = await Task.Run(() => PremierLicense.Shared.GetStatus()); Refresh(status, refresh); busy = false; };
         Closed += (_, _) => refresh.Stop();
         return account;
+        // Shows the status caption, then the timer puts the panel caption back after 2 seconds.
+        void Refresh(PremierLicenseStatus status, DispatcherTimer timer) { account.Content = LicenseCaption(status); timer.Stop(); timer.Start(); }
     }
 
     public string? ProjectFilePath

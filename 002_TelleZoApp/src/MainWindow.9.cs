@@ -34,9 +34,9 @@ public sealed partial class MainWindow : Window
             eye = new() { Name = "LabelVisibilityEye", Content = labelIcon, Width = 32, Height = 28, Padding = new Thickness(5) };
             ToolTip.SetTip(eye, "Prévia no Premier PRO · Botão direito: mostrar labels na timeline");
             timeline.ShowLabelCards = VisualPreferences.LoadLabels();
-            // Passes the inverse of the label flag as the music preview state; the label flag
+            // Opens the Premier PRO chart preview named by the tooltip; the label flag
             // itself is only changed from the context menu.
-            eye.Click += (_, _) => audio?.SetMusicPreview(!timeline.ShowLabelCards);
+            eye.Click += (_, _) => OpenProPreview();
             MenuItem labels = new() { Header = Loc.T("Ui.ShowLabels"), ToggleType = MenuItemToggleType.CheckBox, IsChecked = timeline.ShowLabelCards };
             // The label flag is saved on every change so it is restored by LoadLabels on the next
             // start.
@@ -83,21 +83,30 @@ public sealed partial class MainWindow : Window
         addLabel.Content = new CyclingLabelIcon();
         // Fires on any property change; the status message is set only while the pointer is over
         // the button.
-        addLabel.PropertyChanged += (_, _) => { if (addLabel.IsPointerOver) SetStatusMoment(Loc.T("Command.AddLabelTooltip")); };
+        addLabel.PropertyChanged += (_, _) => { if (addLabel.IsPointerOver) status.Text = Loc.T("Command.AddLabelTooltip"); };
         global::Avalonia.Automation.AutomationProperties.SetName(addLabel, Loc.T("Command.AddLabel"));
         var copy = MakeIconButton("CopyRange", "⧉", Loc.T("Ui.CopySegmentCtrlC"), timeline.CopyRange);
         var cut = MakeIconButton("CutRange", "✂", Loc.T("Ui.CutSegmentCtrlX"), timeline.CutRange);
         var paste = MakeIconButton("PasteRange", "▣", Loc.T("Ui.PasteSegmentCtrlV"), timeline.PasteRange);
         var delete = MakeIconButton("DeleteRange", "×", Loc.T("Ui.DeleteSelectedSegmentDelete"), timeline.DeleteRange);
         var loop = MakeIconButton("ExtendLoop", "⟳", Loc.T("Ui.RepeatSegmentByDragging"), timeline.EnableLoopExtension);
-        var undoGlobal = MakeIconButton("UndoGlobal", "↶", Loc.T("Ui.UndoCtrlZ"), UndoGlobal);
-        var redoGlobal = MakeIconButton("RedoGlobal", "↷", Loc.T("Ui.RedoCtrlY"), RedoGlobal);
-        undoGlobal.PointerEntered += (_, _) => SetStatusMoment(Loc.T("Ui.UndoGlobalTooltip"));
-        redoGlobal.PointerEntered += (_, _) => SetStatusMoment(Loc.T("Ui.RedoGlobalTooltip"));
-        // Stored as a callback so later changes to the global lockouts can refresh the status text
-        // and tool mode without rebuilding this row.
-        refreshEditingTools = () => { status.Text = GlobalHistoryService.BuildText(global.Lockouts); UpdateEditingToolsMode(); };
+        var undoGlobal = MakeIconButton("UndoGlobal", "↶", Loc.T("Ui.UndoCtrlZ"), () => _ = GuardUiAsync(() => GlobalHistoryAsync(false), Loc.T("Ui.CouldNotApplyHistory")));
+        var redoGlobal = MakeIconButton("RedoGlobal", "↷", Loc.T("Ui.RedoCtrlY"), () => _ = GuardUiAsync(() => GlobalHistoryAsync(true), Loc.T("Ui.CouldNotApplyHistory")));
+        undoGlobal.PointerEntered += (_, _) => status.Text = Loc.T("Ui.UndoGlobalTooltip");
+        redoGlobal.PointerEntered += (_, _) => status.Text = Loc.T("Ui.RedoGlobalTooltip");
+        // Stored as a callback so later changes to the history state can refresh the tool mode
+        // without rebuilding this row. It runs on every 30 ms tick, so it leaves the status line alone.
+        void UpdateEditingToolsMode() { var usable = CanUseHistory(); undoGlobal.IsEnabled = usable && globalHistory.UndoCount > 0; redoGlobal.IsEnabled = usable && globalHistory.RedoCount > 0; }
+        refreshEditingTools = UpdateEditingToolsMode;
         return row;
+    }
+    /// <summary>A compact glyph button (StudioPresentation.Compact) that runs the given action on click.</summary>
+    private static Button MakeIconButton(string name, string glyph, string tooltip, Action onClick)
+    {
+        var button = new Button();
+        StudioPresentation.Compact(button, name, glyph, tooltip);
+        button.Click += (_, _) => onClick();
+        return button;
     }
     private void WireVolumeSegments()
     {

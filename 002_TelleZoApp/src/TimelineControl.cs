@@ -247,7 +247,7 @@ public sealed partial class TimelineControl:Control
   // without Layout being changed here.
   CancelLabelEdit();LabelsChanged?.Invoke(next);InvalidateLabels();return true;
  }
- public void CancelLoopExtension(){loopRange=null;loopReference=null;loopLayout=null;loopPointerDown=false;}public const int MaximumDragLoopCopies=128;
+ public const int MaximumDragLoopCopies=128;
  SongRange loopRange;SongSegmentClipboard loopReference;TimelineLayout loopLayout;bool loopPointerDown;double loopPointerOffset,loopSavedScroll;
  TimelineSong rangeSong;SongRange rangeBefore;Point rangePointerStart;double rangeAnchor;bool rangePointerDown;
  (double? Anchor,Guid? Song,int Count)insertionBefore;

@@ -10,3 +10,5 @@ public sealed record TimelineTempoPoint(
     double ProjectSeconds,
     double SourceTimeSeconds,
     double Bpm);
+
+public enum TempoPointKind { In, Out, Custom }

@@ -235,14 +235,14 @@ public static class SongSegmentEditing
         // Before the song's Out the removal shortens every later position, so the playlist is rematerialized first
         // and the later material, tempo nodes and labels move up by the removed length.
         MusicalTempoClock clock = new(ProjectMusicalTiming.TempoPoints(project));
-        // Transition placements are captured in beats before rematerializing, so the playlist can
-        // be rebuilt on the same musical anchors.
-        double[] anchors = project.Playlist.Transitions.Select(t => clock.BeatsAt(t.PlacementSeconds)).ToArray();
-        PremierProject owned = local ? project : MusicalPaste.Rematerialize(project, anchors);
-        MusicalTempoClock finalClock = new(ProjectMusicalTiming.TempoPoints(owned));
         // Anything inside the removed range [a, b) collapses to a; later points shift back by
         // delta. Example: a=8, b=12 sends 6 to 6, 10 to 8 and 15 to 11.
         Func<double,double> Remap = qn => qn <= a ? qn : qn >= b ? qn - delta : a;
+        // Transition placements are captured in beats before rematerializing and remapped like
+        // the material, so the playlist is rebuilt on the shifted musical anchors.
+        double[] anchors = project.Playlist.Transitions.Select(t => Remap(clock.BeatsAt(t.PlacementSeconds))).ToArray();
+        PremierProject owned = local ? project : MusicalPaste.Rematerialize(project, anchors);
+        MusicalTempoClock finalClock = new(ProjectMusicalTiming.TempoPoints(owned));
         List<PasteSegment> updated = [];
         foreach (PasteSegment segment in state.Segments)
         {
