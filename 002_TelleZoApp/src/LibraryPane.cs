@@ -281,7 +281,7 @@ public sealed class LibraryPane : Border
 
     private void RefreshTracks(bool reorder = false)
     {
-        using var timing = LibraryPerformance.Measure();
+        using var timing = LibraryPerformance.Measure(0);
         var selectedPath = SelectedTrack?.SourcePath;
         var query = search.Text?.Trim();
         MusicLibraryTrack[] filtered = library.Tracks.Where(track => selectedFolder is null || IsWithinFolder(track.SourcePath, selectedFolder))

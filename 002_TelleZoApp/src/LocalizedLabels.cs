@@ -30,4 +30,7 @@ public static class LocalizedLabels
         if (label.MethodPresetId is { } id && LabelVocabulary.Methods.ContainsKey(id)) return Loc.T("Method." + id);
         return label.Technique;
     }
+
+    /// <summary>The localized text of a known method preset, else the given text.</summary>
+    public static string Method(string presetId, string text) => LabelVocabulary.Methods.ContainsKey(presetId) ? Loc.T("Method." + presetId) : text;
 }

@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
   var outOffsets=project.Playlist.Transitions.Select((t,i)=>(long)Math.Round((t.Out.Current.SourceTimeSeconds-480.0/project.Playlist.Songs[i].OriginalBpm)*48000.0)).ToArray();
   var volumes=NativeVolumes(project);
   var stateLayout=new TimelineLayout(project,1);
-  var frames=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(x=>stateLayout.MusicalBridgeFrames(x)).ToArray();
+  var frames=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(x=>(IReadOnlyList<ulong>)Enumerable.Range(0,33).Select(beat=>Frames(TimelineTransitionGain.Envelope(stateLayout,x).TimeAtBeat(beat))).ToArray()).ToArray();
   // Side is sent to native code as 1 for the out side and 0 for the in side, tagged with the
   // transition index.
   var volumePoints=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new Audio.Interop.NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Outgoing?1:0,p.RelativeBeat,p.Gain))).ToArray();

@@ -67,7 +67,7 @@ public static class MusicTableVisuals
     public static Control LibraryRow(MusicLibraryTrack track)
     {
         Grid row=Row([track.DisplayTitle,track.DisplayArtist,track.DisplayBpm,track.DisplayKeyCode,track.DisplayBitrate,track.DisplayDuration]);
-        ToolTip.SetTip(row,track.SourcePath);
+        ToolTip.SetTip(row,track.Error is null?track.SourcePath:track.SourcePath+"\n"+track.Error);
         return row;
     }
 

@@ -15,7 +15,7 @@ public sealed class PreviewZoneScale : Control
         var num3 = (base.Bounds.Height - 500.0 * num) / 2.0;
         for (var i = 1; i <= 6; i++)
         {
-            var formattedText = new FormattedText(value: "Z" + i, culture: CultureInfo.InvariantCulture, flowDirection: FlowDirection.LeftToRight, typeface: new Typeface("Segoe UI", FontStyle.Normal, FontWeight.SemiBold), emSize: 14.0, foreground: Brushes.White);
+            var formattedText = new FormattedText(textToFormat: "Z" + i, culture: CultureInfo.InvariantCulture, flowDirection: FlowDirection.LeftToRight, typeface: new Typeface("Segoe UI", FontStyle.Normal, FontWeight.SemiBold), emSize: 14.0, foreground: Brushes.White);
             // Zones are 100 design units tall and counted from the bottom: Z6 sits at the top edge
             // and Z1 at 500 units down.
             var num4 = num3 + (double)(6 - i) * 100.0 * num;

@@ -57,7 +57,7 @@ public sealed class RhythmicWaveformAccent
     }
 
     /// <summary>Fixed-size tint levels.</summary>
-    public static Pen[] Palette(string color, double thickness)
+    public static Pen[] Palette(string color, double thickness = 1)
     {
         var basis = Color.Parse(color);
         // Builds 61 pens, each scaling RGB by 1 + level/1000, so level 60 makes channels up to 6%

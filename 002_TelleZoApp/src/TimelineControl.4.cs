@@ -13,7 +13,7 @@ namespace TelleZo.App;
 
 public sealed partial class TimelineControl : Control
 {
-    private void DrawLabelCards(DrawingContext context){foreach(var (label,rect) in LabelCards()){var metadata=LabelEditing.Derive(Layout.Project,label);context.FillRectangle(Brush.Parse("#202837"),rect,4);context.DrawRectangle(new Pen(Brush.Parse("#75618e"),.7),rect,4);Text($"Z{label.Zone} · {metadata.Rpm?.ToString("0.#",Loc.Culture)??"—"} RPM",3,Brush.Parse("#dcc2ff"),context,rect);Text(LocalizedLabels.Load(label),17,Brush.Parse("#bdc8d6"),context,rect);Text(LocalizedLabels.Method(label),31,Brush.Parse("#bdc8d6"),context,rect);}}
+    private void DrawLabelCards(DrawingContext context){foreach(var (label,rect) in LabelCards()){var metadata=LabelEditing.Derive(Layout.Project,label);context.FillRectangle(Brush.Parse("#202837"),rect,4);context.DrawRectangle(new Pen(Brush.Parse("#75618e"),.7),rect,4);DrawLabelLine($"Z{label.Zone} · {metadata.Rpm?.ToString("0.#",Loc.Culture)??"—"} RPM",3,Brush.Parse("#dcc2ff"),context,rect);DrawLabelLine(LocalizedLabels.Load(label),17,Brush.Parse("#bdc8d6"),context,rect);DrawLabelLine(LocalizedLabels.Method(label),31,Brush.Parse("#bdc8d6"),context,rect);}}
 
     public double? LabelDragSeconds { get; private set; }
 
@@ -81,7 +81,7 @@ public sealed partial class TimelineControl : Control
     /// Cards take priority over markers. Among overlapping markers, the one closest horizontally to
     /// the pointer wins.
     /// </summary>
-    private LabelEvent? HitLabel(Point point)=>LabelCards().LastOrDefault(c=>c.rect.Contains(point)).label??TimelineLabels.Where(l=>LabelMarkerBounds(l).Contains(point)).MinBy(l=>Math.Abs(LabelX(l)-point.X));
+    private LabelEvent? HitLabel(Point point)=>LabelCards().LastOrDefault(c=>c.Bounds.Contains(point)).Label??TimelineLabels.Where(l=>LabelMarkerBounds(l).Contains(point)).MinBy(l=>Math.Abs(LabelX(l)-point.X));
 
     public event Action<PremierProject>? LabelsChanged;
     public Func<bool>? CanEditLabels { get; set; }
@@ -105,7 +105,7 @@ public sealed partial class TimelineControl : Control
         var label=HitLabel(point);
         if(label is null){if(LabelEditorOpen)CancelLabelEdit();return false;}
         // A press on a label's card opens it. A press on its marker starts a drag.
-        if(kind==PointerUpdateKind.LeftButtonPressed){if(LabelCards().Any(c=>c.label.LabelId==label.LabelId&&c.rect.Contains(point)))OpenLabel(label);else BeginLabelDrag(label,point,pointer);return true;}
+        if(kind==PointerUpdateKind.LeftButtonPressed){if(LabelCards().Any(c=>c.Label.LabelId==label.LabelId&&c.Bounds.Contains(point)))OpenLabel(label);else BeginLabelDrag(label,point,pointer);return true;}
         if(kind!=PointerUpdateKind.RightButtonPressed)return false;
         var edit=new MenuItem{Header=Loc.T("Ui.Edit")};edit.Click+=(_,_)=>OpenLabel(label);
         var delete=new MenuItem{Header=Loc.T("Ui.Delete")};delete.Click+=(_,_)=>{CancelLabelEdit();LabelsChanged?.Invoke(Layout.Project with{Labels=Layout.Project.Labels.Where(l=>l.LabelId!=label.LabelId).ToArray()});InvalidateLabels();};

@@ -10,6 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using TelleZo.App;
 using TelleZo.Core;
 
@@ -48,8 +49,7 @@ public sealed partial class TimelineControl : Control
             // Changes that do not come from typing, such as picking a suggestion, keep the preset
             // only while the text still equals that preset's localized text. Any other text clears
             // it, so the saved method is the typed text.
-            if (e.OriginalEvent is not TextInputEventArgs &&
-                sender is TextBox box && box.Text != LocalizedLabels.Method(labelMethodPreset ?? "", box.Text))
+            if (sender is TextBox box && box.Text != LocalizedLabels.Method(labelMethodPreset ?? "", box.Text))
                 labelMethodPreset = null;
             UpdateLabelReadouts();
         };
@@ -63,6 +63,16 @@ public sealed partial class TimelineControl : Control
             if (e.Key == Key.Delete || e.Key == Key.Back || e.Key.ToString().Length == 1)
                 labelMethodPreset = null;
         }, RoutingStrategies.Tunnel);
+        void SetLabelMethod(LabelOption option)
+        {
+            // The flag is raised only while the caption is written, so text-change handling
+            // can tell a preset pick from typing; the id is set after it is lowered.
+            choosingMethod = true;
+            labelMethod.Text = option.Caption;
+            choosingMethod = false;
+            labelMethodPreset = option.Id;
+            labelMethod.Focus(NavigationMethod.Unspecified);
+        }
         var suggestions = new Button { Content = "▾", Focusable = false, Padding = new Thickness(6, 0) };
         suggestions.ContextMenu = new ContextMenu { ItemsSource = LocalizedLabels.Methods.Select(o =>
             new MenuItem { Header = o.Legacy, Command = new SimpleCommand(() => SetLabelMethod(o)) }).ToArray() };
@@ -70,6 +80,23 @@ public sealed partial class TimelineControl : Control
         var methodRow = new Grid { ColumnDefinitions = new("*,Auto") };
         methodRow.Children.Add(labelMethod); Grid.SetColumn(suggestions, 1); methodRow.Children.Add(suggestions);
         var panel = new StackPanel { Spacing = 4, Width = 246 };
+        Control Caption(string title, Control input)
+        {
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("58,*")
+            };
+            var item = new TextBlock
+            {
+                Text = Localization.Loc.T(title),
+                Foreground = Brushes.WhiteSmoke,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            grid.Children.Add(item);
+            Grid.SetColumn(input, 1);
+            grid.Children.Add(input);
+            return grid;
+        }
         labelTime = new TextBlock { Name = "LabelTime", FontSize = 12, Foreground = Brushes.WhiteSmoke };
         labelTempo = new TextBlock { Name = "LabelTempo", FontSize = 12, Foreground = Brushes.WhiteSmoke };
         panel.Children.Add(labelTime); panel.Children.Add(labelTempo);
@@ -101,6 +128,13 @@ public sealed partial class TimelineControl : Control
             if (!InsideOpenPopup(e.Source)) CancelLabelEdit();
         }
         var topLevel = TopLevel.GetTopLevel(this);
+        bool InsideOpenPopup(object? source)
+        {
+            // Presses in another top-level or inside the pop-up are ignored; only presses outside
+            // the pop-up cancel the edit.
+            Visual visual = source as Visual;
+            return visual != null && (TopLevel.GetTopLevel(visual) != topLevel || visual == popup.Child || popup.Child.IsVisualAncestorOf(visual));
+        }
         // handledEventsToo is true, so a press that another control has already handled still
         // closes the editor when it lands outside the popup.
         topLevel?.AddHandler(PointerPressedEvent, PointerPressed, RoutingStrategies.Tunnel, true);
@@ -108,23 +142,48 @@ public sealed partial class TimelineControl : Control
         void FocusChanged(object? _, GotFocusEventArgs e)
         {
             // Records only focus targets inside this editor's popup, and only while a draft is
-            // open.
-            if (LabelDraft != null && FindLogicalAncestorOfType<Popup>(e.Source as ILogical)?.Child == panel)
+            // open. While focus is waiting to be restored, focus changes are not recorded, so the
+            // element focused before minimizing is kept.
+            if (!restoreFocus && LabelDraft != null && (e.Source as ILogical)?.FindLogicalAncestorOfType<Popup>() == popup)
                 lastFocused = e.Source as IInputElement;
         }
         panel.AddHandler(GotFocusEvent, FocusChanged, RoutingStrategies.Bubble, true);
         AddHandler(GotFocusEvent, FocusChanged, RoutingStrategies.Bubble, true);
+        void RestoreFocus()
+        {
+            // Focus returns only once the window is neither minimized nor inactive and the pop-up
+            // is still open; the flag stays set until then.
+            if (restoreFocus && topLevel is Window { WindowState: not WindowState.Minimized } owner && owner.IsActive && popup.IsOpen)
+            {
+                lastFocused?.Focus(NavigationMethod.Unspecified);
+                restoreFocus = false;
+            }
+        }
         void WindowPropertyChanged(object? _, AvaloniaPropertyChangedEventArgs e)
         {
-            if (e.Property == Window.IsActiveProperty && !(bool)e.NewValue!) CancelLabelEdit();
+            if (e.Property != Window.WindowStateProperty)
+            {
+                return;
+            }
+            if (topLevel is Window { WindowState: WindowState.Minimized })
+            {
+                restoreFocus = true;
+            }
+            else
+            {
+                // Restoring is posted rather than run at once, because the window state changes
+                // before the window is active again.
+                Avalonia.Threading.Dispatcher.UIThread.Post(RestoreFocus, Avalonia.Threading.DispatcherPriority.Input);
+            }
         }
-        void WindowActivated(object? _, EventArgs __) { if (popup.IsOpen) popup.Topmost = true; }
+        void WindowActivated(object? _, EventArgs __) { if (popup.IsOpen) popup.Topmost = true; Avalonia.Threading.Dispatcher.UIThread.Post(RestoreFocus, Avalonia.Threading.DispatcherPriority.Input); }
         void Closed(object? _, EventArgs __) => CancelLabelEdit();
         if (topLevel is Window window) {
             window.PropertyChanged += WindowPropertyChanged; window.Activated += WindowActivated; window.Closed += Closed;
         }
         // Every handler attached above must be detached here. CancelLabelEdit calls this, and each
-        // OpenLabel attaches a fresh set.
+        // OpenLabel attaches a fresh set. It also clears the draft, so a later edit starts from an
+        // empty state, and clears its own reference so it runs once per pop-up.
         labelPopupCleanup = () => {
             topLevel?.RemoveHandler(PointerPressedEvent, PointerPressed);
             panel.RemoveHandler(GotFocusEvent, FocusChanged);
@@ -132,13 +191,25 @@ public sealed partial class TimelineControl : Control
             if (topLevel is Window w) {
                 w.PropertyChanged -= WindowPropertyChanged; w.Activated -= WindowActivated; w.Closed -= Closed;
             }
+            LogicalChildren.Remove(popup);
+            LabelDraft = null;
+            labelBefore = null;
+            labelPopupCleanup = null;
+            InvalidateLabels();
         };
+        void HasTimelineDestroyedLinuxPopup(object? sender, EventArgs e)
+        {
+            // Cleanup runs before focus moves back to the timeline, so the focus handler is gone
+            // by the time that focus change fires.
+            labelPopupCleanup?.Invoke();
+            Focus(NavigationMethod.Unspecified);
+        }
         labelPopup.Closed += new EventHandler<EventArgs>(HasTimelineDestroyedLinuxPopup);
         PositionLabelPopup();
         labelPopup.IsOpen = true;
         // Posted at Input priority so focus moves after the popup has opened and joined the visual
         // tree.
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => labelPopup?.Focus(),
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => labelZone?.Focus(NavigationMethod.Unspecified),
             Avalonia.Threading.DispatcherPriority.Input);
         InvalidateLabels();
     }

@@ -140,7 +140,7 @@ public sealed partial class TimelineControl : Control
         }
     }
 
-    private static void AddMaskSamples(int transitionIndex, TransitionVolumeSide side, List<double> destination, TimelineLayout layout, TransitionVolumeDragProjection? preview)
+    private static void AddMaskSamples(int transitionIndex, TransitionVolumeSide side, List<double> destination, TimelineLayout layout, InOutLinePreview? preview)
     {
         var envelope = TimelineTransitionGain.Envelope(layout, transitionIndex);
         var offset = preview?.VolumeOffset(layout.Transitions[transitionIndex].Transition.Id, side) ?? 0;

@@ -12,6 +12,46 @@ public sealed class TimelineLayout
 
     public PremierProject Project { get; private set; }
 
+    /// <summary>
+    /// Places the project on one tempo clock: song i starts at its placement origin, its IN sits on
+    /// transition i-1 and its OUT on transition i, lanes cycle through the four lanes, and each
+    /// transition spans its 32-beat window from the placement. Songs without waveforms get a flat
+    /// one-sample waveform and the beat grid's duration.
+    /// </summary>
+    public TimelineLayout(PremierProject project, double width = 1600, IReadOnlyDictionary<Guid, WaveformPeaks>? waveforms = null)
+    {
+        Project = project;
+        Clock = new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project));
+        var transitions = project.Playlist.Transitions;
+        var songs = project.Playlist.Songs.Select((song, i) =>
+        {
+            var waveform = waveforms?.GetValueOrDefault(song.InstanceId) ?? new WaveformPeaks([0f], 0, sizeof(float));
+            var start = ProjectMusicalTiming.PlacementOrigin(project, i);
+            var duration = waveform.SourceDurationSeconds ?? ProjectMusicalTiming.SourceDuration(song);
+            var mapping = ProjectMusicalTiming.Mapping(project, i, Clock);
+            // Only the last song has a planned OUT; it is placed through its chosen occurrence, as the final tempo anchor is.
+            double? plannedOut = i >= transitions.Count && song.PlannedOut is { } planned
+                ? (SongOutPlanning.Occurrence(project, song, planned.Current.SourceTimeSeconds)?.Mapping(Clock) ?? mapping).ProjectTime(planned.Current.SourceTimeSeconds) : null;
+            return new TimelineSong(song, i % LaneCount, start, duration, i == 0 ? 0 : transitions[i - 1].PlacementSeconds,
+                i < transitions.Count ? transitions[i].PlacementSeconds : start + duration, waveform) { Mapping = mapping, PlannedOutSeconds = plannedOut };
+        }).ToArray();
+        // With stored segments each used segment is one visible piece on its own mapping.
+        var pieces = project.Segments is null ? null : SongSegmentEditing.State(project).Segments.OrderBy(s => s.StartProjectQn)
+            .Select(s => songs.Single(song => song.Song.InstanceId == s.Reference.Source.InstanceId) with { Segment = s, Mapping = s.Mapping(Clock) }).ToArray();
+        // A marker is shown only where a visible piece of its song covers it.
+        bool Shown(TimelineSong song, double seconds) => pieces is null || pieces.Any(p => p.Song.InstanceId == song.Song.InstanceId
+            && seconds >= p.ProjectStartSeconds - 0.000001 && seconds <= p.ProjectEndSeconds + 0.000001);
+        Songs = songs.Select(s => s with { InMarkerVisible = Shown(s, s.InSeconds), OutMarkerVisible = Shown(s, s.OutMarkerSeconds) }).ToArray();
+        VisibleSongs = pieces ?? Songs;
+        Transitions = transitions.Select((t, i) => new TimelineTransition(t, t.PlacementSeconds, t.PlacementSeconds + TransitionGainEnvelope.DefaultDurationSeconds(
+            songs[i].Song.OutBpm ?? songs[i].Song.OriginalBpm, songs[i + 1].Song.InBpm ?? songs[i + 1].Song.OriginalBpm))).ToArray();
+        PlannedOutVolume = PlannedOutVolume.Create(this);
+        // The class ends where the planned fade-out ends, else where the last visible piece ends; trimmed material
+        // past that end stays reachable as the restorable end.
+        ProjectDurationSeconds = PlannedOutVolume?.EndSeconds ?? VisibleSongs.Select(s => s.ProjectEndSeconds).DefaultIfEmpty(0).Max();
+        restorableEndSeconds = VisibleSongs.Select(s => TimelineVisualMetrics.ProjectTimeAtSourceTime(s, s.DurationSeconds)).DefaultIfEmpty(0).Max();
+    }
+
     public void UpdateLabels(PremierProject project)
     {
         if (!ProjectHistory.SameNonLabelState(Project, project))
