@@ -16,11 +16,14 @@ public sealed partial class TimelineControl : Control
         ref PremierProject prepared)
     {
         var segment=line;
-        // The index is matched by start and end within 1e-6 seconds, so rounding in the layout
-        // does not miss the song. It is -1 when no song matches.
+        // The index is the position of the line's song instance. It is -1 when no song matches.
         var index=Layout!.Songs.ToList().FindIndex(song=>
-            Math.Abs(song.ProjectStartSeconds-segment.Start)<1e-6
-            && Math.Abs(song.ProjectEndSeconds-segment.End)<1e-6);
+            song.Song.InstanceId==segment.Song.Song.InstanceId);
+        // The factor at an end is the gain drawn there besides the edited fade: the manual volume
+        // at that time times the song's other fade.
+        double Around(double x,TransitionVolumeSide edited)=>
+            TimelineVolumeCurve.GainAt(segment.Song.Song.VolumeAutomation,TimelineVisualMetrics.SourceTimeAtProjectTime(segment.Song,x),segment.Song.DurationSeconds)
+            *TimelineTransitionGain.CompanionGain(Layout,index,edited,x);
         // A plain end-of-song segment whose left end is a final-fade point drops its right target
         // when it begins at or after the planned tail. It is then treated as part of the final
         // fade rather than as a manual point.
@@ -35,11 +38,12 @@ public sealed partial class TimelineControl : Control
         if(line.Left?.FinalPointId is not null&&(line.Right is null||line.Right.FinalPointId is not null)
             ||line.Right?.FinalPointId is not null&&line.Left is null)
         {
-            var left=Layout.GainAt(line.Start);
-            var right=Layout.GainAt(line.End);
+            var left=Around(line.Start,TransitionVolumeSide.Outgoing);
+            var right=Around(line.End,TransitionVolumeSide.Outgoing);
             return left>0&&right>0?(left,right,true):(1,1,false);
         }
-        if(Layout.Transitions.Count==0)return(1,1,false);
+        // Without a transition point at either end the segment scales its own manual points.
+        if(Layout.Transitions.Count==0||line.Left?.TransitionId is null&&line.Right?.TransitionId is null)return(1,1,false);
         TransitionId? ideal=index<Layout.Transitions.Count?Layout.Transitions[index].Transition.Id:null;
         var selected=line.Right is not null&&line.Right.TransitionId==ideal&&ideal is not null
             ?ideal
@@ -54,53 +58,47 @@ public sealed partial class TimelineControl : Control
         var side=ti==index?TransitionVolumeSide.Outgoing:TransitionVolumeSide.Incoming;
         var transition=prepared.Playlist.Transitions[ti];
         var clock=TimelineTransitionGain.Envelope(Layout,ti);
-        var left0=Layout.SourceTimeAt(line.Start);
-        var right0=Layout.SourceTimeAt(line.End);
+        var left0=Around(line.Start,side);
+        var right0=Around(line.End,side);
         if(left0<=0||right0<=0)return(1,1,false);
         var points=transition.VolumeEnvelope.Points.ToList();
         var aligned=TransitionEnvelopeAlignment.EnsureBoundaryPointIds(points,transition,side);
         var adjusted=transition with{VolumeEnvelope=transition.VolumeEnvelope with{Points=aligned}};
         var points2=adjusted.VolumeEnvelope.Points;
-        var xs=line.Song.Song.VolumeAutomation.Select(p=>p.SourceTimeSeconds).Concat(
+        var xs=line.Song.Song.VolumeAutomation.Select(p=>TimelineVisualMetrics.ProjectTimeAtSourceTime(segment.Song,p.SourceTimeSeconds)).Concat(
             TimelineTransitionVolumeCurve.PointsForSong(Layout,index)
                 .Select(p=>p.ProjectSeconds))
             .Concat(Layout.PlannedOutVolume?.SongIndex==index
-                ?FinalVolumeHandles(Layout,Layout,base.Bounds.Width).Select(h=>h.SourceSeconds)
+                ?FinalVolumeHandles(Layout,Layout,base.Bounds.Width).Select(h=>h.Time)
                 :[]);
         // Each manual, transition or final-fade point inside the segment gets a matching envelope
         // point first. This lets the segment scale every point between its ends, not just the
         // endpoints.
-        foreach(var at in xs.Where(x=>x>=Math.Min(left0,right0)&&x<=Math.Max(left0,right0)).Distinct())
+        foreach(var at in xs.Where(x=>x>=Math.Min(segment.Start,segment.End)&&x<=Math.Max(segment.Start,segment.End)).Distinct())
             Ensure(at,true,null);
         // This returns the existing manual point when its beat is the boundary beat. Otherwise it
-        // appends a new envelope point at the manual point's offset from the boundary. With no
+        // appends a new envelope point at the manual point's beat, at the envelope's gain there so
+        // the drawn curve is unchanged, or reuses the side's point already on that beat. With no
         // manual point at this time, it reuses the fallback or the boundary point.
         VolumePointTarget Ensure(double x,bool left,VolumePointTarget? fallback)
         {
-            var boundary=TransitionVolumeSourceRange.New(Layout.Project,transition,side).Source.Start;
-            var source=side==TransitionVolumeSide.Outgoing
-                ?Layout.SourceTimeAt(x)
-                :MidiQn.SourceSecondsForProjectQn(segment.Song.Song.OriginalBpm,
-                    MidiQn.SourceQn(Layout.Clock,x));
-            if(Layout.PlannedOutVolume?.SongIndex==index)
-                source=transition.In.Current.SourceTimeSeconds+
-                    Layout.SourceSecondsBetween(segment.Song.Song,
-                        Layout.ProjectSongStart(segment.Song.Song),x);
+            // Relative beats count from the transition start, so beat 0 is the boundary of either side.
+            var boundary=0d;
+            var source=TimelineVisualMetrics.SourceTimeAtProjectTime(segment.Song,x);
             var manual=segment.Song.Song.VolumeAutomation
                 .FirstOrDefault(p=>Math.Abs(p.SourceTimeSeconds-source)<1e-9);
             // The boundary point must exist in points2. EnsureBoundaryPointIds above is what adds
             // it for this side.
-            if(manual is null)return fallback??new(side,null,points2.First(p=>p.ProjectBeatAtSongStart==boundary).Id);
-            if(side is TransitionVolumeSide.Outgoing&&manual.ProjectBeatAtSongStart==Layout.Song.ProjectBeat
-                ||side is TransitionVolumeSide.Incoming&&manual.ProjectBeatAtSongStart==adjusted.In.Current.BeatIndex)
-                return new(side,manual.Id,null);
-            var id=new VolumePointId();
-            points2=points2.Append(new(id,manual.ProjectBeatAtSongStart-boundary,
-                left?BezierCurve.Constant:HoldThreshold.NewlyCrossed,false)).ToList();
-            // Points flagged as after the song stops audible output are filtered out each time the
-            // envelope is rebuilt.
-            adjusted=adjusted with{VolumeEnvelope=adjusted.VolumeEnvelope with{Points=points2.Where(p=>!p.AfterSongStopsAudibleOutput).ToArray()}};
-            return new(side,null,id);
+            if(manual is null)return fallback??new(segment.Song.Song.InstanceId,null,transition.Id,points2.First(p=>p.Side==side&&p.RelativeBeat==boundary).Id);
+            var beat=clock.BeatAtTime(x)-boundary;
+            if(Math.Abs(beat)<1e-6)
+                return new(segment.Song.Song.InstanceId,manual.Id);
+            if(points2.FirstOrDefault(p=>p.Side==side&&Math.Abs(p.RelativeBeat-beat)<1e-9) is {} existing)
+                return new(segment.Song.Song.InstanceId,null,transition.Id,existing.Id);
+            var id=VolumePointId.New();
+            points2=points2.Append(new(id,side,beat,adjusted.VolumeEnvelope.GainAt(side,beat),VolumePointMode.Manual)).ToList();
+            adjusted=adjusted with{VolumeEnvelope=adjusted.VolumeEnvelope with{Points=points2.ToArray()}};
+            return new(segment.Song.Song.InstanceId,null,transition.Id,id);
         }
         var leftTarget=Ensure(line.Start,true,line.Left);
         var rightTarget=Ensure(line.End,false,line.Right);

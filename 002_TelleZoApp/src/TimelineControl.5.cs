@@ -75,7 +75,7 @@ public sealed partial class TimelineControl : Control
         }
         var suggestions = new Button { Content = "▾", Focusable = false, Padding = new Thickness(6, 0) };
         suggestions.ContextMenu = new ContextMenu { ItemsSource = LocalizedLabels.Methods.Select(o =>
-            new MenuItem { Header = o.Legacy, Command = new SimpleCommand(() => SetLabelMethod(o)) }).ToArray() };
+            new MenuItem { Header = o.Caption, Command = new SimpleCommand(() => SetLabelMethod(o)) }).ToArray() };
         suggestions.Click += (_, _) => suggestions.ContextMenu.Open(suggestions);
         var methodRow = new Grid { ColumnDefinitions = new("*,Auto") };
         methodRow.Children.Add(labelMethod); Grid.SetColumn(suggestions, 1); methodRow.Children.Add(suggestions);

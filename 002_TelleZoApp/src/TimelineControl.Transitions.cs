@@ -23,7 +23,7 @@ public sealed partial class TimelineControl
                 new VolumePointTarget(song.Song.InstanceId, null, p.TransitionId, p.PointId))));
         if (Layout.PlannedOutVolume?.SongIndex == index) points = points.Concat(
             FinalVolumeHandles(Layout, Layout, Bounds.Width).Select(h =>
-                (h.Final, new VolumePointTarget(song.Song.InstanceId, null, null, null, h.Point.Id))));
+                (h.Time, new VolumePointTarget(song.Song.InstanceId, null, null, null, h.Envelope.Id))));
         return VolumeEditing.ClampPointTime(points, p => p.Item2 == target, p => p.Item1, requested);
     }
 
@@ -56,7 +56,7 @@ public sealed partial class TimelineControl
                     (p.ProjectSeconds, new VolumePointTarget(song.Song.InstanceId, null, p.TransitionId, p.PointId))))
                 .Concat(Layout.PlannedOutVolume?.SongIndex == songIndex
                     ? FinalVolumeHandles(Layout, Layout, Bounds.Width).Select(h =>
-                        (h.Final, new VolumePointTarget(song.Song.InstanceId, null, null, null, h.Point.Id)))
+                        (h.Time, new VolumePointTarget(song.Song.InstanceId, null, null, null, h.Envelope.Id)))
                     : [])
                 .Where(p => p.Item1 >= song.ProjectStartSeconds &&
                     p.Item1 <= song.ProjectEndSeconds).OrderBy(p => p.Item1).ToArray();
@@ -96,8 +96,8 @@ public sealed partial class TimelineControl
                 ? line.Left : new(line.Song.Song.InstanceId, default)
         };
         volumeSegmentDrag = new(line, pointer, before, prepared, new(before, before),
-            VolumeSegmentEditing.Gain(prepared, line.Left), commit.Automatic, commit.Transition,
-            commit.Final);
+            VolumeSegmentEditing.Gain(prepared, line.Left), commit.LeftFactor, commit.RightFactor,
+            commit.Changed);
         capturedPointer = device;
         device.Capture(this);
         Cursor = new(StandardCursorType.SizeNorthSouth);

@@ -58,29 +58,34 @@ public sealed partial class TimelineControl:Control
   // The curve is sampled only at breakpoint times and joined by straight segments, so every time
   // where gain changes slope must be in the set; non-finite times are dropped and duplicates
   // merged before sorting.
-  var grid=set.Where(double.IsFinite).Distinct().Order().Select(t=>(x:(double)coordinates.TimeToX(t,width),p:player.Precise.GainAt(t,points,automation,layout.PlannedOutVolume?.SongIndex==songIndex?layout.PlannedOutVolume:null))).ToArray();
+  var grid=set.Where(double.IsFinite).Distinct().Order().Select(t=>(x:(double)coordinates.TimeToX(t,width),p:TimelineVolumeCurve.GainAt(automation,TimelineVisualMetrics.SourceTimeAtProjectTime(song,t),song.DurationSeconds)*TimelineTransitionGain.AutomaticGain(layout,songIndex,t,transitionVolumeProjection,sampleInOutPreview))).ToArray();
   var pen=new Pen(new SolidColorBrush(LightWaveforms?Color.Parse("#0875b4"):Color.FromArgb(220,39,155,218),1),1.35);
+  // Consecutive samples are joined by straight lines at their curve height.
+  void LineSegments(DrawingContext target,IEnumerable<(double x,double p)> samples,IPen stroke)
+  {
+   (double x,double p)? last=null;
+   foreach(var sample in samples){if(last is{} a)target.DrawLine(stroke,new Point(a.x,baseY-a.p*amplitude),new Point(sample.x,baseY-sample.p*amplitude));last=sample;}
+  }
   LineSegments(context,grid,pen);
   DrawFinalVolume(context,layout,coordinates,songIndex,width);
   var highlighted=volumeSegmentDrag?.Line??hoverVolumeLine;
   if(highlighted?.Song.Song.InstanceId==song.Song.InstanceId)
-  LineSegments(context,grid.Where(p=>p.x>=coordinates.TimeToX(highlighted.StartSeconds,width)&&p.x<=coordinates.TimeToX(highlighted.EndSeconds,width)),new Pen(new SolidColorBrush(LightWaveforms?Color.Parse("#005786"):Color.FromRgb(91,196,251),1),2.3));
+  LineSegments(context,grid.Where(p=>p.x>=coordinates.TimeToX(highlighted.Start,width)&&p.x<=coordinates.TimeToX(highlighted.End,width)),new Pen(new SolidColorBrush(LightWaveforms?Color.Parse("#005786"):Color.FromRgb(91,196,251),1),2.3));
   // Transition points are shown only from the second song on and only inside the song's project
   // range.
   foreach(var p in points.Where(p=>songIndex>0&&p.ProjectSeconds>=song.ProjectStartSeconds&&p.ProjectSeconds<=song.ProjectEndSeconds))
   {
-   // The marker height follows the transition curve shape: out-side points fall as 1 minus the
-   // position raised to 1/power, in-side points rise as the position raised to 1/power, then scale
-   // by the point gain and the companion gain.
-   double value=(p.Side==TransitionVolumeSide.Outgoing?1-Math.Pow(p.SourceTimeSeconds/song.DurationSeconds,1/player.Precise.MarkerPowerFor(player.Precise)):Math.Pow(p.SourceTimeSeconds/song.DurationSeconds,1/player.Precise.MarkerPowerFor(player.Precise)))*p.Gain*TimelineTransitionGain.CompanionGain(layout,songIndex,p.Side,p.ProjectSeconds,transitionVolumeProjection,sampleInOutPreview);
+   // The marker sits on the drawn curve, as the hit test expects: the point gain scaled by the
+   // manual automation at its source time and by the companion gain.
+   double value=TimelineVolumeCurve.GainAt(automation,p.SourceTimeSeconds,song.DurationSeconds)*p.Gain*TimelineTransitionGain.CompanionGain(layout,songIndex,p.Side,p.ProjectSeconds,transitionVolumeProjection,sampleInOutPreview);
    DrawPoint(context,coordinates.TimeToX(p.ProjectSeconds,width),baseY-value*amplitude,selectedTransitionPointId==p.PointId||transitionVolumeProjection?.PointId==p.PointId||transitionVolumeProjection?.SegmentGains?.ContainsKey(p.PointId)==true,hoverTransitionPointId==p.PointId,transitionVolumeProjection?.PointId==p.PointId,p.ProjectSeconds,transitionVolumeProjection?.PointId==p.PointId?transitionVolumeProjection.Gain:p.Gain);
   }
   foreach(var point in automation)
   {
   var time=TimelineVisualMetrics.ProjectTimeAtSourceTime(song,point.SourceTimeSeconds);
   if(time<song.ProjectStartSeconds||time>song.ProjectEndSeconds)continue;
-  // Manual points are placed using automation gain alone, without transition fades.
-  double value=player.Precise.GainAt(time,Array.Empty<TimelineTransitionVolumePoint>(),automation)*point.Gain;
+  // Manual points are placed at their gain scaled by the transition fades, as the hit test expects.
+  double value=TimelineTransitionGain.AutomaticGain(layout,songIndex,time,transitionVolumeProjection,sampleInOutPreview)*point.Gain;
   DrawPoint(context,coordinates.TimeToX(time,width),baseY-value*amplitude,selectedManualPointId==point.Id||manualVolumeProjection?.PointId==point.Id||manualVolumeProjection?.SegmentGains?.ContainsKey(point.Id)==true,hoverManualPointId==point.Id,manualVolumeProjection?.PointId==point.Id,time,point.Gain);
   }
  }

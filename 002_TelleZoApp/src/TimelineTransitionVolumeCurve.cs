@@ -41,6 +41,21 @@ public static class TimelineTransitionVolumeCurve
         return [.. result.OrderBy(point => point.ProjectSeconds)];
     }
 
+    /// <summary>
+    /// Lists the volume points of one side of one transition, on the song that side belongs to.
+    /// </summary>
+    public static IReadOnlyList<TimelineTransitionVolumePoint> Points(
+        TimelineLayout layout,
+        int transitionIndex,
+        TransitionVolumeSide side,
+        TransitionVolumeDragProjection? projection = null,
+        InOutLinePreview? inOutPreview = null)
+    {
+        var result = new List<TimelineTransitionVolumePoint>();
+        Add(layout, transitionIndex, side, side == TransitionVolumeSide.Incoming ? transitionIndex + 1 : transitionIndex, projection, result, inOutPreview);
+        return result;
+    }
+
     private static void Add(
         TimelineLayout layout,
         int transitionIndex,
