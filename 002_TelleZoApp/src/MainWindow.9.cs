@@ -98,6 +98,7 @@ public sealed partial class MainWindow : Window
         // without rebuilding this row. It runs on every 30 ms tick, so it leaves the status line alone.
         void UpdateEditingToolsMode() { var usable = CanUseHistory(); undoGlobal.IsEnabled = usable && globalHistory.UndoCount > 0; redoGlobal.IsEnabled = usable && globalHistory.RedoCount > 0; }
         refreshEditingTools = UpdateEditingToolsMode;
+        row.Children.AddRange(new Control[] { addLabel, copy, cut, paste, delete, loop, undoGlobal, redoGlobal });
         return row;
     }
     /// <summary>A compact glyph button (StudioPresentation.Compact) that runs the given action on click.</summary>

@@ -1,0 +1,109 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TelleZo.App;
+using TelleZo.Core;
+using TelleZo.Project;
+using TelleZo.Tests.Core;
+using TelleZo.Tests.Library;
+using TelleZo.Tests.Project;
+using Xunit;
+
+namespace TelleZo.Tests.App;
+
+/// <summary>The studio window on a class of two click-track songs joined by one transition.</summary>
+[Collection("ProjectProtection")]
+public sealed class MainWindowTests : IDisposable
+{
+    // Every file the window reads or writes lives in the fixture's folder; the account companion is a missing file.
+    private readonly StudioWindowFixture studio = new();
+
+    public MainWindowTests() => ProjectProtection.Configure(TestProjectKeys.Service());
+
+    public void Dispose() => studio.Dispose();
+
+    /// <summary>Songs at 120 and 128 BPM on real WAV files; the transition leaves song 1 at beat 64 and enters song 2 at beat 32.</summary>
+    private PremierProject TwoSongs()
+    {
+        var project = CoreClass.Project(120, 128);
+        var songs = project.Playlist.Songs.Select((s, i) => s with { SourceReference = ClickTrack.Write(Path.Combine(studio.Folder, $"song{i}.wav"), s.OriginalBpm, 72) }).ToArray();
+        return project with { Playlist = project.Playlist with { Songs = songs } };
+    }
+
+    private static async Task<(MainWindow Window, TimelineControl Timeline)> Open(PremierProject project)
+    {
+        var window = new MainWindow(project);
+        window.Show();
+        var timeline = window.GetVisualDescendants().OfType<TimelineControl>().Single();
+        await Until(() => timeline.CanEditPlannedOut!());
+        return (window, timeline);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; !done(); i++) { Assert.True(i < 500, "timed out"); Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Closing asks nothing for an unchanged class; it ends (and saves the layout) before the folder goes.</summary>
+    private static async Task Close(Window window)
+    {
+        window.Close();
+        await Until(() => !window.IsVisible);
+    }
+
+    private static Transition Only(TimelineControl timeline) => Assert.Single(timeline.Layout.Project.Playlist.Transitions);
+
+    [AvaloniaFact]
+    public async Task The_timeline_shows_both_songs_and_the_transition_between_them()
+    {
+        var project = TwoSongs();
+        var (window, timeline) = await Open(project);
+
+        Assert.Equal(project.Playlist.Songs.Select(s => s.InstanceId), timeline.Layout.Songs.Select(s => s.Song.InstanceId));
+        var transition = Assert.Single(timeline.Layout.Transitions);
+        Assert.Equal(project.Playlist.Transitions[0].Id, transition.Transition.Id);
+        Assert.Equal(timeline.Layout.Songs[0].OutMarkerSeconds, transition.StartSeconds);
+        Assert.Equal(timeline.Layout.Songs[1].InSeconds, transition.StartSeconds);
+        Assert.InRange(timeline.Layout.TimeToX(transition.StartSeconds, timeline.Bounds.Width), 46, timeline.Bounds.Width);
+        await Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task An_OUT_drag_on_the_timeline_is_undone_and_redone_by_the_keys_and_the_undo_button()
+    {
+        var (window, timeline) = await Open(TwoSongs());
+        var song = timeline.Layout.Songs[0];
+        var badge = timeline.TranslatePoint(new(timeline.Layout.TimeToX(song.OutMarkerSeconds, timeline.Bounds.Width), timeline.LaneTop(song.Lane) + timeline.LaneHeight(song.Lane) - 17), window)!.Value;
+        var undo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "UndoGlobal");
+        var redo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "RedoGlobal");
+
+        window.MouseDown(badge, MouseButton.Left);
+        window.MouseMove(badge + new Point(30, 0));
+        window.MouseMove(badge + new Point(60, 0));
+        window.MouseUp(badge + new Point(60, 0), MouseButton.Left);
+        await Until(() => undo.IsEnabled);
+        var moved = Only(timeline).Out.Current;
+        Assert.True(moved.BeatIndex > 64, $"OUT at beat {moved.BeatIndex}");
+
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await Until(() => redo.IsEnabled);
+        Assert.Equal(64, Only(timeline).Out.Current.BeatIndex);
+        Assert.False(undo.IsEnabled);
+
+        window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        await Until(() => undo.IsEnabled);
+        Assert.Equal(moved, Only(timeline).Out.Current);
+        Assert.False(redo.IsEnabled);
+
+        undo.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => redo.IsEnabled);
+        Assert.Equal(64, Only(timeline).Out.Current.BeatIndex);
+        await Close(window);
+    }
+}
