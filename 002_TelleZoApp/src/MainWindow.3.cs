@@ -597,11 +597,11 @@ private void PreviewSelected()
                 })
             }
         };
-        dark.Click += (_, _) => GuardUi(() => timeline.LightWaveforms =
-            dark.IsChecked,
+        dark.Click += (_, _) => GuardUi(() => VisualPreferences.SaveLightWaveforms(timeline.LightWaveforms =
+            !dark.IsChecked),
             Loc.T("Ui.CouldNotChangeTheWaveform"));
-        light.Click += (_, _) => GuardUi(() => timeline.LightWaveforms =
-            light.IsChecked,
+        light.Click += (_, _) => GuardUi(() => VisualPreferences.SaveLightWaveforms(timeline.LightWaveforms =
+            light.IsChecked),
             Loc.T("Ui.CouldNotChangeTheWaveform"));
         button.ContextMenu = new ContextMenu { ItemsSource = new[] { menu } };
         button.Click += (_, _) => GuardUi(() =>

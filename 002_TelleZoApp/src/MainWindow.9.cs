@@ -74,6 +74,16 @@ public sealed partial class MainWindow : Window
         premier.Width = 108;
         premier.FontSize = 11;
         row.Children.Add(premier);
+        // The toggle edits the project like any other change, so it is recorded in the history and
+        // published to the engine; history replay brings the toggle back through the refresh below.
+        premier.IsCheckedChanged += (_, _) => GuardUi(() =>
+        {
+            if (premier.IsChecked == edits.Project.AudioPremierEnabled) return;
+            if (!CanEdit()) { premier.IsChecked = edits.Project.AudioPremierEnabled; return; }
+            var project = edits.Project with { AudioPremierEnabled = premier.IsChecked == true };
+            edits.Synchronize(project); inEdits.Synchronize(project); RefreshLayout(project);
+            audio?.SetAudioPremier(project.AudioPremierEnabled); SaveQaProject(project);
+        }, Loc.T("Ui.ToggleUdioPremier"));
         StudioPresentation.Compact(preview, "PreviewTransition", "▷│", Loc.T("Ui.PreviewTheSelectedTransition"));
         row.Children.Add(preview);
         var restore = StudioPresentation.Restore(autoIn, autoOut, resetVolume);
@@ -96,9 +106,9 @@ public sealed partial class MainWindow : Window
         redoGlobal.PointerEntered += (_, _) => status.Text = Loc.T("Ui.RedoGlobalTooltip");
         // Stored as a callback so later changes to the history state can refresh the tool mode
         // without rebuilding this row. It runs on every 30 ms tick, so it leaves the status line alone.
-        void UpdateEditingToolsMode() { var usable = CanUseHistory(); undoGlobal.IsEnabled = usable && globalHistory.UndoCount > 0; redoGlobal.IsEnabled = usable && globalHistory.RedoCount > 0; }
+        void UpdateEditingToolsMode() { var usable = CanUseHistory(); undoGlobal.IsEnabled = usable && globalHistory.UndoCount > 0; redoGlobal.IsEnabled = usable && globalHistory.RedoCount > 0; premier.IsChecked = edits.Project.AudioPremierEnabled; }
         refreshEditingTools = UpdateEditingToolsMode;
-        row.Children.AddRange(new Control[] { addLabel, copy, cut, paste, delete, loop, undoGlobal, redoGlobal });
+        row.Children.AddRange(new Control[] { snapVolume, addLabel, copy, cut, paste, delete, loop, undoGlobal, redoGlobal });
         return row;
     }
     /// <summary>A compact glyph button (StudioPresentation.Compact) that runs the given action on click.</summary>

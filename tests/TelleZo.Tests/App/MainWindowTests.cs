@@ -106,4 +106,39 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal(64, Only(timeline).Out.Current.BeatIndex);
         await Close(window);
     }
+
+    [AvaloniaFact]
+    public async Task The_Audio_Premier_toggle_edits_the_project_and_undo_turns_it_back()
+    {
+        var (window, timeline) = await Open(TwoSongs());
+        var premier = window.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>().Single(b => b.Name == "PremierAudio");
+        var redo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "RedoGlobal");
+        var before = timeline.Layout.Project.AudioPremierEnabled;
+
+        premier.IsChecked = !before;
+        Assert.Equal(!before, timeline.Layout.Project.AudioPremierEnabled);
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await Until(() => redo.IsEnabled);
+        Assert.Equal(before, timeline.Layout.Project.AudioPremierEnabled);
+        Assert.Equal(before, premier.IsChecked);
+        await Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task The_waveform_appearance_follows_the_chosen_item_and_is_kept_for_the_next_start()
+    {
+        var (window, timeline) = await Open(TwoSongs());
+        var items = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "ViewMenu").ContextMenu!.ItemsSource!.Cast<MenuItem>().Single().ItemsSource!.Cast<MenuItem>().ToArray();
+
+        foreach (var (name, light) in new[] { ("WaveformLight", true), ("WaveformDark", false) })
+        {
+            // A click on a radio item checks it before its Click handlers run.
+            var item = items.Single(i => i.Name == name);
+            item.IsChecked = true;
+            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.Equal(light, timeline.LightWaveforms);
+            Assert.Equal(light, VisualPreferences.LoadLightWaveforms());
+        }
+        await Close(window);
+    }
 }
