@@ -282,10 +282,11 @@ public sealed class LibraryPane : Border
     private void RefreshTracks(bool reorder = false)
     {
         using var timing = LibraryPerformance.Measure(0);
-        var selectedPath = SelectedTrack?.SourcePath;
+        var selectedTrack = SelectedTrack;
+        var selectedPath = selectedTrack?.SourcePath;
         var query = search.Text?.Trim();
         MusicLibraryTrack[] filtered = library.Tracks.Where(track => selectedFolder is null || IsWithinFolder(track.SourcePath, selectedFolder))
-                                                .Where(track => string.IsNullOrWhiteSpace(query) || (track.Title?.Contains(query, StringComparison.CurrentCultureIgnoreCase) ?? false) || (track.Artist?.Contains(query, StringComparison.CurrentCultureIgnoreCase) ?? false)).ToArray();
+                                                .Where(track => string.IsNullOrWhiteSpace(query) || track.DisplayTitle.Contains(query, StringComparison.CurrentCultureIgnoreCase) || (track.Artist?.Contains(query, StringComparison.CurrentCultureIgnoreCase) ?? false)).ToArray();
         var currentSort = (sort.Column, sort.Descending);
         // Skips rebuilding when nothing visible changed: same sort and the same track instances in
         // the same order. Reference equality is used on purpose, so a track replaced by a new
@@ -332,9 +333,9 @@ public sealed class LibraryPane : Border
         }
         finally { refreshingTracks = false; }
         // Selection events are suppressed while refreshingTracks is set, so a single notification
-        // is raised here only if the selected path actually changed, for example when the selected
-        // track was filtered out.
-        if (!string.Equals(selectedPath, SelectedTrack?.SourcePath, StringComparison.OrdinalIgnoreCase)) SelectionChanged?.Invoke(SelectedTrack);
+        // is raised here only if the selected track changed, for example when the selected track
+        // was filtered out or the library replaced its record (its analysis finished).
+        if (!ReferenceEquals(selectedTrack, SelectedTrack)) SelectionChanged?.Invoke(SelectedTrack);
     }
 
     public bool ShowKeyColumn => true;

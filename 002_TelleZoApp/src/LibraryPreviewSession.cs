@@ -69,8 +69,8 @@ public sealed class LibraryPreviewSession(ILibraryPreviewAudioFactory factory,Ac
     public void Select(MusicLibraryTrack track)
     {
         // Reselecting the same path, compared case-insensitively, keeps the current session and
-        // playhead.
-        if(string.Equals(selected?.SourcePath,track?.SourcePath,StringComparison.OrdinalIgnoreCase)) return;
+        // playhead but takes the newer record, whose analysis may have finished since.
+        if(string.Equals(selected?.SourcePath,track?.SourcePath,StringComparison.OrdinalIgnoreCase)) { selected=track; return; }
         // Switching tracks tears down the old session; a new one is only created on play or seek.
         audio?.Stop();
         audio?.Dispose();

@@ -112,8 +112,11 @@ public sealed partial class MainWindow : Window
   var inAnchors=project.Playlist.Transitions.Select(t=>t.In.Current.BeatIndex).ToArray();
   var outAnchors=project.Playlist.Transitions.Select(t=>t.Out.Current.BeatIndex).ToArray();
   var tempo=TimelineTempoCurve.Points(stateLayout).Select(p=>(p.ProjectSeconds,p.Bpm)).ToArray();
+  // Segments, continuous volume and the planned final fade go to the engine as they go to the
+  // export render, so playback follows segment edits and the final OUT.
   await Task.Run(()=>Audio.Interop.NativePlaylistRenderer.Render(paths,bpms,placements,"","",inOffsets,outOffsets,volumes,tempo,frames,volumePoints,
-   beats,inAnchors,outAnchors,engine,revision),token);
+   beats,inAnchors,outAnchors,engine,revision,NativeSegments(project),timelineVolume:project.ContinuousVolume&&project.Segments is not null,
+   finalOut:stateLayout.PlannedOutVolume?.Native,finalOutPoints:stateLayout.PlannedOutVolume?.Envelope.Points.Select(p=>(p.RelativeBeat,p.Gain)).ToArray()),token);
   // A newer publish or a window close during the background call makes this result stale, so it is
   // reported as a cancellation rather than accepted.
   if(closed||liveRevision!=(long)revision||!ReferenceEquals(liveProject,project))throw new OperationCanceledException();

@@ -100,9 +100,10 @@ public sealed partial class MainWindow:Window{
         popup=new Popup{PlacementTarget =tempoLane,Placement =PlacementMode.Bottom,PlacementRect =new Avalonia.Rect(point.X,Math.Clamp(point.Y,0,tempoLane.Bounds.Height),1,1),VerticalOffset =8,ShouldUseOverlayLayer =true,IsLightDismissEnabled =true,Child=panel};
         bpmPopup=popup;
         // Completion, delete and dismissal all go through TrySetResult, so only the first outcome
-        // counts; delete and light dismiss both give null.
-        LogicalChildren.Add(popup);panel.Completed+=value=>result.TrySetResult(value);
-        panel.DeleteRequested+=()=>result.TrySetResult(null);
+        // counts; delete and light dismiss both give null, and delete then runs the given action.
+        // Saving, cancelling and deleting close the popup.
+        LogicalChildren.Add(popup);panel.Completed+=value=>{result.TrySetResult(value);popup.IsOpen=false;};
+        panel.DeleteRequested+=()=>{if(result.TrySetResult(null)&&delete!=null)_=GuardUiAsync(delete,Loc.T("Ui.CouldNotDeleteBPM"));popup.IsOpen=false;};
         Closed+=(_,_)=>popup.IsOpen=false;
         popup.Closed+=(_,_)=>result.TrySetResult(null);
         // Focus is posted at Input priority so it runs after the popup has been opened and laid

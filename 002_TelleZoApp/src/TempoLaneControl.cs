@@ -75,8 +75,10 @@ public static class TimelineTempoCurve
             : point.Kind == TempoPointKind.In ? song with { InBpmOffsetSeconds = source - (item.InSeconds - item.StartSeconds) }
             : point.Kind == TempoPointKind.Out ? song with
             {
+                // The final point is read from this project's layout, since a drag hands in the
+                // point as it was when the drag began.
                 OutBpmOffsetSeconds = source - (oldLayout.Songs[^1].Song.InstanceId == song.InstanceId
-                    ? point.ProjectSeconds - item.StartSeconds - (song.OutBpmOffsetSeconds ?? 0)
+                    ? Points(oldLayout).Single(p => SamePoint(p, point)).ProjectSeconds - item.StartSeconds - (song.OutBpmOffsetSeconds ?? 0)
                     : item.OutSeconds - item.StartSeconds)
             }
             : song with { TempoAutomation = [.. song.TempoAutomation.Select(p => p.Id == point.PointId ? p with { SourceTimeSeconds = source } : p).OrderBy(p => p.SourceTimeSeconds)] }).ToArray();

@@ -85,15 +85,24 @@ public sealed partial class TimelineControl
         var before = Layout.Project;
         var prepared = before;
         var commit = PrepareCombinedSegment(ref line, ref prepared);
+        // An open end beside a manual point, or in a song without points, gets a manual point at
+        // that end with the gain drawn there, so the segment has a point on each side to move.
+        VolumePointTarget Boundary(double at)
+        {
+            var source = TimelineVisualMetrics.SourceTimeAtProjectTime(line.Song, at);
+            (prepared, var target) = VolumeSegmentEditing.EnsureBoundary(prepared, line.Song.Song.InstanceId, source,
+                TimelineVolumeCurve.GainAt(line.Song.Song.VolumeAutomation, source, line.Song.DurationSeconds));
+            return target;
+        }
         if (line.Left is null) line = line with
         {
             Left = line.Right?.TransitionId is not null || line.Right?.FinalPointId is not null
-                ? line.Right : new(line.Song.Song.InstanceId, default)
+                ? line.Right : Boundary(line.Start)
         };
         if (line.Right is null) line = line with
         {
             Right = line.Left?.TransitionId is not null || line.Left?.FinalPointId is not null
-                ? line.Left : new(line.Song.Song.InstanceId, default)
+                ? line.Left : Boundary(line.End)
         };
         volumeSegmentDrag = new(line, pointer, before, prepared, new(before, before),
             VolumeSegmentEditing.Gain(prepared, line.Left), commit.LeftFactor, commit.RightFactor,

@@ -4,7 +4,8 @@ namespace TelleZo.App;
 
 /// <summary>
 /// The Windows common save dialog (comdlg32), used when the window's own picker gives no path. It
-/// runs on its own STA thread so the UI thread keeps pumping; other systems refuse it.
+/// runs on its own STA thread so the UI thread keeps pumping; other systems have none, so it gives no
+/// path there, as a cancelled dialog does.
 /// </summary>
 public static class WindowsSaveDestination
 {
@@ -19,7 +20,7 @@ public static class WindowsSaveDestination
 
     public static Task<string?> ShowAsync(nint ownerHandle, string title, string fileName, string? folder, string extension, string filterName)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("windows-save-dialog");
+        if (!OperatingSystem.IsWindows()) return Task.FromResult<string?>(null);
         var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         var thread = new Thread(() =>
         {

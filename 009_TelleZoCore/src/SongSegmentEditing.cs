@@ -10,9 +10,9 @@ public static class SongSegmentEditing
     public static PasteCoreState State(PremierProject project)
     {
         PasteCoreState state = StoredState(project);
-        // The array is rebuilt only when some segment has nothing used; otherwise the stored state
-        // is returned unchanged.
-        return state.Segments.Any(segment => segment.Used() is null)
+        // The array is rebuilt only when some segment is trimmed or has nothing used (Used() is then
+        // another segment or null); otherwise the stored state is returned unchanged.
+        return state.Segments.Any(segment => !ReferenceEquals(segment.Used(), segment))
             ? state with { Segments = state.Segments.Select(segment => segment.Used()).OfType<PasteSegment>().ToArray() }
             : state;
     }
