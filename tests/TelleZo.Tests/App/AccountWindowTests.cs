@@ -9,6 +9,7 @@ using TelleZo.Localization;
 using TelleZo.Project;
 using TelleZo.Tests.Project;
 using Xunit;
+using static TelleZo.Tests.App.StudioWindowFixture;
 
 namespace TelleZo.Tests.App;
 
@@ -30,22 +31,15 @@ public sealed class AccountWindowTests : IDisposable
         window.Show();
     }
 
-    private T Named<T>(string name) where T : Control => window.GetLogicalDescendants().OfType<T>().Single(control => control.Name == name);
-
     private static void Click(Button button, string header) =>
         button.ContextMenu!.ItemsSource!.Cast<MenuItem>().Single(item => (string)item.Header! == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++) { Assert.True(i < 500, "timed out"); Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
-    }
 
     [AvaloniaFact]
     public async Task Refresh_and_sign_out_end_in_the_refusal_text_without_a_crash()
     {
         Open();
-        var account = Named<Button>("PremierAccount");
-        var footer = Named<TextBlock>("UserStatus");
+        var account = Named<Button>(window, "PremierAccount");
+        var footer = Named<TextBlock>(window, "UserStatus");
         // The status asked for on opening reads inactive (the companion cannot be reached here); two seconds
         // after the last status the button shows its panel caption again.
         await Until(() => Equals(account.Content, Loc.T("License.Inactive")));
@@ -67,7 +61,7 @@ public sealed class AccountWindowTests : IDisposable
     public void About_opens_from_the_file_menu()
     {
         Open();
-        Click(Named<Button>("ProjectMenu"), Loc.T("Ui.AboutPremier360Studio"));
+        Click(Named<Button>(window, "ProjectMenu"), Loc.T("Ui.AboutPremier360Studio"));
 
         var about = Assert.Single(window.OwnedWindows);
         Assert.True(about.IsVisible);

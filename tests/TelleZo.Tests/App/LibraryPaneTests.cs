@@ -9,6 +9,7 @@ using TelleZo.Analyzer;
 using TelleZo.App;
 using TelleZo.Tests.Library;
 using Xunit;
+using static TelleZo.Tests.App.StudioWindowFixture;
 
 namespace TelleZo.Tests.App;
 
@@ -18,11 +19,6 @@ public sealed class LibraryPaneTests : IDisposable
     private readonly StudioWindowFixture studio = new();
 
     public void Dispose() => studio.Dispose();
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++) { Assert.True(i < 1500, "timed out"); Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
-    }
 
     [AvaloniaFact]
     public async Task The_pane_lists_the_analysed_tracks_with_their_bpm_and_its_search_filters_them()
@@ -44,7 +40,7 @@ public sealed class LibraryPaneTests : IDisposable
 
         await library.AddFolderAsync(folder);
         library.StartBackgroundAnalysis();
-        await Until(() => Rows() is { Count: 2 } rows && rows.Values.All(cells => double.TryParse(cells[2], CultureInfo.InvariantCulture, out _)));
+        await Until(() => Rows() is { Count: 2 } rows && rows.Values.All(cells => double.TryParse(cells[2], CultureInfo.InvariantCulture, out _)), 1500);
         library.StopBackgroundAnalysis();
 
         var rows = Rows();

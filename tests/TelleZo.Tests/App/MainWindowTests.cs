@@ -13,6 +13,7 @@ using TelleZo.Tests.Core;
 using TelleZo.Tests.Library;
 using TelleZo.Tests.Project;
 using Xunit;
+using static TelleZo.Tests.App.StudioWindowFixture;
 
 namespace TelleZo.Tests.App;
 
@@ -27,42 +28,12 @@ public sealed class MainWindowTests : IDisposable
 
     public void Dispose() => studio.Dispose();
 
-    /// <summary>Songs at 120 and 128 BPM on real WAV files; the transition leaves song 1 at beat 64 and enters song 2 at beat 32.</summary>
-    private PremierProject TwoSongs()
-    {
-        var project = CoreClass.Project(120, 128);
-        var songs = project.Playlist.Songs.Select((s, i) => s with { SourceReference = ClickTrack.Write(Path.Combine(studio.Folder, $"song{i}.wav"), s.OriginalBpm, 72) }).ToArray();
-        return project with { Playlist = project.Playlist with { Songs = songs } };
-    }
-
-    private static async Task<(MainWindow Window, TimelineControl Timeline)> Open(PremierProject project)
-    {
-        var window = new MainWindow(project);
-        window.Show();
-        var timeline = window.GetVisualDescendants().OfType<TimelineControl>().Single();
-        await Until(() => timeline.CanEditPlannedOut!());
-        return (window, timeline);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++) { Assert.True(i < 500, "timed out"); Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>Closing asks nothing for an unchanged class; it ends (and saves the layout) before the folder goes.</summary>
-    private static async Task Close(Window window)
-    {
-        window.Close();
-        await Until(() => !window.IsVisible);
-    }
-
     private static Transition Only(TimelineControl timeline) => Assert.Single(timeline.Layout.Project.Playlist.Transitions);
 
     [AvaloniaFact]
     public async Task The_timeline_shows_both_songs_and_the_transition_between_them()
     {
-        var project = TwoSongs();
+        var project = studio.Songs(120, 128);
         var (window, timeline) = await Open(project);
 
         Assert.Equal(project.Playlist.Songs.Select(s => s.InstanceId), timeline.Layout.Songs.Select(s => s.Song.InstanceId));
@@ -77,7 +48,7 @@ public sealed class MainWindowTests : IDisposable
     [AvaloniaFact]
     public async Task An_OUT_drag_on_the_timeline_is_undone_and_redone_by_the_keys_and_the_undo_button()
     {
-        var (window, timeline) = await Open(TwoSongs());
+        var (window, timeline) = await Open(studio.Songs(120, 128));
         var song = timeline.Layout.Songs[0];
         var badge = timeline.TranslatePoint(new(timeline.Layout.TimeToX(song.OutMarkerSeconds, timeline.Bounds.Width), timeline.LaneTop(song.Lane) + timeline.LaneHeight(song.Lane) - 17), window)!.Value;
         var undo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "UndoGlobal");
@@ -110,7 +81,7 @@ public sealed class MainWindowTests : IDisposable
     [AvaloniaFact]
     public async Task The_Audio_Premier_toggle_edits_the_project_and_undo_turns_it_back()
     {
-        var (window, timeline) = await Open(TwoSongs());
+        var (window, timeline) = await Open(studio.Songs(120, 128));
         var premier = window.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>().Single(b => b.Name == "PremierAudio");
         var redo = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "RedoGlobal");
         var before = timeline.Layout.Project.AudioPremierEnabled;
@@ -127,7 +98,7 @@ public sealed class MainWindowTests : IDisposable
     [AvaloniaFact]
     public async Task The_waveform_appearance_follows_the_chosen_item_and_is_kept_for_the_next_start()
     {
-        var (window, timeline) = await Open(TwoSongs());
+        var (window, timeline) = await Open(studio.Songs(120, 128));
         var items = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "ViewMenu").ContextMenu!.ItemsSource!.Cast<MenuItem>().Single().ItemsSource!.Cast<MenuItem>().ToArray();
 
         foreach (var (name, light) in new[] { ("WaveformLight", true), ("WaveformDark", false) })

@@ -16,6 +16,7 @@ using TelleZo.Tests.Core;
 using TelleZo.Tests.Library;
 using TelleZo.Tests.Project;
 using Xunit;
+using static TelleZo.Tests.App.StudioWindowFixture;
 
 namespace TelleZo.Tests.App;
 
@@ -29,23 +30,11 @@ public sealed class StudioFileAndLibraryJobsTests : IDisposable
 
     public void Dispose() => studio.Dispose();
 
-    private static async Task Until(Func<bool> done, int tries = 500)
-    {
-        for (var i = 0; !done(); i++) { Assert.True(i < tries, "timed out"); Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static T Named<T>(Window window, string name) where T : Control => window.GetLogicalDescendants().OfType<T>().Single(control => control.Name == name);
-
     [AvaloniaFact]
     public async Task Save_as_without_a_chosen_file_writes_nothing_quietly_and_ctrl_s_saves_the_named_file()
     {
-        var project = CoreClass.Project(120, 128);
-        project = project with { Playlist = project.Playlist with { Songs = project.Playlist.Songs.Select((s, i) => s with { SourceReference = ClickTrack.Write(Path.Combine(studio.Folder, $"song{i}.wav"), s.OriginalBpm, 72) }).ToArray() } };
-        var window = new MainWindow(project);
-        window.Show();
-        var timeline = window.GetVisualDescendants().OfType<TimelineControl>().Single();
-        await Until(() => timeline.CanEditPlannedOut!());
+        var project = studio.Songs(120, 128);
+        var (window, _) = await Open(project);
         var footer = Named<TextBlock>(window, "UserStatus");
 
         // No picker gives a file here (as when the user cancels): nothing is written and no error shows.

@@ -13,6 +13,7 @@ using TelleZo.Tests.Core;
 using TelleZo.Tests.Library;
 using TelleZo.Tests.Project;
 using Xunit;
+using static TelleZo.Tests.App.StudioWindowFixture;
 
 namespace TelleZo.Tests.Editing;
 
@@ -26,41 +27,11 @@ public sealed class TimelineEditingTests : IDisposable
 
     public void Dispose() => studio.Dispose();
 
-    /// <summary>Click-track songs at the given tempi on real WAV files, joined as <see cref="CoreClass.Project"/> joins them.</summary>
-    private PremierProject Songs(params double[] bpms)
-    {
-        var project = CoreClass.Project(bpms);
-        var songs = project.Playlist.Songs.Select((s, i) => s with { SourceReference = ClickTrack.Write(Path.Combine(studio.Folder, $"song{i}.wav"), s.OriginalBpm, 72) }).ToArray();
-        return project with { Playlist = project.Playlist with { Songs = songs } };
-    }
-
-    private static async Task<(MainWindow Window, TimelineControl Timeline)> Open(PremierProject project)
-    {
-        var window = new MainWindow(project);
-        window.Show();
-        var timeline = window.GetVisualDescendants().OfType<TimelineControl>().Single();
-        // Ready once the audio is connected and the waveforms are in (their arrival rebuilds the layout).
-        await Until(() => timeline.CanEditPlannedOut!() && timeline.Layout.Songs.All(s => s.Waveform.SourceDurationSeconds is not null));
-        return (window, timeline);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++) { Assert.True(i < 500, "timed out"); Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task Close(Window window)
-    {
-        window.Close();
-        await Until(() => !window.IsVisible);
-    }
-
     /// <summary>A song without volume points: its line is one segment with two open ends, which the drag pins with new points.</summary>
     [AvaloniaFact]
     public async Task Dragging_the_volume_line_of_a_song_without_points_raises_the_whole_line()
     {
-        var (window, timeline) = await Open(Songs(120));
+        var (window, timeline) = await Open(studio.Songs(120));
         var song = timeline.Layout.Songs[0];
         var height = timeline.LaneHeight(song.Lane);
         var line = new Point(timeline.Layout.TimeToX(song.ProjectEndSeconds / 2, timeline.Bounds.Width), timeline.LaneTop(song.Lane) + height - 22 - Math.Clamp(height - 44, 12, 42));
@@ -84,7 +55,7 @@ public sealed class TimelineEditingTests : IDisposable
     [AvaloniaFact]
     public async Task The_BPM_editor_saves_or_deletes_the_point_and_closes()
     {
-        var project = Songs(120);
+        var project = studio.Songs(120);
         var song = project.Playlist.Songs[0] with { TempoAutomation = [new TempoAutomationPoint(Guid.NewGuid(), 20, 124)] };
         var (window, _) = await Open(project with { Playlist = project.Playlist with { Songs = [song] } });
         var lane = window.GetVisualDescendants().OfType<TempoLaneControl>().Single();
@@ -120,7 +91,7 @@ public sealed class TimelineEditingTests : IDisposable
     [AvaloniaFact]
     public async Task Dragging_the_final_BPM_point_keeps_it_under_the_pointer()
     {
-        var (window, _) = await Open(Songs(120));
+        var (window, _) = await Open(studio.Songs(120));
         var lane = window.GetVisualDescendants().OfType<TempoLaneControl>().Single();
         TimelineTempoPoint Out() => TimelineTempoCurve.Points(lane.Layout).Single(p => p.Kind == TempoPointKind.Out);
         var before = Out().ProjectSeconds;
@@ -141,7 +112,7 @@ public sealed class TimelineEditingTests : IDisposable
     [AvaloniaFact]
     public async Task Trimming_the_last_song_ends_the_class_at_the_dragged_edge()
     {
-        var (window, timeline) = await Open(Songs(120, 128));
+        var (window, timeline) = await Open(studio.Songs(120, 128));
         var song = timeline.Layout.Songs[1];
         var before = timeline.Layout.ProjectDurationSeconds;
         var edge = timeline.Layout.TimeToX(song.ProjectEndSeconds, timeline.Bounds.Width);
