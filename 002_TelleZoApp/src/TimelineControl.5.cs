@@ -355,6 +355,7 @@ public sealed partial class TimelineControl : Control
         // the right edge. Example: range end 12 with length 4 gives a preview end at beat 28.
         Layout.SetPreviewEnd(Layout.Clock.TimeAtBeat(range.EndQn + 4 * LoopLength));
         RangeStatus?.Invoke(Localization.Loc.T("Ui.DragTheHandleToAddCompleteRepeatsEscCancels"));
+        Focus();
         InvalidateVisual();
     }
     private void CancelLoopExtension()

@@ -47,6 +47,7 @@ public sealed class StudioFileAndLibraryJobsTests : IDisposable
         window.ProjectFilePath = file;
         window.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
         await Until(() => File.Exists(file));
+        await Until(() => footer.Text == "Saved project: class.p360s");
         Assert.Equal("class.p360s — Premier 360 Studio", window.Title);
         Assert.Equal(project.Playlist.Songs.Select(s => s.InstanceId), PremierProjectCodec.Load(file).Playlist.Songs.Select(s => s.InstanceId));
         window.Close();

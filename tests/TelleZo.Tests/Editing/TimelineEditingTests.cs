@@ -131,4 +131,27 @@ public sealed class TimelineEditingTests : IDisposable
         await Until(() => Math.Abs(timeline.Layout.ProjectDurationSeconds - before) < 1e-6);
         await Close(window);
     }
+    /// <summary>A range, a click on the tools row's ⟳, then Esc: the loop handle goes and the class stays as it was.</summary>
+    [AvaloniaFact]
+    public async Task Esc_cancels_the_loop_extension_begun_from_the_tools_row()
+    {
+        var (window, timeline) = await Open(studio.Songs(120));
+        var song = timeline.Layout.Songs[0];
+        var before = timeline.Layout.Project;
+        Point At(double seconds) => timeline.TranslatePoint(new(timeline.Layout.TimeToX(seconds, timeline.Bounds.Width), timeline.LaneTop(song.Lane) + timeline.LaneHeight(song.Lane) - 30), window)!.Value;
+        window.MouseDown(At(10), MouseButton.Left);
+        window.MouseMove(At(15));
+        window.MouseUp(At(20), MouseButton.Left);
+        Assert.NotNull(timeline.SelectedRange);
+
+        var loop = Named<Button>(window, "ExtendLoop");
+        var click = loop.TranslatePoint(new(loop.Bounds.Width / 2, loop.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(click, MouseButton.Left);
+        window.MouseUp(click, MouseButton.Left);
+        Assert.True(timeline.IsExtendingLoop);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await Until(() => !timeline.IsExtendingLoop);
+        Assert.Same(before, timeline.Layout.Project);
+        await Close(window);
+    }
 }
