@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
   // Segments, continuous volume and the planned final fade go to the engine as they go to the
   // export render, so playback follows segment edits and the final OUT.
   await Task.Run(()=>Audio.Interop.NativePlaylistRenderer.Render(paths,bpms,placements,"","",inOffsets,outOffsets,volumes,tempo,frames,volumePoints,
-   beats,inAnchors,outAnchors,engine,revision,NativeSegments(project),timelineVolume:project.ContinuousVolume&&project.Segments is not null,
+   beats,inAnchors,outAnchors,engine,revision,NativeSegments(project),monitoringIds:stateLayout.Songs.Select(s=>MonitoringLaneIdentity(s.Lane)).ToArray(),timelineVolume:project.ContinuousVolume&&project.Segments is not null,
    finalOut:stateLayout.PlannedOutVolume?.Native,finalOutPoints:stateLayout.PlannedOutVolume?.Envelope.Points.Select(p=>(p.RelativeBeat,p.Gain)).ToArray()),token);
   // A newer publish or a window close during the background call makes this result stale, so it is
   // reported as a cancellation rather than accepted.

@@ -104,6 +104,15 @@ int32_t extract_peaks(const char* path, float* peaks, int32_t count, double* dur
   return 0;
 }
 
+/* Frames from song k's incoming offset to its IN (the source beat at the IN anchor beat index),
+   so that the IN falls on the placement; 0 where the options carry no beat grid for it. */
+static int64_t in_lead(const Options* o, int32_t k) {
+  if (k == 0 || !o->in_offsets || !o->source_beat_times || !o->in_anchor_beat_indices) return 0;
+  int32_t beat = o->in_anchor_beat_indices[k - 1];
+  if (beat < 0 || beat >= o->source_beat_counts[k]) return 0;
+  return llround(o->source_beat_times[o->source_beat_offsets[k] + beat] * RATE) - o->in_offsets[k - 1];
+}
+
 int plan_timeline(const Options* o, Plan* plan, char* err, int32_t cap) {
   memset(plan, 0, sizeof *plan);
   if (!o || o->song_count <= 0 || !o->paths) { set_error(err, cap, "The playlist has no songs"); return 1; }
@@ -114,7 +123,7 @@ int plan_timeline(const Options* o, Plan* plan, char* err, int32_t cap) {
   plan->start = calloc((size_t)n, sizeof(int64_t)); plan->end = calloc((size_t)n, sizeof(int64_t)); plan->offset = calloc((size_t)n, sizeof(int64_t));
   if (!plan->start || !plan->end || !plan->offset) { plan_free(plan); set_error(err, cap, "Out of memory"); return 1; }
   for (int32_t k = 0; k < n; k++) {
-    plan->start[k] = k == 0 ? 0 : o->placements[k - 1];
+    plan->start[k] = k == 0 ? 0 : o->placements[k - 1] - in_lead(o, k);
     plan->offset[k] = k == 0 || !o->in_offsets ? 0 : o->in_offsets[k - 1];
     if (k < n - 1) plan->end[k] = o->placements[k];
     else {

@@ -44,8 +44,11 @@ int64_t source_frames(const char* path, char* err, int32_t cap);          /* len
 float* decode_stereo(const char* path, int64_t* frames, char* err, int32_t cap); /* interleaved stereo at 48 kHz */
 int32_t extract_peaks(const char* path, float* peaks, int32_t count, double* duration, char* err, int32_t cap);
 
-/* Song k plays on the timeline from start[k] (0, then placement k-1) to end[k] (placement k, the
-   last song to its end), from source frame offset[k] (0, then the incoming offset of transition k-1). */
+/* Song k plays on the timeline from start[k] to end[k] (placement k, the last song to its end),
+   from source frame offset[k] (0, then the incoming offset of transition k-1); start[k] is 0, then
+   the placement of transition k-1 less the frames from that offset to the IN, so the IN sounds on
+   the placement. Songs play at their own tempo: the class's tempo ramps in the transition windows
+   are not applied, so the last song ends earlier or later than the timeline by the ramp's stretch. */
 typedef struct { int32_t count; int64_t* start; int64_t* end; int64_t* offset; int64_t length; } Plan;
 int plan_timeline(const Options* o, Plan* plan, char* err, int32_t cap);
 void plan_free(Plan* plan);

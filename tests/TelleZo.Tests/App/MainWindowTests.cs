@@ -112,4 +112,18 @@ public sealed class MainWindowTests : IDisposable
         }
         await Close(window);
     }
+    /// <summary>The class rendered for export (engine stand-in) lasts as long as the timeline shows: each incoming song's IN sounds on its placement.</summary>
+    [AvaloniaFact]
+    public async Task The_exported_class_lasts_the_length_the_window_shows()
+    {
+        var (window, timeline) = await Open(studio.Songs(120, 128, 136));
+        var wav = Path.Combine(studio.Folder, "class.wav");
+        MainWindow.RenderExportWav(timeline.Layout.Project, wav);
+        var seconds = (new FileInfo(wav).Length - 44) / 4 / 48000.0;
+        // The stand-in plays each song at its own tempo: the last transition's tempo ramp is the rest.
+        var last = timeline.Layout.Transitions[^1];
+        var ramp = last.EndSeconds - last.StartSeconds - 32 * 60 / 136.0;
+        Assert.Equal(timeline.Layout.ProjectDurationSeconds - ramp, seconds, 0.05);
+        await Close(window);
+    }
 }
