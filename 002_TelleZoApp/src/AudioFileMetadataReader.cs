@@ -115,9 +115,9 @@ public sealed class AudioFileMetadataReader : IAudioFileMetadataReader
                 else if (frame == "TKEY" && CamelotKey.Display(text) is not null) key = text;
                 else if (frame == "TXXX" && CamelotKey.Display(key) is null)
                 {
-                    // A TXXX payload is a description and a value separated by NUL; only key-like
-                    // descriptions are accepted.
-                    var parts = text?.Split('\0', 2);
+                    // A TXXX payload is a description and a value separated by NUL, each with its own
+                    // UTF-16 byte-order mark; only key-like descriptions are accepted.
+                    var parts = text?.Split('\0', 2).Select(part => part.Trim('\uFEFF')).ToArray();
                     var name = parts is { Length: 2 } ? parts[0].Trim().Replace(" ", "").Replace("_", "") : null;
                     if (name is not null
                         && (name.Equals("INITIALKEY", StringComparison.OrdinalIgnoreCase)

@@ -39,10 +39,10 @@ public sealed class InEditSession
     }
     /// <summary>
     /// Undo replays the stored undo record against the current project instead of restoring Before,
-    /// so later synchronized changes are kept.
+    /// and redo replays the IN move the same way, so later synchronized changes are kept.
     /// </summary>
     public async Task<bool> UndoAsync(){ if(!undo.TryPop(out var c))return false; Project=TransitionEditing.UndoIn(Project,c.Undo); redo.Push(c); await RebuildAsync(); return true; }
-    public async Task<bool> RedoAsync(){ if(!redo.TryPop(out var c))return false; Project=c.After; undo.Push(c); await RebuildAsync(); return true; }
+    public async Task<bool> RedoAsync(){ if(!redo.TryPop(out var c))return false; Project=TransitionEditing.MoveInToExactTarget(Project,c.Undo.EditedTransitionId,c.Undo.After).Project; undo.Push(c); await RebuildAsync(); return true; }
     public async Task ReturnAutoAsync(TransitionId id)
     {
         var t=Project.Playlist.Transitions.First(x=>x.Id==id);

@@ -35,7 +35,7 @@ public sealed record LibraryPreferences(double FolderWidth=155,LibrarySortColumn
             return new(Math.Clamp(width,110,500),column,root.GetProperty("sort_direction").GetString()=="descending"){
                 ShowKeyColumn=!root.TryGetProperty("show_key_column",out var keyColumn)||keyColumn.GetBoolean()};
         }
-        catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException or KeyNotFoundException or InvalidOperationException or ArgumentException)
+        catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException or KeyNotFoundException or InvalidOperationException or ArgumentException or FormatException)
         {
             return new(155,LibrarySortColumn.Bpm,false);
         }

@@ -104,8 +104,10 @@ public sealed partial class MainWindow:Window{
         // Saving, cancelling and deleting close the popup.
         LogicalChildren.Add(popup);panel.Completed+=value=>{result.TrySetResult(value);popup.IsOpen=false;};
         panel.DeleteRequested+=()=>{if(result.TrySetResult(null)&&delete!=null)_=GuardUiAsync(delete,Loc.T("Ui.CouldNotDeleteBPM"));popup.IsOpen=false;};
-        Closed+=(_,_)=>popup.IsOpen=false;
-        popup.Closed+=(_,_)=>result.TrySetResult(null);
+        // The window's handler and the popup are let go once the popup closes, so old popups are not
+        // kept alive.
+        EventHandler closeWithWindow=(_,_)=>popup.IsOpen=false;Closed+=closeWithWindow;
+        popup.Closed+=(_,_)=>{result.TrySetResult(null);Closed-=closeWithWindow;LogicalChildren.Remove(popup);};
         // Focus is posted at Input priority so it runs after the popup has been opened and laid
         // out.
         popup.IsOpen=true;Avalonia.Threading.Dispatcher.UIThread.Post(()=>panel.Input.Focus(),Avalonia.Threading.DispatcherPriority.Input);

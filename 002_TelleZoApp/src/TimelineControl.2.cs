@@ -109,13 +109,13 @@ public sealed partial class TimelineControl : Control
         if (draggingIn) { InDragMoved?.Invoke(inOriginalTime + time - inPressTime); return; }
         // The leftmost 46 pixels hold no hover targets, so all hover state, cursor and tooltip are
         // cleared there.
-        if (point.X < 46) { hoverTransitionPointId = null; hoverManualPointId = null; hoverVolumeLine = null; Cursor = Cursor.Default; ToolTip.SetTip(this, null); InvalidateVisual(); return; }
+        if (point.X < 46) { hoverTransitionPointId = null; hoverManualPointId = null; hoverFinalVolumePoint = null; hoverVolumeLine = null; Cursor = Cursor.Default; ToolTip.SetTip(this, null); InvalidateVisual(); return; }
         var shownPoint = HitVolumePoint(point); hoverTransitionPointId = shownPoint?.Item1?.PointId; hoverManualPointId = shownPoint?.Item2?.Point.Id;
         hoverFinalVolumePoint = HitFinalVolume(point);
         // Volume points and final-fade handles take priority over segment lines, and these over
         // song edges, matching the cursor choice below.
         hoverVolumeLine = shownPoint is null && hoverFinalVolumePoint is null ? HitVolumeSegment(point) : null;
-        var songEdge = shownPoint is null && hoverVolumeLine is null ? HitSongEdge(point) : null;
+        var songEdge = shownPoint is null && hoverFinalVolumePoint is null && hoverVolumeLine is null ? HitSongEdge(point) : null;
         Cursor = new(shownPoint is not null || hoverFinalVolumePoint is not null ? StandardCursorType.SizeAll : hoverVolumeLine is not null ? StandardCursorType.SizeNorthSouth : songEdge is not null ? StandardCursorType.SizeWestEast : StandardCursorType.Arrow);
         ToolTip.SetTip(this, songEdge is not null && shownPoint is null && hoverVolumeLine is null ? Loc.T("Ui.TrimSongGesture") : null); InvalidateVisual();
     }

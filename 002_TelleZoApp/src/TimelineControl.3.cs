@@ -44,7 +44,7 @@ public sealed partial class TimelineControl : Control
         }
         // Without a transition point at either end the segment scales its own manual points.
         if(Layout.Transitions.Count==0||line.Left?.TransitionId is null&&line.Right?.TransitionId is null)return(1,1,false);
-        TransitionId? ideal=index<Layout.Transitions.Count?Layout.Transitions[index].Transition.Id:null;
+        TransitionId? ideal=index>=0&&index<Layout.Transitions.Count?Layout.Transitions[index].Transition.Id:null;
         var selected=line.Right is not null&&line.Right.TransitionId==ideal&&ideal is not null
             ?ideal
             :line.Left?.TransitionId??line.Right?.TransitionId;
@@ -370,7 +370,7 @@ public sealed partial class TimelineControl : Control
             {
                 var column=attempts%Math.Max(1,(int)(Bounds.Width/128));
                 var row=attempts/Math.Max(1,(int)(Bounds.Width/128));
-                candidate=new(2+column*MaximumDragLoopCopies,Math.Max(2,cardY)+row*52,124,48);
+                candidate=new(2+column*128,Math.Max(2,cardY)+row*52,124,48);
                 attempts++;
             }
             cards.Add((label,candidate));

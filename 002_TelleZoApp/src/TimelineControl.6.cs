@@ -217,7 +217,8 @@ public sealed partial class TimelineControl : Control
         var range = SelectedRange;
         // Ranges shorter than 1e-7 quarter notes count as empty and are ignored.
         if (range is null || range.EndQn - range.StartQn < .0000001) return;
-        SegmentClipboard = SongSegmentEditing.Copy(EditProject, range);
+        try { SegmentClipboard = SongSegmentEditing.Copy(EditProject, range); }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { RangeStatus?.Invoke(Loc.Error(ex)); return; }
         ClipboardChanged?.Invoke();
         RangeStatus?.Invoke(Loc.T("Ui.Copied00Beats", SegmentClipboard.Parts.Sum(p => p.DurationQn())));
     }
@@ -250,13 +251,17 @@ public sealed partial class TimelineControl : Control
         if (CanEditLabels?.Invoke() == false) return;
         var range = SelectedRange;
         if (range is null || range.EndQn - range.StartQn < .0000001) return;
-        var clipboard = SongSegmentEditing.Copy(EditProject, range);
-        // The delete edit is built before the clipboard is replaced, so if Delete throws the
-        // previous clipboard stays intact.
-        var edit = SongSegmentEditing.Delete(EditProject, range) with { Before = Layout.Project };
-        SegmentClipboard = clipboard;
-        SegmentActionName = Loc.T("Ui.CutSegment_3F5E38");
-        SegmentEditRequested?.Invoke(edit);
+        try
+        {
+            var clipboard = SongSegmentEditing.Copy(EditProject, range);
+            // The delete edit is built before the clipboard is replaced, so if Delete throws the
+            // previous clipboard stays intact.
+            var edit = SongSegmentEditing.Delete(EditProject, range) with { Before = Layout.Project };
+            SegmentClipboard = clipboard;
+            SegmentActionName = Loc.T("Ui.CutSegment_3F5E38");
+            SegmentEditRequested?.Invoke(edit);
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { RangeStatus?.Invoke(Loc.Error(ex)); }
     }
     void CancelRangePreview()
     {

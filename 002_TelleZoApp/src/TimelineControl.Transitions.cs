@@ -207,7 +207,8 @@ public sealed partial class TimelineControl
 
             // Rescales a gain so the audible result stays the same once the hit point is dropped
             // from the earlier transition's incoming curve: the old incoming gain divided by the
-            // remaining one at that beat.
+            // remaining one at that beat. Only this song's outgoing points are rescaled; the
+            // incoming ones belong to the next song.
             double CompensatedGain(double gain, double time)
             {
                 var incomingBeat = incomingClock.BeatAtTime(time);
@@ -219,7 +220,7 @@ public sealed partial class TimelineControl
                 transition.VolumeEnvelope.GainAt(TransitionVolumeSide.Outgoing, beat), hit.ProjectSeconds);
             var points = transition.VolumeEnvelope.Points
                 .Where(p => p.Id != hit.PointId)
-                .Select(p => p with { Gain = CompensatedGain(p.Gain, clock.TimeAtBeat(p.RelativeBeat)) })
+                .Select(p => p.Side == TransitionVolumeSide.Outgoing ? p with { Gain = CompensatedGain(p.Gain, clock.TimeAtBeat(p.RelativeBeat)) } : p)
                 .ToList();
             // Compensation can push gains above the 0..2 range the drags clamp to; in that case
             // the point is left masked and the drag is not started.

@@ -20,13 +20,13 @@ public static class VisualPreferences
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(path ?? DefaultPath));
-            // Any schema version other than 1, or a missing or wrongly typed property, reads as
-            // false.
+            // Any schema version other than 1, or a missing, wrongly typed or out-of-range property,
+            // reads as false.
             return document.RootElement.GetProperty("schemaVersion").GetInt32() == 1 &&
                    document.RootElement.GetProperty("showLabels").GetBoolean();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-            JsonException or System.Collections.Generic.KeyNotFoundException or InvalidOperationException)
+            JsonException or System.Collections.Generic.KeyNotFoundException or InvalidOperationException or FormatException)
         {
             return false;
         }
@@ -41,7 +41,7 @@ public static class VisualPreferences
                    document.RootElement.GetProperty("lightWaveforms").GetBoolean();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-            JsonException or System.Collections.Generic.KeyNotFoundException or InvalidOperationException)
+            JsonException or System.Collections.Generic.KeyNotFoundException or InvalidOperationException or FormatException)
         {
             return false;
         }

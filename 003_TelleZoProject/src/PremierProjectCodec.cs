@@ -157,11 +157,9 @@ public static class PremierProjectCodec
         if (envelope.SchemaVersion < 22 &&
             envelope.Project.Playlist.Songs.Any(s => s.PlannedOutVolumeEnvelope is not null))
             throw new InvalidDataException("Planned OUT volume requires schema 22.");
-        // Points beyond beat 32 are gated on both schema 23 and 24, so in effect any file below 24
-        // holding such a point is rejected.
+        // The planned OUT occurrence came with schema 23, points beyond beat 32 with schema 24.
         if (envelope.SchemaVersion < 23 &&
-            envelope.Project.Playlist.Songs.Any(s => s.PlannedOutVolumeEnvelope is
-                { Points: var points } && points.Any(p => p.RelativeBeat > 32)))
+            envelope.Project.Playlist.Songs.Any(s => s.PlannedOutSegmentId is not null))
             throw new InvalidDataException("Planned OUT occurrence requires schema 23.");
         if (envelope.SchemaVersion < 24 &&
             envelope.Project.Playlist.Songs.Any(s => s.PlannedOutVolumeEnvelope is
@@ -210,10 +208,10 @@ public static class PremierProjectCodec
             // automatic envelope, so point positions stored by older files are not kept.
             if (envelope.SchemaVersion <= 6 && volumeEnvelope.Points.All(point => point.Mode is VolumePointMode.Auto))
                 volumeEnvelope = TransitionVolumeEnvelope.Automatic();
-            // Every loaded transition is forced to 32 beatmix beats, whatever the file stored.
+            // A stored beatmix length is kept; a file that stores none gets the 32-beat default.
             return transition with 
             { 
-                BeatmixBeats = 32, 
+                BeatmixBeats = transition.BeatmixBeats > 0 ? transition.BeatmixBeats : 32, 
                 VolumeEnvelope = volumeEnvelope
             };
         }).ToArray();

@@ -28,6 +28,8 @@ internal class Program
         };
         startInfo.ArgumentList.Add("--premier-account-pipe=\\\\.\\pipe\\" + channelName);
         using var _process = Process.Start(startInfo) ?? throw new IOException();
+        // A companion that stalls or answers wrongly is stopped before the failure is reported.
+        try {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await channel.WaitForConnectionAsync(timeout.Token);
         using var reader = new StreamReader(channel, Encoding.UTF8, false, 4096, leaveOpen: true);
@@ -44,6 +46,10 @@ internal class Program
         var line = await reader.ReadLineAsync(timeout.Token);
         if (line is null || line.Length > 4 * 1024 * 1024 || !line.StartsWith("P360_ACCOUNT_RESULT:", StringComparison.Ordinal)) throw new InvalidDataException();
         Console.WriteLine(line["P360_ACCOUNT_RESULT:".Length..]);
+        } catch {
+            _process.Kill(entireProcessTree: true);
+            throw;
+        }
         } catch {
             Console.WriteLine("{\"ok\":false,\"code\":\"account_bridge_failed\"}");
             Environment.ExitCode = 1;

@@ -1,3 +1,4 @@
+using TelleZo.App;
 using TelleZo.Core;
 using Xunit;
 
@@ -40,5 +41,22 @@ public sealed class TransitionEditTests
         Assert.Equal(project.Playlist.Transitions[0].In.Current, target);
         Assert.Equal(32, seconds);
         Assert.Throws<KeyNotFoundException>(() => TransitionEditing.ClampOutTarget(project, TransitionId.New(), target, 40));
+    }
+
+    [Fact]
+    public async Task InRedoReplaysTheEditOnTheProjectKeptSinceTheUndo()
+    {
+        var project = CoreClass.Project(120, 120, 120);
+        var session = new InEditSession(project, (_, _) => Task.FromResult("preview"));
+        var (moved, undo) = TransitionEditing.MoveInToExactTarget(project, project.Playlist.Transitions[0].Id, CoreClass.At(project.Playlist.Songs[1], 40));
+        await session.ApplyAsync(new InEditCommit(project, moved, undo));
+        // A change made elsewhere reaches the session by synchronization; undo and redo keep it.
+        session.Synchronize(session.Project with { AudioPremierEnabled = false });
+
+        Assert.True(await session.UndoAsync());
+        Assert.Equal((32, false), (session.Project.Playlist.Transitions[0].In.Current.BeatIndex, session.Project.AudioPremierEnabled));
+        Assert.True(await session.RedoAsync());
+        Assert.Equal((40, false), (session.Project.Playlist.Transitions[0].In.Current.BeatIndex, session.Project.AudioPremierEnabled));
+        Assert.Equal("32,44", CoreClass.Placements(session.Project));
     }
 }

@@ -154,4 +154,58 @@ public sealed class TimelineEditingTests : IDisposable
         Assert.Same(before, timeline.Layout.Project);
         await Close(window);
     }
+
+    /// <summary>A selection made on a song that is then removed from the class: Ctrl+X is refused with a message and nothing changes.</summary>
+    [AvaloniaFact]
+    public async Task Cutting_a_selection_whose_song_left_the_class_is_refused()
+    {
+        var (window, timeline) = await Open(studio.Songs(120, 128));
+        var song = timeline.Layout.Songs[0];
+        Point At(double seconds) => timeline.TranslatePoint(new(timeline.Layout.TimeToX(seconds, timeline.Bounds.Width), timeline.LaneTop(song.Lane) + timeline.LaneHeight(song.Lane) - 30), window)!.Value;
+        window.MouseDown(At(10), MouseButton.Left);
+        window.MouseMove(At(15));
+        window.MouseUp(At(20), MouseButton.Left);
+        Assert.NotNull(timeline.SelectedRange);
+        window.GetVisualDescendants().OfType<PlaylistControl>().Single().SelectedIndex = 0;
+        window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, TelleZo.Localization.Loc.T("Ui.Remove"))).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Until(() => timeline.Layout.Project.Playlist.Songs.Count == 1);
+
+        var before = timeline.Layout.Project;
+        timeline.Focus();
+        window.KeyPress(Key.X, RawInputModifiers.Control, PhysicalKey.X, "x");
+        Assert.Same(before, timeline.Layout.Project);
+        Assert.Null(timeline.SegmentClipboard);
+
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await Until(() => timeline.Layout.Project.Playlist.Songs.Count == 2);
+        await Close(window);
+    }
+
+    /// <summary>An incoming point of the first transition that lies past the second one's window is dragged there: the
+    /// second transition's points for the next song keep their gains.</summary>
+    [AvaloniaFact]
+    public async Task Dragging_a_masked_incoming_point_leaves_the_next_songs_fade_in_alone()
+    {
+        var project = studio.Songs(120, 120, 120);
+        var first = project.Playlist.Transitions[0];
+        // Beat 70 of the first window is 67 s, beat 38 of the second (48 s to 64 s).
+        var masked = new TransitionVolumePoint(VolumePointId.New(), TransitionVolumeSide.Incoming, 70, 0.5, VolumePointMode.Manual);
+        first = first with { VolumeEnvelope = new([.. first.VolumeEnvelope.Points, masked]) };
+        var (window, timeline) = await Open(project with { Playlist = project.Playlist with { Transitions = [first, project.Playlist.Transitions[1]] } });
+        double[] FadeIn() => timeline.Layout.Project.Playlist.Transitions[1].VolumeEnvelope.Points.Where(p => p.Side == TransitionVolumeSide.Incoming).Select(p => p.Gain).ToArray();
+        var fadeIn = FadeIn();
+        var song = timeline.Layout.Songs[1];
+        var shown = 0.5 * TimelineTransitionGain.CompanionGain(timeline.Layout, 1, TransitionVolumeSide.Incoming, 67);
+        var press = timeline.TranslatePoint(new(timeline.Layout.TimeToX(67, timeline.Bounds.Width), timeline.LaneTop(song.Lane) + timeline.LaneHeight(song.Lane) - 22 - shown * Math.Clamp(timeline.LaneHeight(song.Lane) - 44, 12, 42)), window)!.Value;
+
+        window.MouseDown(press, MouseButton.Left);
+        window.MouseMove(press - new Point(0, 10));
+        window.MouseUp(press - new Point(0, 10), MouseButton.Left);
+        await Until(() => timeline.Layout.Project.Playlist.Transitions[1].VolumeEnvelope.Points.Any(p => p.Id == masked.Id));
+        Assert.Equal(fadeIn, FadeIn());
+
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await Until(() => timeline.Layout.Project.Playlist.Transitions[0].VolumeEnvelope.Points.Any(p => p.Id == masked.Id));
+        await Close(window);
+    }
 }

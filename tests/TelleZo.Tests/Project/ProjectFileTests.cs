@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Nodes;
 using TelleZo.Core;
 using TelleZo.Project;
 using TelleZo.Protection;
@@ -90,5 +91,25 @@ public sealed class ProjectFileTests : IDisposable
         Assert.Equal(Wire(project), Wire(recovery.Recover(snapshot)));
         recovery.Clear(session);
         Assert.Empty(recovery.Candidates());
+    }
+
+    [Fact]
+    public void Open_keeps_the_stored_beatmix_length_and_gates_each_newer_field_on_its_own_schema()
+    {
+        var project = ClassOfTwoSongs();
+        var shorter = project with { Playlist = project.Playlist with { Transitions = [project.Playlist.Transitions[0] with { BeatmixBeats = 16 }] } };
+        Assert.Equal(16, PremierProjectCodec.DecodePayload(PremierProjectCodec.EncodePayload(shorter)).Playlist.Transitions[0].BeatmixBeats);
+
+        byte[] AsSchema(SongInstance last, int schema)
+        {
+            var node = JsonNode.Parse(PremierProjectCodec.EncodePayload(project with { Playlist = project.Playlist with { Songs = [project.Playlist.Songs[0], last] } }))!;
+            node["schema_version"] = schema;
+            return Encoding.UTF8.GetBytes(node.ToJsonString());
+        }
+        var occurrence = project.Playlist.Songs[1] with { PlannedOutSegmentId = Guid.NewGuid() };
+        var extended = project.Playlist.Songs[1] with { PlannedOutVolumeEnvelope = new([new(VolumePointId.New(), TransitionVolumeSide.Outgoing, 0, 1, VolumePointMode.Manual), new(VolumePointId.New(), TransitionVolumeSide.Outgoing, 40, 0, VolumePointMode.Manual)]) };
+        Assert.Equal(occurrence.PlannedOutSegmentId, PremierProjectCodec.DecodePayload(AsSchema(occurrence, 23)).Playlist.Songs[1].PlannedOutSegmentId);
+        Assert.Equal("Planned OUT occurrence requires schema 23.", Assert.Throws<InvalidDataException>(() => PremierProjectCodec.DecodePayload(AsSchema(occurrence, 22))).Message);
+        Assert.Equal("Extended final volume points require schema 24.", Assert.Throws<InvalidDataException>(() => PremierProjectCodec.DecodePayload(AsSchema(extended, 23))).Message);
     }
 }

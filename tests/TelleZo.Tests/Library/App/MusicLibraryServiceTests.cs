@@ -1,3 +1,4 @@
+using System.Text;
 using TelleZo.Analyzer;
 using TelleZo.App;
 using TelleZo.Core;
@@ -102,5 +103,20 @@ public sealed class MusicLibraryServiceTests : IDisposable
         Assert.Equal((before.ContentFingerprint, "Warm Up"), (relinked.ContentFingerprint, relinked.Title));
         Assert.Null(library.FindByPath(before.SourcePath));
         Assert.Equal("Spinning", names.Display(moved));
+    }
+
+    /// <summary>An MP3 whose key is only in a UTF-16 TXXX frame, each string behind its byte-order mark, as ID3v2.3 tags write it.</summary>
+    [Fact]
+    public async Task Mp3KeyIsReadFromAUtf16TxxxFrame()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(root, "Tagged")).FullName;
+        var payload = new byte[] { 1 }.Concat(Encoding.Unicode.GetPreamble()).Concat(Encoding.Unicode.GetBytes("INITIALKEY\0"))
+            .Concat(Encoding.Unicode.GetPreamble()).Concat(Encoding.Unicode.GetBytes("8A")).ToArray();
+        var frame = "TXXX"u8.ToArray().Concat(BitConverter.GetBytes(payload.Length).Reverse()).Concat(new byte[2]).Concat(payload).ToArray();
+        File.WriteAllBytes(Path.Combine(folder, "tagged.mp3"), [.. "ID3"u8, 3, 0, 0, 0, 0, 0, (byte)frame.Length, .. frame]);
+        var library = Open();
+
+        await library.AddFolderAsync(folder);
+        Assert.Equal("8A", library.FindByPath(Path.Combine(folder, "tagged.mp3"))!.KeyCode);
     }
 }
