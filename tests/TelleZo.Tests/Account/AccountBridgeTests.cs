@@ -11,13 +11,13 @@ public sealed class AccountBridgeTests : IDisposable
     private readonly string bare = Directory.CreateTempSubdirectory("tellezo-bridge-").FullName;
     public void Dispose() => Directory.Delete(bare, true);
 
-    /// <summary>011_part/bin/&lt;configuration&gt;/net10.0, found from this test's own output folder.</summary>
+    /// <summary>Evnelix.AccountBridge/bin/&lt;configuration&gt;/net10.0, found from this test's own output folder.</summary>
     private static string BridgeFolder()
     {
         var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = here;
         while (!File.Exists(Path.Combine(root.FullName, "TelleZo.sln"))) root = root.Parent!;
-        return Path.Combine(root.FullName, "011_part", "bin", here.Parent!.Name, here.Name);
+        return Path.Combine(root.FullName, "Evnelix.AccountBridge", "bin", here.Parent!.Name, here.Name);
     }
 
     [Theory]

@@ -18,7 +18,7 @@ internal sealed class StudioWindowFixture(string? account = null) : IDisposable
 {
     public string Folder { get; } = Set(Directory.CreateTempSubdirectory("tellezo-studio-").FullName, account);
 
-    /// <summary>The companion stand-in the build places beside the account bridge (011_part/bin/&lt;configuration&gt;/net10.0).</summary>
+    /// <summary>The companion stand-in the build places beside the account bridge (Evnelix.AccountBridge/bin/&lt;configuration&gt;/net10.0).</summary>
     public static string AccountStandIn
     {
         get
@@ -26,7 +26,7 @@ internal sealed class StudioWindowFixture(string? account = null) : IDisposable
             var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             var root = here;
             while (!File.Exists(Path.Combine(root.FullName, "TelleZo.sln"))) root = root.Parent!;
-            return Path.Combine(root.FullName, "011_part", "bin", here.Parent!.Name, here.Name, "Premier Account.exe");
+            return Path.Combine(root.FullName, "Evnelix.AccountBridge", "bin", here.Parent!.Name, here.Name, "Premier Account.exe");
         }
     }
 
