@@ -18,7 +18,7 @@ public sealed record AnalysisResult(
     /// </summary>
     public IReadOnlyList<int> DownbeatIndices { get; init; } = Array.Empty<int>();
 
-    /// <summary>Beat indexów rozpoczynających nowe frazy.</summary>
+    /// <summary>Beat indices that start new phrases.</summary>
     public IReadOnlyList<int> PhraseStartIndices { get; init; } = Array.Empty<int>();
 
     public IReadOnlyList<AnalysisPhaseReset> PhaseResets { get; init; } = Array.Empty<AnalysisPhaseReset>();

@@ -31,7 +31,7 @@ public enum SourceAnalysisFailure
     NoMusicalGrid
 }
 
-/// <summary>Jawny wyjątek analizowania źródła, żeby UI pokazało realną przyczynę odmowy.</summary>
+/// <summary>Explicit source-analysis failure, so the UI can show the real reason for the refusal.</summary>
 public sealed class SourceAnalysisException(SourceAnalysisFailure reason, string message) : Exception(message)
 {
     public SourceAnalysisFailure Reason { get; } = reason;
