@@ -27,7 +27,7 @@ internal class Program
             WorkingDirectory = AppContext.BaseDirectory
         };
         startInfo.ArgumentList.Add("--premier-account-pipe=\\\\.\\pipe\\" + channelName);
-        using var _process = Process.Start(startInfo) ?? throw new IOException();
+        using var companion = Process.Start(startInfo) ?? throw new IOException();
         // A companion that stalls or answers wrongly is stopped before the failure is reported.
         try {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -47,7 +47,7 @@ internal class Program
         if (line is null || line.Length > 4 * 1024 * 1024 || !line.StartsWith("P360_ACCOUNT_RESULT:", StringComparison.Ordinal)) throw new InvalidDataException();
         Console.WriteLine(line["P360_ACCOUNT_RESULT:".Length..]);
         } catch {
-            _process.Kill(entireProcessTree: true);
+            companion.Kill(entireProcessTree: true);
             throw;
         }
         } catch {
