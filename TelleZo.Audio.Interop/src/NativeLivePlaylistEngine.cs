@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 
@@ -7,43 +8,43 @@ namespace TelleZo.Audio.Interop;
 public sealed class NativeLivePlaylistEngine : IDisposable
 {
     private const string Library = "JaldeVoEngine";
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_publish_final_out_v2", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    private static extern int PublishFinalOutV2Native(EngineHandle handle,ulong revision,ref NativePlaylistRenderer.Options options,ref NativePlaylistRenderer.FinalOut finalOut,[System.Runtime.InteropServices.In] double[] beats,[System.Runtime.InteropServices.In] double[] gains,int count,[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_publish_final_out_v1", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    private static extern int PublishFinalOutNative(EngineHandle handle,ulong revision,ref NativePlaylistRenderer.Options options,ref NativePlaylistRenderer.FinalOut finalOut,[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_publish_monitored", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    private static extern int PublishMonitoredNative(EngineHandle handle,ulong revision,ref NativePlaylistRenderer.Options options,[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_set_monitoring_muted", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    private static extern int SetMonitoringMutedNative(EngineHandle handle,[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_set_audio_premier", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_publish_final_out_v2", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int PublishFinalOutV2Native(EngineHandle handle,ulong revision,ref NativePlaylistRenderer.Options options,ref NativePlaylistRenderer.FinalOut finalOut,[In] double[] beats,[In] double[] gains,int count,[MarshalAs(UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
+    [DllImport(Library, EntryPoint = "jaldevo_live_publish_final_out_v1", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int PublishFinalOutNative(EngineHandle handle,ulong revision,ref NativePlaylistRenderer.Options options,ref NativePlaylistRenderer.FinalOut finalOut,[MarshalAs(UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
+    [DllImport(Library, EntryPoint = "jaldevo_live_publish_monitored", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int PublishMonitoredNative(EngineHandle handle,ulong revision,ref NativePlaylistRenderer.Options options,[MarshalAs(UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
+    [DllImport(Library, EntryPoint = "jaldevo_live_set_monitoring_muted", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int SetMonitoringMutedNative(EngineHandle handle,[MarshalAs(UnmanagedType.LPUTF8Str)] string ids,StringBuilder error,int capacity);
+    [DllImport(Library, EntryPoint = "jaldevo_live_set_audio_premier", CallingConvention = CallingConvention.Cdecl)]
     private static extern void SetAudioPremierNative(EngineHandle handle,int enabled);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_underruns", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_underruns", CallingConvention = CallingConvention.Cdecl)]
     private static extern ulong UnderrunsNative(EngineHandle handle);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_consume_peaks", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_consume_peaks", CallingConvention = CallingConvention.Cdecl)]
     private static extern void ConsumePeaksNative(EngineHandle handle,out float left,out float right);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_create", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_create", CallingConvention = CallingConvention.Cdecl)]
     private static extern nint Create();
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_destroy", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_destroy", CallingConvention = CallingConvention.Cdecl)]
     private static extern void Destroy(nint handle);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_request_revision", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_request_revision", CallingConvention = CallingConvention.Cdecl)]
     private static extern void RequestNative(EngineHandle handle, ulong revision);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_publish", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_publish", CallingConvention = CallingConvention.Cdecl)]
     private static extern int PublishNative(EngineHandle handle,ulong revision,ref NativePlaylistRenderer.Options options,StringBuilder error,int capacity);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_init_device", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_init_device", CallingConvention = CallingConvention.Cdecl)]
     private static extern int Init(EngineHandle handle,StringBuilder error,int capacity);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_play", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_play", CallingConvention = CallingConvention.Cdecl)]
     private static extern void PlayNative(EngineHandle handle);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_pause", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_pause", CallingConvention = CallingConvention.Cdecl)]
     private static extern void PauseNative(EngineHandle handle);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_stop", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_stop", CallingConvention = CallingConvention.Cdecl)]
     private static extern void StopNative(EngineHandle handle);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_seek", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_seek", CallingConvention = CallingConvention.Cdecl)]
     private static extern void SeekNative(EngineHandle handle, ulong frame);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_preview", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_preview", CallingConvention = CallingConvention.Cdecl)]
     private static extern void PreviewNative(EngineHandle handle,ulong start,ulong end);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_position", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_position", CallingConvention = CallingConvention.Cdecl)]
     private static extern ulong PositionNative(EngineHandle handle);
-    [System.Runtime.InteropServices.DllImport(Library, EntryPoint = "jaldevo_live_state", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(Library, EntryPoint = "jaldevo_live_state", CallingConvention = CallingConvention.Cdecl)]
     private static extern int StateNative(EngineHandle handle);
     /// <summary>
     /// Native count comes from beats alone, so gains must be at least as long as beats. Ids are

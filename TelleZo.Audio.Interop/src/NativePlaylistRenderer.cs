@@ -154,7 +154,7 @@ public static class NativePlaylistRenderer
                 "Continuous volume requires segments and native timeline volume v1.");
         var ins = inSourceOffsets is null ? null : inSourceOffsets.ToArray();
         var outs = outSourceOffsets is null ? null : outSourceOffsets.ToArray();
-        var songs = (volumePoints ?? Array.Empty<VolumePoint>()).ToArray();
+        var volumes = (volumePoints ?? Array.Empty<VolumePoint>()).ToArray();
         // Tempo points are sorted by beat before marshaling, so callers may pass them in any
         // order.
         var tempos = (tempoPoints ?? Array.Empty<(double, double)>()).OrderBy(point => point.Beat).ToArray();
@@ -184,9 +184,9 @@ public static class NativePlaylistRenderer
         var placementPtr = Marshal.AllocHGlobal(sizeof(long) * placements.Count);
         var inPtr = Allocate<long>(ins is null ? 0 : ins.Length);
         var outPtr = Allocate<long>(outs is null ? 0 : outs.Length);
-        var songIndexPtr = Allocate<int>(songs.Length);
-        var sourcePtr = Allocate<double>(songs.Length);
-        var gainPtr = Allocate<double>(songs.Length);
+        var songIndexPtr = Allocate<int>(volumes.Length);
+        var sourcePtr = Allocate<double>(volumes.Length);
+        var gainPtr = Allocate<double>(volumes.Length);
         var tempoTimelinePtr = Allocate<double>(tempos.Length);
         var tempoBpmPtr = Allocate<double>(tempos.Length);
         var transitionFramePtr = Allocate<long>(transitionPointFrames.Length);
@@ -214,9 +214,9 @@ public static class NativePlaylistRenderer
             Marshal.Copy(placements.Select(value => (long)value).ToArray(), 0, placementPtr, placements.Count);
             Copy(ins, inPtr);
             Copy(outs, outPtr);
-            Copy(songs.Select(point => point.SongIndex).ToArray(), songIndexPtr);
-            Copy(songs.Select(point => point.SourceTimeSeconds).ToArray(), sourcePtr);
-            Copy(songs.Select(point => point.Gain).ToArray(), gainPtr);
+            Copy(volumes.Select(point => point.SongIndex).ToArray(), songIndexPtr);
+            Copy(volumes.Select(point => point.SourceTimeSeconds).ToArray(), sourcePtr);
+            Copy(volumes.Select(point => point.Gain).ToArray(), gainPtr);
             Copy(tempos.Select(point => point.Beat).ToArray(), tempoTimelinePtr);
             Copy(tempos.Select(point => point.Bpm).ToArray(), tempoBpmPtr);
             Copy(transitionPointFrames, transitionFramePtr);
@@ -238,7 +238,7 @@ public static class NativePlaylistRenderer
                 InOffsets = inPtr, OutOffsets = outPtr, TransitionCount = placements.Count,
                 Output = outputPtr, Diagnostics = diagnosticsPtr,
                 VolumeSongIndices = songIndexPtr, VolumeSourceSeconds = sourcePtr,
-                VolumeGains = gainPtr, VolumePointCount = songs.Length,
+                VolumeGains = gainPtr, VolumePointCount = volumes.Length,
                 TempoTimelineSeconds = tempoTimelinePtr, TempoBpms = tempoBpmPtr, TempoPointCount = tempos.Length,
                 TransitionVolumeBeatFrames = transitionFramePtr,
                 TransitionVolumePointsPerTransition = transitionPointFrames.Length == 0 ? 0 : 33,
@@ -273,16 +273,16 @@ public static class NativePlaylistRenderer
                 }
             };
             var beatArray = finalOutPoints is null ? null : finalOutPoints.Select(p => p.Beat).ToArray();
-            var gainArr = finalOutPoints is null ? null : finalOutPoints.Select(p => p.Gain).ToArray();
+            var gainArray = finalOutPoints is null ? null : finalOutPoints.Select(p => p.Gain).ToArray();
             // Dispatch order matters. A final fade-out with explicit points takes the v2 entry
             // point, a final fade-out without points falls back to v1, a live engine publishes
             // instead of writing a file, and only when neither progress nor cancellation is wanted
             // does it use the unobserved entry points.
-            var result = finalOut is { } fo && beatArray is not null && gainArr is not null
+            var result = finalOut is { } fo && beatArray is not null && gainArray is not null
                 ? (liveEngine is null
-                    ? RenderFinalOutV2(ref options, ref fo, beatArray, gainArr, beatArray.Length,
+                    ? RenderFinalOutV2(ref options, ref fo, beatArray, gainArray, beatArray.Length,
                         audioPremierEnabled ? 1 : 0, callback, error, error.Capacity)
-                    : liveEngine.PublishFinalOutV2(revision, ref options, ref fo, beatArray, gainArr, monitoringIds, error))
+                    : liveEngine.PublishFinalOutV2(revision, ref options, ref fo, beatArray, gainArray, monitoringIds, error))
                 : finalOut is { } fallback
                 ? (liveEngine is null
                     ? RenderFinalOut(ref options, ref fallback, audioPremierEnabled ? 1 : 0, callback, error, error.Capacity)

@@ -55,10 +55,10 @@ public sealed class NativePreviewEngine : IDisposable
     public void SetPreviewGain(double gain) => SetPreviewGainNative(handle, gain);
     public void SetPlaybackRateAutomation(IReadOnlyList<(double seconds,double rate)> points)
     {
-        (double,double)[] sorted=points.OrderBy(p=>p.seconds).ToArray();
+        var sorted=points.OrderBy(p=>p.seconds).ToArray();
         // Both arrays are built from the one sorted array, so times and rates stay paired by index
         // and share one length, passed as the count.
-        SetRateAutomationNative(handle,sorted.Select(p=>p.Item1).ToArray(),sorted.Select(p=>p.Item2).ToArray(),sorted.Length);
+        SetRateAutomationNative(handle,sorted.Select(p=>p.seconds).ToArray(),sorted.Select(p=>p.rate).ToArray(),sorted.Length);
     }
     public void PreviewTransition(ulong start, ulong end, ulong before, ulong after) => PreviewNative(handle, start, end, before, after);
     public ulong Position => PositionNative(handle);
