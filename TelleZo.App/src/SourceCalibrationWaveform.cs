@@ -110,8 +110,8 @@ public sealed class SourceCalibrationWaveform : Control
             e.Pointer.Capture(this); e.Handled = true; return;
         }
         // Reference handles live in the top 38 px strip; elsewhere a left click seeks.
-        var hit2 = p.Y < 38 && !RepositionGrid ? HitReference(p.X) : -1;
-        if (hit2 >= 0) { dragging = hit2; before = draft.Snapshot(); dragPointer = e.Pointer; e.Pointer.Capture(this); }
+        var pressedReference = p.Y < 38 && !RepositionGrid ? HitReference(p.X) : -1;
+        if (pressedReference >= 0) { dragging = pressedReference; before = draft.Snapshot(); dragPointer = e.Pointer; e.Pointer.Capture(this); }
         else SelectPosition(time);
         e.Handled = true;
     }
@@ -158,8 +158,8 @@ public sealed class SourceCalibrationWaveform : Control
             // Labels alternate between two rows so neighbouring references don't overlap.
             Text(c, $"{i + 1}{(outlier ? " !" : "")}", Math.Clamp(x + 5, 0, Math.Max(0, Bounds.Width - 40)), (i % 2) * 18, brush);
         }
-        var tp = X(Playhead); if (tp >= 0 && tp <= Bounds.Width)
-        { c.DrawLine(new Pen(Brushes.White, 2), new(tp, 0), new(tp, Bounds.Height - 20)); c.FillRectangle(Brushes.White, new Rect(Math.Clamp(tp - 5, 0, Math.Max(0, Bounds.Width - 10)), 0, 10, 7)); }
+        var playheadX = X(Playhead); if (playheadX >= 0 && playheadX <= Bounds.Width)
+        { c.DrawLine(new Pen(Brushes.White, 2), new(playheadX, 0), new(playheadX, Bounds.Height - 20)); c.FillRectangle(Brushes.White, new Rect(Math.Clamp(playheadX - 5, 0, Math.Max(0, Bounds.Width - 10)), 0, 10, 7)); }
     }
     /// <summary>
     /// Returns the nearest reference within 9 px, or -1 when none is that close.
