@@ -32,13 +32,13 @@ public sealed class StudioVerticalSplit : Grid
         this.preferencesPath = preferencesPath ?? LayoutPreferences.DefaultPath;
         // The saved value is the library share; the timeline gets the rest, so a loaded 0.4 splits
         // 0.4 to 0.6 stars.
-        var library0 = LayoutPreferences.Load(this.preferencesPath);
+        var savedFraction = LayoutPreferences.Load(this.preferencesPath);
         Name = "LibraryTimelineSplit";
         RowDefinitions = new RowDefinitions
         {
-            new RowDefinition(library0, GridUnitType.Star) { MinHeight = LibraryMinHeight },
+            new RowDefinition(savedFraction, GridUnitType.Star) { MinHeight = LibraryMinHeight },
             new RowDefinition(new GridLength(6, GridUnitType.Pixel)),
-            new RowDefinition(1 - library0, GridUnitType.Star) { MinHeight = TimelineMinHeight }
+            new RowDefinition(1 - savedFraction, GridUnitType.Star) { MinHeight = TimelineMinHeight }
         };
         Grid.SetRow(library, 0);
         Children.Add(library);
