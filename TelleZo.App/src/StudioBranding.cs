@@ -27,14 +27,14 @@ public static class StudioBranding
 
     public static WindowIcon CreateIcon()
     {
-        using var stream = AssetLoader.Open(new System.Uri("avares://TelleZo.App/Assets/Branding/premier-p.ico"));
+        using var stream = AssetLoader.Open(new Uri("avares://TelleZo.App/Assets/Branding/premier-p.ico"));
         return new WindowIcon(stream);
     }
 
     public static Window CreateAbout()
     {
         // The logo bitmap must outlive the stream, so it is disposed when the window closes.
-        using var source = AssetLoader.Open(new System.Uri("avares://TelleZo.App/Assets/Branding/tellezo-logo.png"));
+        using var source = AssetLoader.Open(new Uri("avares://TelleZo.App/Assets/Branding/tellezo-logo.png"));
         var logo = new Bitmap(source);
         var panel = new StackPanel
         {
@@ -60,17 +60,17 @@ public static class StudioBranding
         updates.Click += (_, _) =>
         {
             try { PublicStudioLinks.Open(PublicStudioLinks.Shared.Download); }
-            catch (System.Exception error) { ToolTip.SetTip(updates, error.Message); }
+            catch (Exception error) { ToolTip.SetTip(updates, error.Message); }
         };
         panel.Children.Add(updates);
-        // Despite its name, this button only closes the window.
-        var download = new Button
+        // This button only closes the window.
+        var close = new Button
         {
             Content = Loc.T("Ui.Close"),
             HorizontalAlignment = HorizontalAlignment.Right,
             Padding = new Thickness(14, 5)
         };
-        panel.Children.Add(download);
+        panel.Children.Add(close);
         var window = new Window
         {
             Title = Loc.T("Ui.About_B402CF") + Name,
@@ -84,7 +84,7 @@ public static class StudioBranding
             Background = Brush.Parse("#18252e"),
             Content = panel
         };
-        download.Click += (_, _) => window.Close();
+        close.Click += (_, _) => window.Close();
         // Escape closes the window as well as the close button.
         window.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) window.Close(); };
         window.Closed += (_, _) => logo.Dispose();
