@@ -28,14 +28,14 @@ public static class TimelineTempoCurve
             // The In point sits at the stored offset from the song's in time when one exists;
             // otherwise a song after the first starts its tempo at the end of the preceding
             // transition.
-            var a = song.InBpmOffsetSeconds is { } inOffset ? sourceIn + inOffset : i > 0 ? layout.Transitions[i - 1].EndSeconds - s.StartSeconds : sourceIn;
-            points.Add(new TimelineTempoPoint(song.InstanceId, Guid.Empty, TempoPointKind.In, s.StartSeconds + a, a, song.InBpm ?? song.OriginalBpm));
+            var inTempoSource = song.InBpmOffsetSeconds is { } inOffset ? sourceIn + inOffset : i > 0 ? layout.Transitions[i - 1].EndSeconds - s.StartSeconds : sourceIn;
+            points.Add(new TimelineTempoPoint(song.InstanceId, Guid.Empty, TempoPointKind.In, s.StartSeconds + inTempoSource, inTempoSource, song.InBpm ?? song.OriginalBpm));
             points.AddRange(song.TempoAutomation.Select(p => new TimelineTempoPoint(song.InstanceId, p.Id, TempoPointKind.Custom, s.StartSeconds + p.SourceTimeSeconds, p.SourceTimeSeconds, p.Bpm)));
             var sourceOut = s.OutSeconds - s.StartSeconds;
             // The last song's Out point always comes from the project's final out tempo time, so
             // its stored offset is ignored here.
-            var b = i == layout.Songs.Count - 1 ? ProjectMusicalTiming.FinalOutTempoSeconds(layout.Project) - s.StartSeconds : sourceOut + (song.OutBpmOffsetSeconds ?? 0);
-            points.Add(new TimelineTempoPoint(song.InstanceId, Guid.Empty, TempoPointKind.Out, s.StartSeconds + b, b, song.OutBpm ?? song.OriginalBpm));
+            var outTempoSource = i == layout.Songs.Count - 1 ? ProjectMusicalTiming.FinalOutTempoSeconds(layout.Project) - s.StartSeconds : sourceOut + (song.OutBpmOffsetSeconds ?? 0);
+            points.Add(new TimelineTempoPoint(song.InstanceId, Guid.Empty, TempoPointKind.Out, s.StartSeconds + outTempoSource, outTempoSource, song.OutBpm ?? song.OriginalBpm));
         }
         // Points are sorted by project time, so callers can treat neighbours in this list as the
         // tempo curve's order.
@@ -117,7 +117,7 @@ public static class TimelineTempoCurve
 public sealed class TempoLaneControl : Control
 {
     TimelineTempoPoint? dragging;
-    Avalonia.Input.IPointer? dragPointer;
+    IPointer? dragPointer;
     public TimelineLayout Layout { get; set; }
     public event Action<TimelineTempoPoint, PixelPoint>? EditRequested;
     public event Action<Guid, double, PixelPoint>? AddRequested;
@@ -142,7 +142,7 @@ public sealed class TempoLaneControl : Control
         var pen = new Pen(new SolidColorBrush(Color.Parse("#b6d84a")), 1.35);
         for (var i = 1; i < points.Count; i++) c.DrawLine(pen, new Point(Layout.TimeToX(points[i - 1].ProjectSeconds, w), Y(points[i - 1].Bpm)), new Point(Layout.TimeToX(points[i].ProjectSeconds, w), Y(points[i].Bpm)));
         // Right edge of the last label drawn in the top and the bottom row.
-        var label = new double[] { double.NegativeInfinity, double.NegativeInfinity };
+        var labelEnds = new double[] { double.NegativeInfinity, double.NegativeInfinity };
         foreach (var p in points)
         {
             // Points up to 20 px off-screen are still drawn so their dots and labels can show at
@@ -155,9 +155,9 @@ public sealed class TempoLaneControl : Control
             var tx = Math.Clamp(x + 5, 27, Math.Max(27, w - text.Width - 3));
             // A label that would touch the previous top label drops to the bottom row; the bottom
             // row is never checked, so bottom labels can overlap.
-            var row = tx >= label[0] + 3 ? 0 : 1;
+            var row = tx >= labelEnds[0] + 3 ? 0 : 1;
             c.DrawText(text, new Point(tx, row == 0 ? 3 : h - 13));
-            label[row] = tx + text.Width;
+            labelEnds[row] = tx + text.Width;
         }
     }
     void OnPressed(object? sender, PointerPressedEventArgs e)
