@@ -8,15 +8,15 @@ namespace TelleZo.App;
 /// Preview-local shape update for one source section.
 /// </summary>
 public sealed record ManualVolumeDragProjection(
-    System.Guid SongInstanceId,
-    System.Guid PointId,
+    Guid SongInstanceId,
+    Guid PointId,
     double SourceTimeSeconds,
     double Gain)
 {
     /// <summary>
     /// Null means no neighbouring gains are previewed, only the dragged point itself.
     /// </summary>
-    public IReadOnlyDictionary<System.Guid, double>? SegmentGains { get; init; }
+    public IReadOnlyDictionary<Guid, double>? SegmentGains { get; init; }
 
     public IReadOnlyList<VolumeAutomationPoint>? SegmentPoints { get; init; }
 }
@@ -25,15 +25,15 @@ public sealed record ManualVolumeDragProjection(
 /// Preview-local shape update for one transition section.
 /// </summary>
 public sealed record TransitionVolumeDragProjection(
-    TelleZo.Core.TransitionId TransitionId,
-    TelleZo.Core.VolumePointId PointId,
+    TransitionId TransitionId,
+    VolumePointId PointId,
     double RelativeBeat,
     double Gain)
 {
-    public IReadOnlyDictionary<TelleZo.Core.VolumePointId, double>? SegmentGains { get; init; }
+    public IReadOnlyDictionary<VolumePointId, double>? SegmentGains { get; init; }
 
-    public TelleZo.Core.TransitionVolumePoint Project(
-        TelleZo.Core.TransitionId transition, TelleZo.Core.TransitionVolumePoint point)
+    public TransitionVolumePoint Project(
+        TransitionId transition, TransitionVolumePoint point)
     {
         double gain;
         // A gain listed in SegmentGains takes precedence over the dragged point's own position and

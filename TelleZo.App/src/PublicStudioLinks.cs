@@ -27,7 +27,7 @@ public sealed class PublicStudioLinks
     /// keeps a slow refresh from hanging.
     /// </summary>
     public PublicStudioLinks(HttpClient? client = null) => http = client ?? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
-    { Timeout = System.TimeSpan.FromSeconds(3) };
+    { Timeout = TimeSpan.FromSeconds(3) };
 
     /// <summary>
     /// Volatile reads pair with the writes in Apply, so a UI thread sees a link swapped in by a
@@ -41,8 +41,8 @@ public sealed class PublicStudioLinks
     /// </summary>
     public static bool IsValid(string? value) => value is { Length: > 0 and <= 2048 }
         && !value.Any(char.IsControl)
-        && System.Uri.TryCreate(value, System.UriKind.Absolute, out var uri)
-        && uri.Scheme == System.Uri.UriSchemeHttps && !string.IsNullOrEmpty(uri.Host) && string.IsNullOrEmpty(uri.UserInfo);
+        && Uri.TryCreate(value, UriKind.Absolute, out var uri)
+        && uri.Scheme == Uri.UriSchemeHttps && !string.IsNullOrEmpty(uri.Host) && string.IsNullOrEmpty(uri.UserInfo);
 
     /// <summary>
     /// Expects an array of {key, value} rows; a row with a missing field, a non-string value or an
@@ -70,7 +70,7 @@ public sealed class PublicStudioLinks
         try
         {
             // A set environment variable replaces the network fetch with a local file.
-            var file = System.Environment.GetEnvironmentVariable("TELLEZO_LINKS_FILE");
+            var file = Environment.GetEnvironmentVariable("TELLEZO_LINKS_FILE");
             if (file is { Length: > 0 })
             {
                 Apply(await File.ReadAllTextAsync(file).ConfigureAwait(false));
@@ -93,7 +93,7 @@ public sealed class PublicStudioLinks
     public static void Open(string url)
     {
         if (!IsValid(url))
-            throw new System.ArgumentException("Invalid HTTPS link");
+            throw new ArgumentException("Invalid HTTPS link");
         Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
     }
 }

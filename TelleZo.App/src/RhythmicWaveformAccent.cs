@@ -48,11 +48,11 @@ public sealed class RhythmicWaveformAccent
         if (beatSeconds <= 0) return 0;
         var beatPixels = beatSeconds / secondsPerPixel;
         // Fades in as beats widen from 4 to 8 pixels; a 6-pixel beat gives 0.5.
-        var visible = System.Math.Clamp((beatPixels - 4) / 4, 0, 1);
+        var visible = Math.Clamp((beatPixels - 4) / 4, 0, 1);
         var phase = (sourceSeconds - beats[index].SourceTime.TotalSeconds) / beatSeconds;
         // The tap decays over the first half of the beat; at phase 0.25, tap is 0.5 and the
         // smoothstep below also gives 0.5.
-        var tap = System.Math.Clamp(1 - phase / 0.5, 0, 1);
+        var tap = Math.Clamp(1 - phase / 0.5, 0, 1);
         return strength * visible * tap * tap * (3 - 2 * tap);
     }
 
@@ -64,7 +64,7 @@ public sealed class RhythmicWaveformAccent
         // brighter; alpha stays unchanged.
         return Enumerable.Range(0, 61).Select(level =>
         {
-            byte Channel(byte value) => (byte)System.Math.Clamp(System.Math.Round(value * (1 + level / 1000.0)), 0, 255);
+            byte Channel(byte value) => (byte)Math.Clamp(Math.Round(value * (1 + level / 1000.0)), 0, 255);
             return new Pen(new SolidColorBrush(Color.FromArgb(basis.A, Channel(basis.R), Channel(basis.G), Channel(basis.B))), thickness);
         }).ToArray();
     }
@@ -73,7 +73,7 @@ public sealed class RhythmicWaveformAccent
     /// Finds the first beat that starts after sourceSeconds, so the beat before it contains the
     /// time.
     /// </summary>
-    private static int UpperBound(System.Collections.Generic.IReadOnlyList<Beat> beats, double sourceSeconds)
+    private static int UpperBound(IReadOnlyList<Beat> beats, double sourceSeconds)
     {
         var low = 0;
         var high = beats.Count;

@@ -26,7 +26,7 @@ public static class VisualPreferences
                    document.RootElement.GetProperty("showLabels").GetBoolean();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-            JsonException or System.Collections.Generic.KeyNotFoundException or InvalidOperationException or FormatException)
+            JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
         {
             return false;
         }
@@ -41,7 +41,7 @@ public static class VisualPreferences
                    document.RootElement.GetProperty("lightWaveforms").GetBoolean();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-            JsonException or System.Collections.Generic.KeyNotFoundException or InvalidOperationException or FormatException)
+            JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
         {
             return false;
         }
