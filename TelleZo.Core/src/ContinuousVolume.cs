@@ -70,20 +70,20 @@ public static class ContinuousVolume
         // The last song has no following transition to adjust, and an owner that is not found
         // gives -1, which also passes this check.
         if (index >= after.Playlist.Transitions.Count) return after;
-        var before0 = SongSegmentEditing.State(before).Segments.Where(s => s.Reference.Source.InstanceId == owner).Max(s => s.EndProjectQn());
-        var correctOff = SongSegmentEditing.State(after).Segments.Where(s => s.Reference.Source.InstanceId == owner).Max(s => s.EndProjectQn());
+        var oldEndQn = SongSegmentEditing.State(before).Segments.Where(s => s.Reference.Source.InstanceId == owner).Max(s => s.EndProjectQn());
+        var newEndQn = SongSegmentEditing.State(after).Segments.Where(s => s.Reference.Source.InstanceId == owner).Max(s => s.EndProjectQn());
         var transition = after.Playlist.Transitions[index];
         var envelope = new TransitionGainEnvelope(transition.PlacementSeconds, [new TempoMapPoint(transition.PlacementSeconds, songs[index].OutBpm ?? songs[index].OriginalBpm), new TempoMapPoint(transition.PlacementSeconds + TransitionGainEnvelope.DefaultDurationSeconds(songs[index].OutBpm ?? songs[index].OriginalBpm, songs[index + 1].InBpm ?? songs[index + 1].OriginalBpm), songs[index + 1].InBpm ?? songs[index + 1].OriginalBpm)], 32);
-        var beat = envelope.BeatAtTime(newClock.TimeAtBeat(correctOff));
+        var beat = envelope.BeatAtTime(newClock.TimeAtBeat(newEndQn));
         var existing = transition.VolumeEnvelope.Points.Where(p => p.Side == TransitionVolumeSide.Outgoing).OrderBy(p => p.RelativeBeat).ToArray();
         // The fade is left alone when a paste did not extend the song's end, when it has no
         // outgoing points, or when the new end lies at or before its last outgoing point.
-        if ((length > 0 && correctOff <= before0 + 1e-8) || existing.Length == 0 || beat <= existing[^1].RelativeBeat + 1e-8) return after;
-        var before1 = envelope.BeatAtTime(oldClock.TimeAtBeat(before0));
+        if ((length > 0 && newEndQn <= oldEndQn + 1e-8) || existing.Length == 0 || beat <= existing[^1].RelativeBeat + 1e-8) return after;
+        var oldEndBeat = envelope.BeatAtTime(oldClock.TimeAtBeat(oldEndQn));
         var last = existing[^1];
         // The last point is moved only if it sits past beat 32 and matches the old end within
         // .00001; otherwise a new point with the same gain is added.
-        var moved = last.RelativeBeat > 32d && Math.Abs(last.RelativeBeat - before1) < .00001;
+        var moved = last.RelativeBeat > 32d && Math.Abs(last.RelativeBeat - oldEndBeat) < .00001;
         var pointsAfter = moved ? transition.VolumeEnvelope.Points.Select(p => p.Id == last.Id ? p with { RelativeBeat = beat } : p).ToArray() : transition.VolumeEnvelope.Points.Append(new TransitionVolumePoint(VolumePointId.New(), TransitionVolumeSide.Outgoing, beat, last.Gain, VolumePointMode.Manual)).ToArray();
         return after with { Playlist = after.Playlist with { Transitions = after.Playlist.Transitions.Select((t, i) => i == index ? t with { VolumeEnvelope = new TransitionVolumeEnvelope(pointsAfter) } : t).ToArray() } };
     }
