@@ -33,13 +33,13 @@ public sealed class SongEdgeTrim
         all = SongSegmentEditing.StoredState(project).Segments.ToArray();
         parts = all.Where(s => s.Reference.Source.InstanceId == owner).OrderBy(s => s.StartProjectQn).ToArray();
         // Used() can drop fully hidden segments; only the visible ones define the current edges.
-        var part = parts.Select(s => s.Used()).OfType<PasteSegment>().ToArray();
-        if (part.Length == 0) throw new InvalidOperationException("The song has no visible material.");
+        var visible = parts.Select(s => s.Used()).OfType<PasteSegment>().ToArray();
+        if (visible.Length == 0) throw new InvalidOperationException("The song has no visible material.");
         maps = parts.Select(s => s.Mapping(clock)).ToArray();
         starts = parts.Select(s => s.StartProjectQn).ToArray();
         ends = parts.Select(s => s.EndProjectQn()).ToArray();
-        oldStart = part.Min(s => s.StartProjectQn);
-        oldEnd = part.Max(s => s.EndProjectQn());
+        oldStart = visible.Min(s => s.StartProjectQn);
+        oldEnd = visible.Max(s => s.EndProjectQn());
         // A start edge may reach back to source time 0 of the first part, and an end edge must
         // stay just after the current start. The small offset in seconds keeps the song from
         // collapsing to zero length.
@@ -56,7 +56,7 @@ public sealed class SongEdgeTrim
             var t = project.Playlist.Transitions[i]; var left = project.Playlist.Songs[i]; var right = project.Playlist.Songs[i + 1];
             double finish = t.PlacementSeconds + TransitionGainEnvelope.DefaultDurationSeconds(left.OutBpm ?? left.OriginalBpm, right.InBpm ?? right.OriginalBpm);
             double zoneStart = clock.BeatsAt(t.PlacementSeconds), zoneEnd = clock.BeatsAt(finish);
-            foreach (var segment in part)
+            foreach (var segment in visible)
             {
                 double first = Math.Max(zoneStart, segment.StartProjectQn), last = Math.Min(zoneEnd, segment.EndProjectQn());
                 if (first > last) continue;
@@ -124,12 +124,12 @@ public sealed class SongEdgeTrim
             // Each part's visible window is the intersection of [start, end] with its own span. An
             // empty window hides the part, and a partial window records a snapped trim point on
             // that side only.
-            double qnVisibleStart = Math.Max(start, part.StartProjectQn), visibleEnd = Math.Min(end, part.EndProjectQn());
+            double visibleStart = Math.Max(start, part.StartProjectQn), visibleEnd = Math.Min(end, part.EndProjectQn());
             changed[part.Id] = part with
             {
-                TrimHidden = visibleEnd - qnVisibleStart < 0.00000001,
-                TrimStart = qnVisibleStart > part.StartProjectQn && visibleEnd > qnVisibleStart ? MusicalSnapService.Resolve(part.Reference.Source.BeatGrid, map.SourceTime(clock.TimeAtBeat(qnVisibleStart))) : null,
-                TrimEnd = visibleEnd < part.EndProjectQn() && visibleEnd > qnVisibleStart ? MusicalSnapService.Resolve(part.Reference.Source.BeatGrid, map.SourceTime(clock.TimeAtBeat(visibleEnd))) : null,
+                TrimHidden = visibleEnd - visibleStart < 0.00000001,
+                TrimStart = visibleStart > part.StartProjectQn && visibleEnd > visibleStart ? MusicalSnapService.Resolve(part.Reference.Source.BeatGrid, map.SourceTime(clock.TimeAtBeat(visibleStart))) : null,
+                TrimEnd = visibleEnd < part.EndProjectQn() && visibleEnd > visibleStart ? MusicalSnapService.Resolve(part.Reference.Source.BeatGrid, map.SourceTime(clock.TimeAtBeat(visibleEnd))) : null,
             };
         }
         var segmented = before with { Version = new(11), Segments = all.Select(s => changed.GetValueOrDefault(s.Id, s)).ToArray() };
