@@ -38,7 +38,7 @@ using System;using System.Collections.Generic;using System.Linq;namespace TelleZ
    double actual=project.Segments is null
     ? ProjectMusicalTiming.Mapping(trialProject,songIndex,trialMusicalClock).ProjectTime(target.SourceTimeSeconds)
     : trialMusicalClock.TimeAtBeat(targetBeat);
-   if(System.Math.Abs(actual-desired)<1e-8)break;
+   if(Math.Abs(actual-desired)<1e-8)break;
    desired=actual;if(attempt==255)throw new InvalidOperationException("OUT musical placement did not converge; project unchanged.");
   }
   var edit=EditOut(project.Playlist.Transitions,id,target,desired);
@@ -50,12 +50,12 @@ using System;using System.Collections.Generic;using System.Linq;namespace TelleZ
  public static (PremierProject Project,UndoRecord Undo) MoveInToExactTarget(PremierProject project,TransitionId id,MusicalTuple target)=>MoveInToExactTarget(project,id,target,null);
 
  public static (PremierProject Project,UndoRecord Undo) MoveInToExactTarget(PremierProject project,TransitionId id,MusicalTuple target,double? occurrenceProjectSeconds)
- {int previousIndex=IndexOf(project.Playlist.Transitions,id)+1;double desired=occurrenceProjectSeconds??SongSegmentEditing.MappingAt(project,previousIndex,project.Playlist.Transitions[previousIndex-1].PlacementSeconds).ProjectTime(target.SourceTimeSeconds);var clamped=ClampInTarget(project,id,target,desired);target=clamped.Target;desired=clamped.ProjectSeconds;
+ {int songIndex=IndexOf(project.Playlist.Transitions,id)+1;double desired=occurrenceProjectSeconds??SongSegmentEditing.MappingAt(project,songIndex,project.Playlist.Transitions[songIndex-1].PlacementSeconds).ProjectTime(target.SourceTimeSeconds);var clamped=ClampInTarget(project,id,target,desired);target=clamped.Target;desired=clamped.ProjectSeconds;
   var edit=EditIn(project.Playlist.Transitions,id,target);var updated=project with{Playlist=project.Playlist with{Transitions=edit.Transitions}};
-  updated=SongSegmentEditing.CarryTransitionEdit(project,updated,previousIndex-1,TransitionSide.In,desired);
+  updated=SongSegmentEditing.CarryTransitionEdit(project,updated,songIndex-1,TransitionSide.In,desired);
   // After IN moves, the incoming song's OUT is followed so its audio still covers its outgoing
   // transition.
-  var fixedAudio=TransitionAudioCoverage.FollowIn(project,updated,previousIndex,desired);
+  var fixedAudio=TransitionAudioCoverage.FollowIn(project,updated,songIndex,desired);
   // Coverage repairs sit in the IN undo record so undoing IN also reverts them.
   return (fixedAudio.Project,edit.Undo with{SegmentsBefore=project.Segments,CoverageRepairs=fixedAudio.Undo});}
 
@@ -63,10 +63,10 @@ using System;using System.Collections.Generic;using System.Linq;namespace TelleZ
  public static (MusicalTuple Target,double ProjectSeconds) ClampInTarget(PremierProject project,TransitionId id,MusicalTuple target,double projectSeconds)
  {
   int songIndex=IndexOf(project.Playlist.Transitions,id)+1;
-  var out0=TransitionAudioCoverage.OutOccurrence(project,songIndex);
-  if(out0 is null)return(target,projectSeconds);
+  var outOccurrence=TransitionAudioCoverage.OutOccurrence(project,songIndex);
+  if(outOccurrence is null)return(target,projectSeconds);
   var outgoing=project.Playlist.Transitions[songIndex];
-  double oldOut=out0.Mapping(new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project))).ProjectTime(outgoing.Out.Current.SourceTimeSeconds);
+  double oldOut=outOccurrence.Mapping(new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project))).ProjectTime(outgoing.Out.Current.SourceTimeSeconds);
   // When the song has no OUT occurrence, the IN target passes through unclamped.
   return projectSeconds<=oldOut?(target,projectSeconds):(outgoing.Out.Current,oldOut);
  }
