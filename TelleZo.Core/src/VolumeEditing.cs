@@ -90,23 +90,23 @@ public static class VolumeEditing
 
     private static TransitionVolumeEnvelope PinOtherHandles(PremierProject project,TransitionId id,VolumePointId selected)
     {
-        var ti=project.Playlist.Transitions.ToList().FindIndex(t=>t.Id==id);
-        var transition=project.Playlist.Transitions[ti];
+        var transitionIndex=project.Playlist.Transitions.ToList().FindIndex(t=>t.Id==id);
+        var transition=project.Playlist.Transitions[transitionIndex];
         var target=transition.VolumeEnvelope.Points.Single(p=>p.Id==selected);
-        // An Incoming point belongs to the song after the transition (index ti+1), and an Outgoing
-        // point to the song before it (index ti).
-        var adjacent=ti+(target.Side==TransitionVolumeSide.Incoming?1:0);
+        // An Incoming point belongs to the song after the transition (index transitionIndex+1), and an Outgoing
+        // point to the song before it (index transitionIndex).
+        var adjacent=transitionIndex+(target.Side==TransitionVolumeSide.Incoming?1:0);
         var song=project.Playlist.Songs[adjacent];
-        var gainClock=Gain(project,ti);
+        var gainClock=GainEnvelope(project,transitionIndex);
         var mapping=ProjectMusicalTiming.Mapping(project,adjacent,new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project)));
         var projectTimes=song.VolumeAutomation.Select(p=>mapping.ProjectTime(p.SourceTimeSeconds)).ToList();
         // Only the neighbouring transitions that touch the adjacent song are used: the one ending
         // on it (adjacent-1, its Incoming side) and the one starting from it (adjacent, its
         // Outgoing side). The transition being edited is skipped.
-        foreach(var i in new[]{adjacent-1,adjacent}.Where(i=>i>=0&&i<project.Playlist.Transitions.Count&&i!=ti))
+        foreach(var i in new[]{adjacent-1,adjacent}.Where(i=>i>=0&&i<project.Playlist.Transitions.Count&&i!=transitionIndex))
         {
             var side=i==adjacent?TransitionVolumeSide.Outgoing:TransitionVolumeSide.Incoming;
-            var otherClock=Gain(project,i);
+            var otherClock=GainEnvelope(project,i);
             projectTimes.AddRange(project.Playlist.Transitions[i].VolumeEnvelope.Points.Where(p=>p.Side==side)
                 .Select(p=>otherClock.TimeAtBeat(p.RelativeBeat)));
         }
@@ -123,7 +123,7 @@ public static class VolumeEditing
         return new TransitionVolumeEnvelope(points.OrderBy(p=>p.Side).ThenBy(p=>p.RelativeBeat).ToArray());
     }
 
-    private static TransitionGainEnvelope Gain(PremierProject project,int i)
+    private static TransitionGainEnvelope GainEnvelope(PremierProject project,int i)
     {
         var outgoing=project.Playlist.Songs[i];var incoming=project.Playlist.Songs[i+1];var transition=project.Playlist.Transitions[i];
         var t=transition.PlacementSeconds;
@@ -142,12 +142,12 @@ public static class VolumeEditing
         if(index<0)throw new KeyNotFoundException("Transition was not found.");
         var song=project.Playlist.Songs[index+(point.Side==TransitionVolumeSide.Incoming?1:0)];
         var segments=SongSegmentEditing.State(project).Segments.Where(s=>s.Reference.Source.InstanceId==song.InstanceId).ToArray();
-        var gainClock=new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project));
+        var clock=new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project));
         // The beat is made relative to the transition's placement. For example, segments covering
         // project beats 100 to 140 with placement at beat 96 give a range of 4 to 44.
-        var local=gainClock.BeatsAt(project.Playlist.Transitions[index].PlacementSeconds);
-        var firstBeat=segments.Min(s=>s.StartProjectQn)-local;
-        var lastBeat=segments.Max(s=>s.EndProjectQn())-local;
+        var placementBeat=clock.BeatsAt(project.Playlist.Transitions[index].PlacementSeconds);
+        var firstBeat=segments.Min(s=>s.StartProjectQn)-placementBeat;
+        var lastBeat=segments.Max(s=>s.EndProjectQn())-placementBeat;
         // The bounds are widened to include the point's current beat. A point already outside the
         // segment span can stay where it is instead of jumping to the nearest edge.
         return Math.Clamp(requested,Math.Min(firstBeat,point.RelativeBeat),Math.Max(lastBeat,point.RelativeBeat));
@@ -170,10 +170,10 @@ public static class VolumeEditing
     {
         var transition=project.Playlist.Transitions.First(item=>item.Id==transitionId);
         var target=transition.VolumeEnvelope.Points.First(point=>point.Id==pointId);
-        var side=transition.VolumeEnvelope.Points.Count(point=>point.Side==target.Side);
+        var sideCount=transition.VolumeEnvelope.Points.Count(point=>point.Side==target.Side);
         // Each side has to keep at least two points, so deleting from a side that has two or fewer
         // throws.
-        if(side<=2)throw new InvalidOperationException("Cada lado da transição precisa manter pelo menos dois pontos de volume.");
+        if(sideCount<=2)throw new InvalidOperationException("Cada lado da transição precisa manter pelo menos dois pontos de volume.");
         var transitions=project.Playlist.Transitions.Select(item=>item.Id!=transitionId
             ?item
             :item with{VolumeEnvelope=new TransitionVolumeEnvelope(
