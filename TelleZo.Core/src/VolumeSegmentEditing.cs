@@ -96,10 +96,10 @@ public static class VolumeSegmentEditing
         if (Math.Max(leftGain, rightGain) > 0d) factor = Math.Min(factor, 2d / Math.Max(leftGain, rightGain));
         // Two silent points stay silent under any factor, so no new project is produced.
         if (factor == 1d || (leftGain == 0d && rightGain == 0d)) return new(project, project);
-        var project2 = Set(project, left, leftGain * factor);
+        var scaled = Set(project, left, leftGain * factor);
         // Left and right may be the same point, which is scaled once rather than twice.
-        if (left != right) project2 = Set(project2, right, rightGain * factor);
-        return new(project, project2);
+        if (left != right) scaled = Set(scaled, right, rightGain * factor);
+        return new(project, scaled);
     }
 
     private static PremierProject Set(PremierProject project, VolumePointTarget target, double gain)
@@ -123,10 +123,10 @@ public static class VolumeSegmentEditing
             // least 8 and never lowers it.
             return project with { Version = new(Math.Max(8, project.Version.Value)), Playlist = project.Playlist with { Songs = songs } };
         }
-        var list = project.Playlist.Transitions.Select(t => t.Id != target.TransitionId ? t : t with
+        var transitions = project.Playlist.Transitions.Select(t => t.Id != target.TransitionId ? t : t with
         {
             VolumeEnvelope = new(t.VolumeEnvelope.Points.Select(p => p.Id != target.TransitionPointId ? p : p with { Gain = gain, Mode = VolumePointMode.Manual }).ToArray())
         }).ToArray();
-        return project with { Version = new(Math.Max(8, project.Version.Value)), Playlist = project.Playlist with { Transitions = list } };
+        return project with { Version = new(Math.Max(8, project.Version.Value)), Playlist = project.Playlist with { Transitions = transitions } };
     }
 }
