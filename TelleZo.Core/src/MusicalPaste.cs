@@ -17,7 +17,7 @@ public static class MusicalPaste
     /// Each song becomes one segment covering its whole source, snap disabled, placed at the beat
     /// where its mapping puts source time zero.
     /// </summary>
-    public static PasteCoreState FromProject(PremierProject project) { var clock = new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project)); var segments = project.Playlist.Songs.Select((song, i) => { var mapping = ProjectMusicalTiming.Mapping(project, i, clock); var ref0 = new PasteSourceReference(song, MusicalSnapService.Resolve(song.BeatGrid, 0,false), MusicalSnapService.Resolve(song.BeatGrid, ProjectMusicalTiming.SourceDuration(song),false)); return new PasteSegment(song.InstanceId, ref0, clock.BeatsAt(mapping.ProjectTime(0)), false); }).ToArray(); return new PasteCoreState(project, segments); }
+    public static PasteCoreState FromProject(PremierProject project) { var clock = new MusicalTempoClock(ProjectMusicalTiming.TempoPoints(project)); var segments = project.Playlist.Songs.Select((song, i) => { var mapping = ProjectMusicalTiming.Mapping(project, i, clock); var reference = new PasteSourceReference(song, MusicalSnapService.Resolve(song.BeatGrid, 0,false), MusicalSnapService.Resolve(song.BeatGrid, ProjectMusicalTiming.SourceDuration(song),false)); return new PasteSegment(song.InstanceId, reference, clock.BeatsAt(mapping.ProjectTime(0)), false); }).ToArray(); return new PasteCoreState(project, segments); }
     /// <summary>
     /// Transitions, tempo nodes and labels are captured in beats before any change, so they keep
     /// their musical position after the timeline stretches.
