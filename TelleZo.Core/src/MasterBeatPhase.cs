@@ -32,13 +32,13 @@ public static class MasterBeatPhase
     public static BeatGrid Reset(BeatGrid grid)
     {
         // A grid that was never manually phased is returned unchanged.
-        if (grid.AutomaticMasterPhase is not { } a) return grid;
+        if (grid.AutomaticMasterPhase is not { } automatic) return grid;
         // Exact restoration fails closed when the automatic indices are not
         // members of this grid.
-        if (a.MasterBeatIndices.Any(i => !grid.DownbeatIndices.Contains(i)))
+        if (automatic.MasterBeatIndices.Any(i => !grid.DownbeatIndices.Contains(i)))
             throw new InvalidOperationException("A régua mudou desde a definição manual. Atualize a análise estrutural.");
-        return grid with { MasterBeats = Build(grid, a.MasterBeatIndices), BlockPhase = a.BlockPhase,
-            PhaseResets = a.PhaseResets, StructureConfidence = a.Confidence,
+        return grid with { MasterBeats = Build(grid, automatic.MasterBeatIndices), BlockPhase = automatic.BlockPhase,
+            PhaseResets = automatic.PhaseResets, StructureConfidence = automatic.Confidence,
             ManualMasterBeatIndex = null, AutomaticMasterPhase = null };
     }
     private static MasterBeat[] Build(BeatGrid grid, IReadOnlyList<int> indices)
