@@ -73,7 +73,7 @@ public static class ContinuousVolume
         var oldEndQn = SongSegmentEditing.State(before).Segments.Where(s => s.Reference.Source.InstanceId == owner).Max(s => s.EndProjectQn());
         var newEndQn = SongSegmentEditing.State(after).Segments.Where(s => s.Reference.Source.InstanceId == owner).Max(s => s.EndProjectQn());
         var transition = after.Playlist.Transitions[index];
-        var envelope = new TransitionGainEnvelope(transition.PlacementSeconds, [new TempoMapPoint(transition.PlacementSeconds, songs[index].OutBpm ?? songs[index].OriginalBpm), new TempoMapPoint(transition.PlacementSeconds + TransitionGainEnvelope.DefaultDurationSeconds(songs[index].OutBpm ?? songs[index].OriginalBpm, songs[index + 1].InBpm ?? songs[index + 1].OriginalBpm), songs[index + 1].InBpm ?? songs[index + 1].OriginalBpm)], 32);
+        var envelope = new TransitionGainEnvelope(transition.PlacementSeconds, [new TempoMapPoint(transition.PlacementSeconds, songs[index].OutBpm ?? songs[index].OriginalBpm), new TempoMapPoint(transition.PlacementSeconds + TransitionGainEnvelope.DefaultDurationSeconds(songs[index].OutBpm ?? songs[index].OriginalBpm, songs[index + 1].InBpm ?? songs[index + 1].OriginalBpm), songs[index + 1].InBpm ?? songs[index + 1].OriginalBpm)], TransitionGainEnvelope.DefaultTransitionBeats);
         var beat = envelope.BeatAtTime(newClock.TimeAtBeat(newEndQn));
         var existing = transition.VolumeEnvelope.Points.Where(p => p.Side == TransitionVolumeSide.Outgoing).OrderBy(p => p.RelativeBeat).ToArray();
         // The fade is left alone when a paste did not extend the song's end, when it has no

@@ -22,7 +22,7 @@ public sealed class TransitionGainEnvelope
  /// gains move linearly from (1, 0.5) to (0.5, 1), so the midpoint gives 0.75 each, and the
  /// endpoint itself returns (0, 1).
  /// </summary>
- public TransitionGainEnvelope(double startSeconds,IReadOnlyList<TempoMapPoint> tempoMap,int lengthBeats=32){if(lengthBeats<=0)throw new ArgumentOutOfRangeException(nameof(lengthBeats));StartSeconds=startSeconds;LengthBeats=lengthBeats;clock=new MusicalTempoClock(tempoMap);startBeat=clock.BeatsAt(startSeconds);}public static TransitionGain AtBeat(double transitionBeat,int lengthBeats=DefaultTransitionBeats){if(lengthBeats<=0)throw new ArgumentOutOfRangeException(nameof(lengthBeats));if(transitionBeat<0)return new(1,0);if(transitionBeat>=lengthBeats)return new(0,1);double amount=transitionBeat/lengthBeats;return new(1-.5*amount,.5+.5*amount);}
+ public TransitionGainEnvelope(double startSeconds,IReadOnlyList<TempoMapPoint> tempoMap,int lengthBeats=DefaultTransitionBeats){if(lengthBeats<=0)throw new ArgumentOutOfRangeException(nameof(lengthBeats));StartSeconds=startSeconds;LengthBeats=lengthBeats;clock=new MusicalTempoClock(tempoMap);startBeat=clock.BeatsAt(startSeconds);}public static TransitionGain AtBeat(double transitionBeat,int lengthBeats=DefaultTransitionBeats){if(lengthBeats<=0)throw new ArgumentOutOfRangeException(nameof(lengthBeats));if(transitionBeat<0)return new(1,0);if(transitionBeat>=lengthBeats)return new(0,1);double amount=transitionBeat/lengthBeats;return new(1-.5*amount,.5+.5*amount);}
  /// <summary>
  /// Beats are counted relative to the start beat so the window follows tempo changes.
  /// </summary>

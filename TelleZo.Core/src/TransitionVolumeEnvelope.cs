@@ -66,7 +66,7 @@ public sealed record TransitionVolumeEnvelope(IReadOnlyList<TransitionVolumePoin
         if (ordered.Length == 0)
         {
             // With no points for this side, the gain falls back to a fixed 32-beat envelope.
-            var legacy = TransitionGainEnvelope.AtBeat(relativeBeat, 32);
+            var legacy = TransitionGainEnvelope.AtBeat(relativeBeat, TransitionGainEnvelope.DefaultTransitionBeats);
             return side == TransitionVolumeSide.Outgoing
                 ? legacy.Outgoing
                 : legacy.Incoming;

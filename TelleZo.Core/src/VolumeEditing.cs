@@ -133,7 +133,7 @@ public static class VolumeEditing
         return new TransitionGainEnvelope(t,new[]{
             new TempoMapPoint(transition.PlacementSeconds,outgoing.OutBpm??outgoing.OriginalBpm),
             new TempoMapPoint(transition.PlacementSeconds+TransitionGainEnvelope.DefaultDurationSeconds(outgoing.OutBpm??outgoing.OriginalBpm,incoming.InBpm??incoming.OriginalBpm),incoming.InBpm??incoming.OriginalBpm)},
-            32);
+            TransitionGainEnvelope.DefaultTransitionBeats);
     }
 
     public static double ClampTransitionPointBeat(PremierProject project,TransitionId transitionId,TransitionVolumePoint point,double requested)
