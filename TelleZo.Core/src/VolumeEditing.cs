@@ -126,11 +126,10 @@ public static class VolumeEditing
     private static TransitionGainEnvelope GainEnvelope(PremierProject project,int i)
     {
         var outgoing=project.Playlist.Songs[i];var incoming=project.Playlist.Songs[i+1];var transition=project.Playlist.Transitions[i];
-        var t=transition.PlacementSeconds;
         // The gain clock spans the default transition duration: it starts at the outgoing tempo
         // (OutBpm, or OriginalBpm when OutBpm is null) and ends at the incoming tempo (InBpm, or
         // OriginalBpm).
-        return new TransitionGainEnvelope(t,new[]{
+        return new TransitionGainEnvelope(transition.PlacementSeconds,new[]{
             new TempoMapPoint(transition.PlacementSeconds,outgoing.OutBpm??outgoing.OriginalBpm),
             new TempoMapPoint(transition.PlacementSeconds+TransitionGainEnvelope.DefaultDurationSeconds(outgoing.OutBpm??outgoing.OriginalBpm,incoming.InBpm??incoming.OriginalBpm),incoming.InBpm??incoming.OriginalBpm)},
             TransitionGainEnvelope.DefaultTransitionBeats);
