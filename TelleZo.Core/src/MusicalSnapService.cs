@@ -5,7 +5,7 @@ public static class MusicalSnapService
  /// The step is counted from the first master beat, or else the first beat, so eligible beats stay
  /// aligned to bar downbeats rather than to index zero.
  /// </summary>
- public static bool IsEligible(BeatGrid grid, int beatIndex, int beatStep) { if (beatStep is not (1 or 2 or 4) && beatStep != 4) throw new ArgumentOutOfRangeException(nameof(beatStep)); var first = grid.MasterBeats.FirstOrDefault()?.BeatIndex ?? grid.Beats.FirstOrDefault()?.Index ?? 0; return (beatIndex - first) % beatStep == 0; }
+ public static bool IsEligible(BeatGrid grid, int beatIndex, int beatStep) { if (beatStep is not (1 or 2 or 4)) throw new ArgumentOutOfRangeException(nameof(beatStep)); var first = grid.MasterBeats.FirstOrDefault()?.BeatIndex ?? grid.Beats.FirstOrDefault()?.Index ?? 0; return (beatIndex - first) % beatStep == 0; }
  /// <summary>
  /// If no beat matches the step, the full grid is kept so snapping still has a target.
  /// </summary>
