@@ -7,8 +7,8 @@ public static class BeatGridEditing
         var song = project.Playlist.Songs.Single(s => s.InstanceId == songInstanceId);
         // Applying the rephase to the song's source reference lets every instance of that source
         // pick up the new phase.
-        var define = MasterBeatPhase.Define(song.BeatGrid, masterBeatIndex);
-        return MasterBeatPhase.Apply(project, song.SourceReference, define);
+        var rephased = MasterBeatPhase.Define(song.BeatGrid, masterBeatIndex);
+        return MasterBeatPhase.Apply(project, song.SourceReference, rephased);
     }
 
     internal static BeatGrid CalibrateHierarchy(BeatGrid grid, int masterBeatIndex)
