@@ -34,10 +34,10 @@ public sealed record SealedEnvelope(
         // The fields run in a fixed order: magic, version, a flag byte, key length, key id, a
         // 16-byte export id, a 12-byte nonce and a 4-byte ciphertext length. With a 4-byte key id,
         // the ciphertext therefore starts at 11+4+16+12+4 = 47.
-        int ciphertextLengthOffset = 11 + keyLength + 16 + 12 + 4;
+        int ciphertextOffset = 11 + keyLength + 16 + 12 + 4;
         // The ciphertext starts after the length field, and a 16-byte tag must still fit after
         // that.
-        if (keyLength is < 1 or > 32 || data.Length < ciphertextLengthOffset + 16)
+        if (keyLength is < 1 or > 32 || data.Length < ciphertextOffset + 16)
         {
             throw new InvalidDataException("Invalid Premier envelope.");
         }
@@ -50,8 +50,8 @@ public sealed record SealedEnvelope(
 
         // The length is stored big-endian. It must exactly fill the gap between the header and the
         // trailing tag, so a file with extra or missing bytes is rejected.
-        int cipherLength = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(data.Slice(ciphertextLengthOffset - 4, 4));
-        if (cipherLength < 2 || cipherLength != data.Length - ciphertextLengthOffset - 16)
+        int cipherLength = BinaryPrimitives.ReadInt32BigEndian(data.Slice(ciphertextOffset - 4, 4));
+        if (cipherLength < 2 || cipherLength != data.Length - ciphertextOffset - 16)
         {
             throw new InvalidDataException("Invalid Premier ciphertext length.");
         }
@@ -66,7 +66,7 @@ public sealed record SealedEnvelope(
         }
 
         // Header is every byte before the ciphertext, including the length field.
-        return new SealedEnvelope(keyId, exportId, data.Slice(27 + keyLength, 12).ToArray(), data.Slice(ciphertextLengthOffset, cipherLength).ToArray(), data[^16..].ToArray(), data[..ciphertextLengthOffset].ToArray());
+        return new SealedEnvelope(keyId, exportId, data.Slice(27 + keyLength, 12).ToArray(), data.Slice(ciphertextOffset, cipherLength).ToArray(), data[^16..].ToArray(), data[..ciphertextOffset].ToArray());
     }
 }
 
