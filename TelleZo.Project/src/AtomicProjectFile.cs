@@ -1,3 +1,5 @@
+using TelleZo.Protection;
+
 namespace TelleZo.Project;
 
 /// <summary>Writes and replaces a project file without exposing a partial destination.</summary>
@@ -30,7 +32,7 @@ public static class AtomicProjectFile
  {
   // This is the envelope's payload cap plus its wrapped-key cap. The header and tag are added at
   // the check below.
-  const int max = 64 * 1024 * 1024 + 16 * 1024;
+  const int max = ProjectEnvelope.MaximumPayload + ProjectEnvelope.MaximumWrappedKey;
   lock(Gate) {
   path = Path.GetFullPath(path); Directory.CreateDirectory(Path.GetDirectoryName(path)!);
   var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; var backupTemp = path + "." + Guid.NewGuid().ToString("N") + ".bak.tmp";
