@@ -98,12 +98,12 @@ public sealed class ProjectPreservation : IDisposable
             if (project.ProjectId != projectId)
                 throw new System.Security.Cryptography.CryptographicException("Preservation belongs to another project.");
             var payload = PremierProjectCodec.EncodePayload(project);
-            byte[] sealed_;
-            try { sealed_ = ProjectEnvelope.Seal(projectId, lease.WrappedKey, payload, lease.Dek); }
+            byte[] sealedProject;
+            try { sealedProject = ProjectEnvelope.Seal(projectId, lease.WrappedKey, payload, lease.Dek); }
             finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(payload); }
             AtomicProjectFile.WriteProtected(
                 path,
-                sealed_,
+                sealedProject,
                 previous =>
                 {
                     // The existing file must open with this project's key before it is kept as the

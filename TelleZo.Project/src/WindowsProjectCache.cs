@@ -16,10 +16,10 @@ public sealed class WindowsProjectCache : IProjectAuthorizationCache, IDisposabl
         // directory shares one lock; "Local\\" limits it to the current session.
         mutex=new Mutex(false,"Local\\Evnelix.ProjectCache."+Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(this.directory.ToUpperInvariant()))));
         using(new MutexLease(mutex)) {
-        string devicePath=Path.Combine(this.directory,"device.bin"); byte[] dv=Encoding.UTF8.GetBytes("Evnelix.Project.Device.v1");
+        string devicePath=Path.Combine(this.directory,"device.bin"); byte[] deviceEntropy=Encoding.UTF8.GetBytes("Evnelix.Project.Device.v1");
         Device dev;
         if(File.Exists(devicePath)) {
-            byte[] clear=WindowsUserProtection.Unprotect(ReadBounded(devicePath),dv); try{dev=JsonSerializer.Deserialize<Device>(clear)??throw new CryptographicException("Invalid device record.");}finally{CryptographicOperations.ZeroMemory(clear);}
+            byte[] clear=WindowsUserProtection.Unprotect(ReadBounded(devicePath),deviceEntropy); try{dev=JsonSerializer.Deserialize<Device>(clear)??throw new CryptographicException("Invalid device record.");}finally{CryptographicOperations.ZeroMemory(clear);}
             // Only these two provider names are accepted, so a tampered device record cannot point
             // the key open at another provider.
             if(dev.Id==Guid.Empty||dev.Provider is not ("Microsoft Platform Crypto Provider" or "Microsoft Software Key Storage Provider")) throw new CryptographicException("Invalid device provider.");
@@ -31,7 +31,7 @@ public sealed class WindowsProjectCache : IProjectAuthorizationCache, IDisposabl
             try{deviceKey=Create(new CngProvider("Microsoft Platform Crypto Provider"));}catch(CryptographicException){deviceKey=Create(CngProvider.MicrosoftSoftwareKeyStorageProvider);}
             // The device record is written only after the key exists, so a saved record always
             // names a key that was created.
-            dev=new Device(id,deviceKey.Provider?.Provider??throw new CryptographicException("Missing device provider.")); byte[] json=JsonSerializer.SerializeToUtf8Bytes(dev); try{Atomic(devicePath,WindowsUserProtection.Protect(json,dv));}finally{CryptographicOperations.ZeroMemory(json);}
+            dev=new Device(id,deviceKey.Provider?.Provider??throw new CryptographicException("Missing device provider.")); byte[] json=JsonSerializer.SerializeToUtf8Bytes(dev); try{Atomic(devicePath,WindowsUserProtection.Protect(json,deviceEntropy));}finally{CryptographicOperations.ZeroMemory(json);}
         }
         // Grant and clock files are protected with entropy tied to this device id, so files from
         // another device record fail to unprotect.
@@ -44,12 +44,12 @@ public sealed class WindowsProjectCache : IProjectAuthorizationCache, IDisposabl
     /// A grant is returned only for the same device, owner and account revision; any mismatch
     /// yields null rather than an error.
     /// </summary>
-    public ProjectAuthorization? Read(Guid project,ProjectGrantIdentity identity){lock(gate){using(new MutexLease(mutex)){string path=PathFor(project); if(!File.Exists(path))return null; byte[] clear=WindowsUserProtection.Unprotect(ReadBounded(path),entropy); try{var caches=JsonSerializer.Deserialize<Entry>(clear)??throw new CryptographicException("Invalid cached grant."); if(identity.Device!=DeviceId||caches.Owner!=identity.Owner||caches.Revision!=identity.AccountRevision)return null; using var rsa=new RSACng(deviceKey); byte[] dek=rsa.Decrypt(caches.SealedDek,RSAEncryptionPadding.OaepSHA256); return new ProjectAuthorization(caches.WrappedKey,dek,caches.Grant,caches.Signature);}finally{CryptographicOperations.ZeroMemory(clear);} }}}
+    public ProjectAuthorization? Read(Guid project,ProjectGrantIdentity identity){lock(gate){using(new MutexLease(mutex)){string path=PathFor(project); if(!File.Exists(path))return null; byte[] clear=WindowsUserProtection.Unprotect(ReadBounded(path),entropy); try{var entry=JsonSerializer.Deserialize<Entry>(clear)??throw new CryptographicException("Invalid cached grant."); if(identity.Device!=DeviceId||entry.Owner!=identity.Owner||entry.Revision!=identity.AccountRevision)return null; using var rsa=new RSACng(deviceKey); byte[] dek=rsa.Decrypt(entry.SealedDek,RSAEncryptionPadding.OaepSHA256); return new ProjectAuthorization(entry.WrappedKey,dek,entry.Grant,entry.Signature);}finally{CryptographicOperations.ZeroMemory(clear);} }}}
     /// <summary>
     /// The data key is sealed with the device RSA key, then the whole entry is protected for the
     /// user, so reading it needs both.
     /// </summary>
-    public void Write(Guid project,ProjectGrantIdentity identity,ProjectAuthorization authorization){lock(gate){using(new MutexLease(mutex)){if(identity.Device!=DeviceId)throw new CryptographicException("Wrong device.");using var rsa=new RSACng(deviceKey);byte[] sealed_=rsa.Encrypt(authorization.Dek,RSAEncryptionPadding.OaepSHA256);byte[] clear=JsonSerializer.SerializeToUtf8Bytes(new Entry(identity.Owner,identity.AccountRevision,authorization.WrappedKey,sealed_,authorization.Grant,authorization.Signature));try{Atomic(PathFor(project),WindowsUserProtection.Protect(clear,entropy));}finally{CryptographicOperations.ZeroMemory(clear);}}}}
+    public void Write(Guid project,ProjectGrantIdentity identity,ProjectAuthorization authorization){lock(gate){using(new MutexLease(mutex)){if(identity.Device!=DeviceId)throw new CryptographicException("Wrong device.");using var rsa=new RSACng(deviceKey);byte[] sealedDek=rsa.Encrypt(authorization.Dek,RSAEncryptionPadding.OaepSHA256);byte[] clear=JsonSerializer.SerializeToUtf8Bytes(new Entry(identity.Owner,identity.AccountRevision,authorization.WrappedKey,sealedDek,authorization.Grant,authorization.Signature));try{Atomic(PathFor(project),WindowsUserProtection.Protect(clear,entropy));}finally{CryptographicOperations.ZeroMemory(clear);}}}}
     public long LastSeen {
         get { lock(gate){using(new MutexLease(mutex)){string path=Path.Combine(directory,"clock.bin");
             // Grants without a clock record mean the clock file was removed, so this throws
