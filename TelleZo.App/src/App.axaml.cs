@@ -22,7 +22,7 @@ namespace TelleZo.App;
 /// Application entry for the desktop editor. It shows a startup window, runs the protection check
 /// off the UI thread, then swaps in the studio window.
 /// </summary>
-public sealed class App : Avalonia.Application
+public sealed class App : Application
 {
     public override void Initialize()
     {

@@ -74,7 +74,7 @@ public sealed class BpmEditorPanel : Border
     /// NaN, infinity and values outside 40 to 240 are rejected.
     /// </summary>
     private bool TryValue(out double value) =>
-        double.TryParse(Input.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out value) && double.IsFinite(value) && value >= 40 && value <= 240;
+        double.TryParse(Input.Text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value) && double.IsFinite(value) && value >= 40 && value <= 240;
 
     private static SolidColorBrush Brush(string color) => new(Color.Parse(color));
     private static Button Button(string text) => new() { Content = text, FontSize = 11, MinHeight = 26, Padding = new Thickness(5, 3), Background = Brush("#263946"), Foreground = Brush("#d9e4eb"), CornerRadius = new CornerRadius(4) };

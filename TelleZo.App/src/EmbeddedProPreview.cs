@@ -94,7 +94,7 @@ graphArea.Children.Add(new PreviewZoneScale{IsHitTestVisible=false});
 graphArea.Children.Add(loadingPanel);
 var graphSurface=new StackPanel{Spacing=9,Children={graphArea,hint}};
 var innerPanel=new DockPanel{Children={panel,
-new ScrollViewer{MaxHeight=320,Content=graphSurface,HorizontalScrollBarVisibility=Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled}}};
+new ScrollViewer{MaxHeight=320,Content=graphSurface,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled}}};
 DockPanel.SetDock(panel,Dock.Top);
 Child=new Grid{Children={new LayoutTransformControl{LayoutTransform=new ScaleTransform(1.25,1.25),Child=innerPanel},information,editPopup}};
 editor.Children.Add(controls);

@@ -140,7 +140,7 @@ public sealed class GridCalibrationWindow:Window
         var top=new StackPanel{Margin=new(8,4)};
         foreach(var row in new Control[][]{[play,click,progress,fit],[reposition,manual,reset,cancel,apply]})
         {
-            var panel=new WrapPanel{Orientation=Avalonia.Layout.Orientation.Horizontal};
+            var panel=new WrapPanel{Orientation=Orientation.Horizontal};
             foreach(var child in row)
             {
                 child.Margin=new(4);

@@ -5,7 +5,7 @@ namespace TelleZo.App;
 
 /// <summary>Non-mutating overlay so volume metadata follows either endpoint drag before mouse-up.</summary>
 public sealed record InOutLinePreview(
-    System.Guid SongInstanceId, TransitionSide Side, MusicalTuple Candidate, double ProjectSeconds)
+    Guid SongInstanceId, TransitionSide Side, MusicalTuple Candidate, double ProjectSeconds)
 {
     public TimelineLayout? VolumeLayout { get; init; }
     public TransitionId? EditedTransitionId { get; init; }
@@ -23,7 +23,7 @@ public sealed record InOutLinePreview(
     /// The layout is rebuilt from the moved project with the existing waveforms, so volumes follow
     /// the drag while the saved project is untouched.
     /// </summary>
-    private static TimelineLayout ProjectVolumes(TimelineLayout layout, Core.PremierProject project) =>
+    private static TimelineLayout ProjectVolumes(TimelineLayout layout, PremierProject project) =>
         new(project, 1600, layout.Songs.ToDictionary(s => s.Song.InstanceId, s => s.Waveform));
 
     public static InOutLinePreview From(TimelineLayout layout, OutDragPreview preview)

@@ -111,10 +111,10 @@ public sealed class LibraryPane : Border
         var browser = new Grid { Name = "LibraryFolderBrowser", ColumnDefinitions = new ColumnDefinitions("155,6,*") };
         browser.ColumnDefinitions[0].MinWidth = 110;
         browser.ColumnDefinitions[2].MinWidth = 160;
-        var folderSplit = new GridSplitter { Name = "LibraryFolderSplitter", Width = 6, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, ResizeDirection = GridResizeDirection.Columns, ResizeBehavior = GridResizeBehavior.PreviousAndNext, ShowsPreview = false, Cursor = new Cursor(StandardCursorType.SizeWestEast), Background = Avalonia.Media.Brush.Parse("#273b46") };
+        var folderSplit = new GridSplitter { Name = "LibraryFolderSplitter", Width = 6, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, ResizeDirection = GridResizeDirection.Columns, ResizeBehavior = GridResizeBehavior.PreviousAndNext, ShowsPreview = false, Cursor = new Cursor(StandardCursorType.SizeWestEast), Background = Brush.Parse("#273b46") };
         ToolTip.SetTip(folderSplit, Loc.T("Ui.DragToResizeTheFolderPane"));
-        folderSplit.PointerEntered += (_, _) => folderSplit.Background = Avalonia.Media.Brush.Parse("#7d9daa");
-        folderSplit.PointerExited += (_, _) => folderSplit.Background = Avalonia.Media.Brush.Parse("#273b46");
+        folderSplit.PointerEntered += (_, _) => folderSplit.Background = Brush.Parse("#7d9daa");
+        folderSplit.PointerExited += (_, _) => folderSplit.Background = Brush.Parse("#273b46");
         Grid.SetColumn(folderSplit, 1);
         browser.Children.Add(folderSplit);
         browser.Children.Add(folderTree);
@@ -176,7 +176,7 @@ public sealed class LibraryPane : Border
         for (var index = 0; index < labels.Length; index++)
         {
             var column = (LibrarySortColumn)index;
-            var headerButton = new Button { Content = labels[index], FontSize = 11, MinHeight = 0, Padding = new Thickness(4, 2), Background = Brushes.Transparent, BorderThickness = new Thickness(0), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Foreground = Avalonia.Media.Brush.Parse("#8fa4b0") };
+            var headerButton = new Button { Content = labels[index], FontSize = 11, MinHeight = 0, Padding = new Thickness(4, 2), Background = Brushes.Transparent, BorderThickness = new Thickness(0), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Foreground = Brush.Parse("#8fa4b0") };
             sortHeaders[index] = headerButton;
             Grid.SetColumn(headerButton, index);
             header.Children.Add(headerButton);
@@ -234,10 +234,10 @@ public sealed class LibraryPane : Border
         // Coalesces bursts of library Changed events, which may arrive off the UI thread, into one
         // posted Refresh; the flag is cleared inside the posted callback before refreshing, so a
         // change raised during Refresh queues another pass instead of being lost.
-        if (System.Threading.Interlocked.Exchange(ref refreshPending, 1) != 0) return;
+        if (Interlocked.Exchange(ref refreshPending, 1) != 0) return;
         Dispatcher.UIThread.Post(() =>
         {
-            System.Threading.Interlocked.Exchange(ref refreshPending, 0);
+            Interlocked.Exchange(ref refreshPending, 0);
             Refresh();
         }, DispatcherPriority.Background);
     }
@@ -245,7 +245,7 @@ public sealed class LibraryPane : Border
     private void SavePreferences()
     {
         try { preferences.Save(); }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { status.Text = Loc.T("Ui.CouldNotSaveTheLibraryPreference"); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { status.Text = Loc.T("Ui.CouldNotSaveTheLibraryPreference"); }
     }
     public event Action? AddFolderRequested;
     public event Action<MusicLibraryTrack?>? SelectionChanged;
@@ -296,7 +296,7 @@ public sealed class LibraryPane : Border
         refreshingTracks = true;
         try
         {
-            var viewer = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(tracks).OfType<ScrollViewer>().FirstOrDefault();
+            var viewer = tracks.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault();
             var scroll = viewer?.Offset;
             visibleTracks = sort.Apply(filtered);
             // A reorder (sort or filter change) resets the whole collection in one notification,
@@ -355,7 +355,7 @@ public sealed class LibraryPane : Border
                 if (Grid.GetColumn(child) == 3) child.IsVisible = true;
         }
         if (tableHeader is not null) Apply(tableHeader);
-        if (tracks.ItemsSource is System.Collections.Generic.IEnumerable<Control> rows)
+        if (tracks.ItemsSource is IEnumerable<Control> rows)
             foreach (var row in rows.OfType<Grid>()) Apply(row);
     }
 
@@ -391,7 +391,7 @@ public sealed class LibraryPane : Border
     /// not match "C:\Music2"; trailing separators are trimmed first so "C:\Music\" is not doubled.
     /// Comparison ignores case.
     /// </summary>
-    private static bool IsWithinFolder(string path, string folder) => string.Equals(path, folder, StringComparison.OrdinalIgnoreCase) || path.StartsWith(folder.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+    private static bool IsWithinFolder(string path, string folder) => string.Equals(path, folder, StringComparison.OrdinalIgnoreCase) || path.StartsWith(folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     private TreeViewItem CreateFolderNode(string path)
     {
@@ -521,7 +521,7 @@ public sealed class LibraryPane : Border
 
     private int IndexAt(Point point)
     {
-        Avalonia.Visual? visual = tracks.GetVisualAt(point);
+        Visual? visual = tracks.GetVisualAt(point);
         while (visual is not null && visual is not ListBoxItem) visual = visual.GetVisualParent();
         return visual is ListBoxItem item ? tracks.IndexFromContainer(item) : -1;
     }
@@ -581,7 +581,7 @@ public sealed class LibraryPane : Border
     private static Task<bool> ConfirmLibraryDeletion(Window owner, string path, bool folder)
     {
         var cancel = new Button { Name = "CancelLibraryDeletion", Content = Loc.T("Ui.Cancel"), IsCancel = true };
-        var confirm = new Button { Name = "ConfirmLibraryDeletion", Content = Loc.T(folder ? "Ui.DeleteLibraryFolder" : "Ui.DeleteLibraryTrack"), Background = Avalonia.Media.Brush.Parse("#63323d") };
+        var confirm = new Button { Name = "ConfirmLibraryDeletion", Content = Loc.T(folder ? "Ui.DeleteLibraryFolder" : "Ui.DeleteLibraryTrack"), Background = Brush.Parse("#63323d") };
         var dialog = new Window
         {
             Name = "LibraryDeletionConfirmation",
@@ -591,14 +591,14 @@ public sealed class LibraryPane : Border
             CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark,
-            Background = Avalonia.Media.Brush.Parse("#18252e"),
+            Background = Brush.Parse("#18252e"),
             Foreground = Brushes.LightGray,
             Content = new StackPanel
             {
                 Margin = new Thickness(20), Spacing = 16,
                 Children =
                 {
-                    new TextBlock { Text = System.IO.Path.GetFileName(path.TrimEnd(System.IO.Path.DirectorySeparatorChar)), FontSize = 15, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
+                    new TextBlock { Text = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar)), FontSize = 15, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
                     new TextBlock { Text = Loc.T("Ui.DeleteLibraryConfirmation"), TextWrapping = TextWrapping.Wrap },
                     new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, confirm } }
                 }
@@ -647,7 +647,7 @@ public sealed class LibraryPane : Border
                     var count = await library.ApplyFolderRelocationAsync(plan);
                     // Each distinct destination directory of a verified match inherits the old
                     // folder's display name.
-                    foreach (var newFolder in plan.Matches.Select(m => System.IO.Path.GetDirectoryName(m.Destination)).Distinct()!)
+                    foreach (var newFolder in plan.Matches.Select(m => Path.GetDirectoryName(m.Destination)).Distinct()!)
                         folderNames.PreserveRelocatedAlias(path, newFolder);
                     folderSignature = null; Refresh(); InteractionStatus?.Invoke($"{count} músicas reassociadas; análises preservadas.");
                 }

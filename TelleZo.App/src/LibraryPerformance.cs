@@ -24,21 +24,21 @@ internal static class LibraryPerformance
     private static void Max(ref long target,long value)
     {
         long observed;
-        do{observed=System.Threading.Volatile.Read(ref target);if(value<=observed)return;}
-        while(System.Threading.Interlocked.CompareExchange(ref target,value,observed)!=observed);
+        do{observed=Volatile.Read(ref target);if(value<=observed)return;}
+        while(Interlocked.CompareExchange(ref target,value,observed)!=observed);
     }
 
     /// <summary>
     /// 0 means "not measuring"; ReadEntered and Scope treat a zero start as disabled.
     /// </summary>
-    public static long ReadStart()=>Enabled?System.Diagnostics.Stopwatch.GetTimestamp():0;
+    public static long ReadStart()=>Enabled?Stopwatch.GetTimestamp():0;
 
     public static void ReadEntered(long start)
     {
-        if(start!=0)Max(ref readWaitMax,System.Diagnostics.Stopwatch.GetTimestamp()-start);
+        if(start!=0)Max(ref readWaitMax,Stopwatch.GetTimestamp()-start);
     }
 
-    public static Scope Measure(int kind)=>new(kind,Enabled?System.Diagnostics.Stopwatch.GetTimestamp():0);
+    public static Scope Measure(int kind)=>new(kind,Enabled?Stopwatch.GetTimestamp():0);
 
     /// <summary>
     /// Kind 0 records UI time, 1 cache refreshes, and any other value analyzer reconciles, which
@@ -49,17 +49,17 @@ internal static class LibraryPerformance
         public void Dispose()
         {
             if(start==0)return;
-            long elapsed=System.Diagnostics.Stopwatch.GetTimestamp()-start;
+            long elapsed=Stopwatch.GetTimestamp()-start;
             if(kind==0)Max(ref uiMax,elapsed);
             else if(kind==1)
             {
                 Max(ref cacheMax,elapsed);
-                System.Threading.Interlocked.Increment(ref cacheCount);
+                Interlocked.Increment(ref cacheCount);
             }
             else
             {
                 Max(ref analyzerMax,elapsed);
-                System.Threading.Interlocked.Increment(ref analyzerCount);
+                Interlocked.Increment(ref analyzerCount);
             }
         }
     }
@@ -70,11 +70,11 @@ internal static class LibraryPerformance
     /// </summary>
     public static object Snapshot()=>new
     {
-        read_wait_max_ms=System.Threading.Volatile.Read(ref readWaitMax)*1000.0/Stopwatch.Frequency,
-        ui_commit_max_ms=System.Threading.Volatile.Read(ref uiMax)*1000.0/Stopwatch.Frequency,
-        cache_refresh_max_ms=System.Threading.Volatile.Read(ref cacheMax)*1000.0/Stopwatch.Frequency,
-        cache_refreshes=System.Threading.Volatile.Read(ref cacheCount),
-        analyzer_reconcile_max_ms=System.Threading.Volatile.Read(ref analyzerMax)*1000.0/Stopwatch.Frequency,
-        analyzer_reconciles=System.Threading.Volatile.Read(ref analyzerCount)
+        read_wait_max_ms=Volatile.Read(ref readWaitMax)*1000.0/Stopwatch.Frequency,
+        ui_commit_max_ms=Volatile.Read(ref uiMax)*1000.0/Stopwatch.Frequency,
+        cache_refresh_max_ms=Volatile.Read(ref cacheMax)*1000.0/Stopwatch.Frequency,
+        cache_refreshes=Volatile.Read(ref cacheCount),
+        analyzer_reconcile_max_ms=Volatile.Read(ref analyzerMax)*1000.0/Stopwatch.Frequency,
+        analyzer_reconciles=Volatile.Read(ref analyzerCount)
     };
 }
