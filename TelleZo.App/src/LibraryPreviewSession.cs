@@ -1,3 +1,5 @@
+using TelleZo.Audio.Interop;
+
 namespace TelleZo.App;
 
 /// <summary>One document-independent playback session driven only by the library UI.</summary>
@@ -17,7 +19,7 @@ public sealed class NativeLibraryPreviewAudioFactory:ILibraryPreviewAudioFactory
 {
     public ILibraryPreviewAudio Create(string sourcePath)
     {
-        var engine=new global::TelleZo.Audio.Interop.NativePreviewEngine(sourcePath);
+        var engine=new NativePreviewEngine(sourcePath);
         // If setup fails the engine is disposed before rethrowing, so a failed Create leaves no
         // native session behind.
         try
@@ -33,7 +35,7 @@ public sealed class NativeLibraryPreviewAudioFactory:ILibraryPreviewAudioFactory
         return new NativeLibraryPreviewAudio(engine);
     }
 
-    private sealed class NativeLibraryPreviewAudio(global::TelleZo.Audio.Interop.NativePreviewEngine engine):ILibraryPreviewAudio
+    private sealed class NativeLibraryPreviewAudio(NativePreviewEngine engine):ILibraryPreviewAudio
     {
         public int State => engine.State;
         public ulong Position => engine.Position;
@@ -56,9 +58,9 @@ public sealed class LibraryPreviewSession(ILibraryPreviewAudioFactory factory,Ac
 
     public MusicLibraryTrack? Selected=>selected;
     /// <summary>
-    /// State 1 is taken as playing here; any other value reads as not playing.
+    /// Only the Playing state counts as playing here; any other value reads as not playing.
     /// </summary>
-    public bool IsPlaying=>audio?.State==1;
+    public bool IsPlaying=>audio?.State==NativePlaybackState.Playing;
     /// <summary>
     /// Position is in frames at SampleRate; 96,000 frames reads as 2 seconds.
     /// </summary>
@@ -82,7 +84,7 @@ public sealed class LibraryPreviewSession(ILibraryPreviewAudioFactory factory,Ac
     {
         if(selected is null||selected.State!=LibraryAnalysisState.Ready) return;
         // A playing session toggles to pause without pausing other playback.
-        if(audio?.State==1) { audio.Pause(); return; }
+        if(audio?.State==NativePlaybackState.Playing) { audio.Pause(); return; }
         // Other playback is paused before the preview starts so the two never overlap.
         pauseClassPlayback();
         audio??=factory.Create(selected.SourcePath);
