@@ -45,12 +45,12 @@ public sealed class InSnapController
         // The snapped candidate is clamped again after snapping, so the stored candidate and the
         // preview always hold the clamped value.
         var clamped = TransitionEditing.ClampInTarget(project, activeId, candidate.Value, mapping.ProjectTime(candidate.Value.SourceTimeSeconds));
-        candidate = clamped.Item1;
+        candidate = clamped.Target;
         var delta = candidate.Value.SourceTimeSeconds - original.SourceTimeSeconds;
         // Delta is measured in source seconds against the value at Begin, while
         // ProjectDeltaSeconds is measured against the fixed placement; the two can differ when the
         // mapping is not one to one.
-        return Preview = new(activeId, candidate.Value, fixedPlacement, delta) { ProjectDeltaSeconds = clamped.Item2 - fixedPlacement };
+        return Preview = new(activeId, candidate.Value, fixedPlacement, delta) { ProjectDeltaSeconds = clamped.ProjectSeconds - fixedPlacement };
     }
     public InEditCommit Commit(PremierProject project)
     {
@@ -58,8 +58,8 @@ public sealed class InSnapController
         var delta = Preview?.ProjectDeltaSeconds;
         // Without any Update there is no project delta, so the exact target is passed as null
         // rather than as the placement itself.
-        var traceTargetProjectSeconds = delta is { } usedDelta ? fixedPlacement + usedDelta : (double?)null;
-        var (next, undo) = TransitionEditing.MoveInToExactTarget(project, activeId, candidate.Value, traceTargetProjectSeconds);
+        var targetProjectSeconds = delta is { } usedDelta ? fixedPlacement + usedDelta : (double?)null;
+        var (next, undo) = TransitionEditing.MoveInToExactTarget(project, activeId, candidate.Value, targetProjectSeconds);
         var result = new InEditCommit(project, next, undo);
         Reset();
         return result;
