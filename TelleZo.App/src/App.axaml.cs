@@ -96,11 +96,11 @@ public sealed class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    private static void OpenStudio(IClassicDesktopStyleApplicationLifetime d)
+    private static void OpenStudio(IClassicDesktopStyleApplicationLifetime desktop)
     {
         // The first argument not starting with "-" is taken as the project path, and options are
         // skipped. With no such argument the default project loads.
-        var argument = d.Args?.FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal));
+        var argument = desktop.Args?.FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal));
         if (argument is not null)
             try
             {
@@ -109,30 +109,30 @@ public sealed class App : Application
                 // window as a failed load.
                 if (!path.EndsWith(".p360s", StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException(Loc.T("Ui.ChooseAP360sProject"));
-                d.MainWindow = new MainWindow(PremierProjectCodec.Load(path)) { ProjectFilePath = path, PreserveProjectGrid = true };
+                desktop.MainWindow = new MainWindow(PremierProjectCodec.Load(path)) { ProjectFilePath = path, PreserveProjectGrid = true };
                 return;
             }
             catch (Exception e)
             {
                 // A bad command-line project shows an error window instead of falling back to an
                 // empty project. This keeps the requested file from being silently replaced.
-                d.MainWindow = new Window { Title = "Premier 360 Studio", Width = 480, Height = 180, Content = new TextBlock { Margin = new Thickness(20), TextWrapping = Avalonia.Media.TextWrapping.Wrap, Text = Loc.T("Ui.CouldNotOpenTheProject") + Loc.Error(e) } };
+                desktop.MainWindow = new Window { Title = "Premier 360 Studio", Width = 480, Height = 180, Content = new TextBlock { Margin = new Thickness(20), TextWrapping = Avalonia.Media.TextWrapping.Wrap, Text = Loc.T("Ui.CouldNotOpenTheProject") + Loc.Error(e) } };
                 return;
             }
         try
         {
-            d.MainWindow = new MainWindow(LoadProject());
+            desktop.MainWindow = new MainWindow(LoadProject());
         }
         catch (ProjectBackendUnavailableException)
         {
             // Only a backend outage leads to the offline chooser. Other load errors propagate to
             // Check and show the startup failure text with retry.
-            d.MainWindow = OfflineStart(d);
+            desktop.MainWindow = OfflineStart(desktop);
         }
     }
 
 
-    private static Window OfflineStart(IClassicDesktopStyleApplicationLifetime d)
+    private static Window OfflineStart(IClassicDesktopStyleApplicationLifetime desktop)
     {
         var text = new TextBlock { Text = DesktopAccessText.OfflineStart, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         var panel = new StackPanel { Margin = new Thickness(24), Spacing = 16 }; panel.Children.Add(text);
@@ -149,7 +149,7 @@ public sealed class App : Application
                 try
                 {
                     var opened = await action();
-                    if (opened is not null) { d.MainWindow = opened; opened.Show(); window.Close(); }
+                    if (opened is not null) { desktop.MainWindow = opened; opened.Show(); window.Close(); }
                 }
                 catch (Exception exception) { text.Text = Loc.T("Ui.CouldNotOpenTheProject") + Loc.Error(exception); }
                 finally { button.IsEnabled = true; }

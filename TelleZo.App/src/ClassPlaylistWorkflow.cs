@@ -75,10 +75,10 @@ public static class ClassPlaylistWorkflow
         var windowBeats = Math.Min(previousPlan?.WindowBeats ?? 32, nextPlan.WindowBeats);
         if (previousPlan is not null && project.Playlist.Transitions.Count > 0 && project.Segments is null)
         {
-            var @in = project.Playlist.Transitions[^1];
+            var previousTransition = project.Playlist.Transitions[^1];
             // The new out-point must come after the previous transition's in-window has finished;
             // e.g. in at 30 s, 16 beats at 120 BPM gives a minimum of 38 s.
-            var minimum = @in.In.Current.SourceTimeSeconds + @in.BeatmixBeats * 60 / previous.OriginalBpm;
+            var minimum = previousTransition.In.Current.SourceTimeSeconds + previousTransition.BeatmixBeats * 60 / previous.OriginalBpm;
             if (outMaster.SourceTime.TotalSeconds < minimum - 1e-6)
             {
                 if (manualOut) throw new InvalidOperationException("O OUT manual está dentro da transição de entrada. Ajuste o OUT antes de adicionar a música.");
@@ -121,10 +121,10 @@ public static class ClassPlaylistWorkflow
                     // Extends the finish across later segments that start within 1e-6 beats of the
                     // current end, so back-to-back pasted parts count as one continuous run for
                     // the window.
-                    foreach (var bar in parts.Where(s => s.StartProjectQn >= part.EndProjectQn() - 1e-6).OrderBy(s => s.StartProjectQn))
+                    foreach (var segment in parts.Where(s => s.StartProjectQn >= part.EndProjectQn() - 1e-6).OrderBy(s => s.StartProjectQn))
                     {
-                        if (bar.StartProjectQn > finish + 1e-6) break;
-                        finish = Math.Max(finish, bar.EndProjectQn());
+                        if (segment.StartProjectQn > finish + 1e-6) break;
+                        finish = Math.Max(finish, segment.EndProjectQn());
                     }
                     var source = manualOut ? new[] { outTuple } : previous.BeatGrid.Beats.Select(beat => new MusicalTuple(beat.SourceTime.TotalSeconds, beat.Index, masterIndices.GetValueOrDefault(beat.Index, -1)));
                     // Only source times inside the part's own source range count; each is mapped

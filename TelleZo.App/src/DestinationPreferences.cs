@@ -15,24 +15,24 @@ public static class DestinationPreferences
     /// </summary>
     public static string Folder(bool mp3, string? fallback=null){try{var s=JsonSerializer.Deserialize<SavedFolder>(File.ReadAllText(FilePath(mp3)));if(s is{Version:1} && Directory.Exists(s.Directory))return s.Directory;}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException){} return fallback is null || !Directory.Exists(fallback) ? Environment.GetFolderPath(mp3?Environment.SpecialFolder.MyMusic:Environment.SpecialFolder.MyDocuments) : fallback;}
     public static void Remember(bool mp3, string savedFile){
-        string? text = null;
+        string? temporary = null;
         try{
             var directory = Path.GetDirectoryName(Path.GetFullPath(savedFile));
             var destination = FilePath(mp3);
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             // Each save writes to a uniquely named temporary file so that a failed write never
             // leaves a half-written settings file.
-            text = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllText(text, JsonSerializer.Serialize(new SavedFolder(1,directory!)));
+            temporary = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            File.WriteAllText(temporary, JsonSerializer.Serialize(new SavedFolder(1,directory!)));
             // Overwrites any earlier choice in one move; on success the later delete finds nothing
             // to remove.
-            File.Move(text, destination, true);
+            File.Move(temporary, destination, true);
         }catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){
         }finally{
             // Clears the temporary file if the move never happened; failures here are ignored as
             // well.
-            if (text != null){
-                try{File.Delete(text);}
+            if (temporary != null){
+                try{File.Delete(temporary);}
                 catch(IOException){}
                 catch(UnauthorizedAccessException){}
             }

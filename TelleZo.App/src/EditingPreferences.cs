@@ -17,10 +17,10 @@ public static class EditingPreferences
     /// </summary>
     public static int LoadSnapBeatStep(){try{var s=JsonSerializer.Deserialize<Saved>(File.ReadAllText(FilePath));return s?.SchemaVersion==1 ? Valid(s.SnapBeatStep) : 1;}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException){return 1;}}
     public static void SaveSnapBeatStep(int step){
-        string? text = null;
+        string? temporary = null;
         // Temporary file plus overwriting move keeps the old file whole if writing fails.
-        try{var p=Path.GetFullPath(FilePath);Directory.CreateDirectory(Path.GetDirectoryName(p)!);text=p+"."+Guid.NewGuid().ToString("N")+".tmp";File.WriteAllText(text,JsonSerializer.Serialize(new Saved(1,Valid(step))));File.Move(text,p,true);}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){}
-        finally{if(text!=null){try{File.Delete(text);}catch(IOException){}catch(UnauthorizedAccessException){}}}
+        try{var p=Path.GetFullPath(FilePath);Directory.CreateDirectory(Path.GetDirectoryName(p)!);temporary=p+"."+Guid.NewGuid().ToString("N")+".tmp";File.WriteAllText(temporary,JsonSerializer.Serialize(new Saved(1,Valid(step))));File.Move(temporary,p,true);}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){}
+        finally{if(temporary!=null){try{File.Delete(temporary);}catch(IOException){}catch(UnauthorizedAccessException){}}}
     }
     private sealed record Saved(int SchemaVersion,int SnapBeatStep);
 }

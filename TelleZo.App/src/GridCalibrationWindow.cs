@@ -29,7 +29,7 @@ public sealed class GridCalibrationWindow:Window
         var reposition=new ToggleButton{Name="RepositionGrid",Content=Loc.T("Ui.RepositionGrid")};
         var manual=new ToggleButton{Name="ManualGrid",Content=Loc.T("Ui.ManualGrid")};
         var progress=new TextBlock{VerticalAlignment=VerticalAlignment.Center,Margin=new(8,0)};
-        var pan=new Slider{Name="CalibrationSeek",Minimum=0,Maximum=duration,Margin=new(12,0)};
+        var seek=new Slider{Name="CalibrationSeek",Minimum=0,Maximum=duration,Margin=new(12,0)};
         // Audio is created lazily on first play, so a source that fails to open only shows an
         // error when playback is requested.
         ILibraryPreviewAudio? audio=null;var click=new ToggleButton{Name="CalibrationClick",Content=Loc.T("Ui.CalibrationClick")+": ON",IsChecked=true};
@@ -64,9 +64,9 @@ public sealed class GridCalibrationWindow:Window
         };
         // The guard stops the slider's value change from echoing back into SelectPosition while it
         // is being synced from the playhead.
-        bool syncing=false;void Sync(){syncing=true;pan.Value=Waveform.Playhead;syncing=false;}
+        bool syncing=false;void Sync(){syncing=true;seek.Value=Waveform.Playhead;syncing=false;}
         Waveform.TransportChanged+=Sync;
-        pan.PropertyChanged+=(_,e)=>{if(e.Property==RangeBase.ValueProperty&&!syncing)Waveform.SelectPosition(pan.Value);};
+        seek.PropertyChanged+=(_,e)=>{if(e.Property==RangeBase.ValueProperty&&!syncing)Waveform.SelectPosition(seek.Value);};
         void Refresh()
         {
             apply.IsEnabled=Draft.CanApply;
@@ -150,7 +150,7 @@ public sealed class GridCalibrationWindow:Window
             top.Children.Add(panel);
         }
         var layout=new Grid{RowDefinitions=new("Auto,*,Auto,Auto,Auto")};
-        layout.Children.Add(hint);Grid.SetRow(Waveform,1);layout.Children.Add(Waveform);Grid.SetRow(pan,2);layout.Children.Add(pan);Grid.SetRow(details,3);layout.Children.Add(details);Grid.SetRow(top,4);layout.Children.Add(top);Content=layout;
+        layout.Children.Add(hint);Grid.SetRow(Waveform,1);layout.Children.Add(Waveform);Grid.SetRow(seek,2);layout.Children.Add(seek);Grid.SetRow(details,3);layout.Children.Add(details);Grid.SetRow(top,4);layout.Children.Add(top);Content=layout;
         Sync();
         Refresh();
     }
