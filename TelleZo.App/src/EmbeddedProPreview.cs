@@ -16,8 +16,8 @@ using Avalonia.Threading;
 using TelleZo.Core;
 
 namespace TelleZo.App;
-/// <summary>Janela embutida. Não é um MessageBox e não abre outra janela:
-/// faz parte do mesmo Studio e acompanha a área de trabalho.</summary>
+/// <summary>Embedded window. It is not a MessageBox and opens no other window:
+/// it is part of the same Studio and follows the workspace.</summary>
 public sealed class EmbeddedProPreview : Border, IDisposable
 {
 private readonly Image graph=new(){Name="EmbeddedProGraph",Stretch=Stretch.Uniform,Height=190};private Bitmap? bitmap;
