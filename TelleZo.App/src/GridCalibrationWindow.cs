@@ -85,7 +85,7 @@ public sealed class GridCalibrationWindow:Window
         apply.Click+=(_,_)=>{if(Draft.CanApply)Close(new GridCalibrationResult(Draft.Grid,Draft.Bpm));};
         cancel.Click+=(_,_)=>Close();
         // Playback positions are counted in samples at 48 kHz; 2.5 s seeks to sample 120000.
-        Waveform.SeekRequested+=seconds=>audio?.Seek((ulong)Math.Round(seconds*48000));
+        Waveform.SeekRequested+=seconds=>audio?.Seek((ulong)Math.Round(seconds*LibraryPreviewSession.SampleRate));
         void Toggle()
         {
             try
@@ -96,11 +96,11 @@ public sealed class GridCalibrationWindow:Window
                 {
                     // The playhead is updated on pause so the next play resumes from the paused
                     // position.
-                    audio.Pause();Waveform.UpdateTransport(audio.Position/48000d);
+                    audio.Pause();Waveform.UpdateTransport(audio.Position/(double)LibraryPreviewSession.SampleRate);
                 }
                 else
                 {
-                    audio.Seek((ulong)Math.Round(Waveform.Playhead*48000));audio.Play();
+                    audio.Seek((ulong)Math.Round(Waveform.Playhead*LibraryPreviewSession.SampleRate));audio.Play();
                 }
             }
             catch(Exception x){details.Text=Loc.Error(x);}
@@ -110,7 +110,7 @@ public sealed class GridCalibrationWindow:Window
         bool wasPlaying=false;
         // One more tick after playback stops lets the playhead pick up the final position.
         timer.Tick+=(_,_)=>
-        {if(audio is not null&&(audio.State==Audio.Interop.NativePlaybackState.Playing||wasPlaying))Waveform.UpdateTransport(audio.Position/48000d);wasPlaying=audio?.State==Audio.Interop.NativePlaybackState.Playing;progress.Text=$"{TimeSpan.FromSeconds(Waveform.Playhead):mm\\:ss\\.fff} / {TimeSpan.FromSeconds(duration):mm\\:ss}";play.Content=wasPlaying?Loc.T("Ui.PauseSource"):Loc.T("Ui.PreviewSource");};
+        {if(audio is not null&&(audio.State==Audio.Interop.NativePlaybackState.Playing||wasPlaying))Waveform.UpdateTransport(audio.Position/(double)LibraryPreviewSession.SampleRate);wasPlaying=audio?.State==Audio.Interop.NativePlaybackState.Playing;progress.Text=$"{TimeSpan.FromSeconds(Waveform.Playhead):mm\\:ss\\.fff} / {TimeSpan.FromSeconds(duration):mm\\:ss}";play.Content=wasPlaying?Loc.T("Ui.PauseSource"):Loc.T("Ui.PreviewSource");};
         Opened+=(_,_)=>timer.Start();
         Closed+=(_,_)=>{timer.Stop();audio?.Dispose();};
         bool spaceHeld=false;
