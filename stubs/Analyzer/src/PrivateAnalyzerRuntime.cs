@@ -13,7 +13,7 @@ namespace TelleZo.Analyzer;
 
 public sealed class PrivateAnalyzerRuntime(string runtimeDirectory) : IAnalyzer
 {
-    /// <summary>The grid revision the library accepts as current (MainWindow.3.cs RestoreSavedCalibrations).</summary>
+    /// <summary>The grid revision the library accepts as current (MainWindow.PlaybackAndLayout.cs RestoreSavedCalibrations).</summary>
     public const string Revision = "premier-precision-grid-v10";
     private const double MinBpm = 60, MaxBpm = 200, ActivitySeconds = 0.25;
 
