@@ -21,7 +21,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using AvInitializer = Avalonia.AppBuilder;
 using TelleZo.Metadata;
 using TelleZo.Analyzer;
 using Avalonia.Controls.Primitives;
