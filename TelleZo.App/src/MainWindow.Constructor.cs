@@ -46,14 +46,14 @@ public sealed partial class MainWindow:Window
  Task preservationReady=Task.CompletedTask;
  Task authorizationRefresh=Task.CompletedTask;
  IReadOnlyList<PreviewChartPoint> proPreviewPoints=Array.Empty<PreviewChartPoint>();
- public MainWindow(TelleZo.Core.PremierProject project)
+ public MainWindow(PremierProject project)
  {
   // Project access is checked before any edit session or control is built, so a failure here
   // leaves no half-built window.
   TelleZo.Project.ProjectProtection.EnsureAccess(project.ProjectId);
   RequestedThemeVariant=Avalonia.Styling.ThemeVariant.Dark;edits=new OutEditSession(project,PublishRealtimeAsync);
   inEdits=new InEditSession(project,PublishRealtimeAsync);
-  volumeEdits=new TelleZo.Core.VolumeEditHistory(project);
+  volumeEdits=new VolumeEditHistory(project);
  Title=Loc.T("Brand.Header");Icon=StudioBranding.CreateIcon();Width=1440;Height=900;MinWidth=1100;MinHeight=720;Background=new SolidColorBrush(Color.Parse("#0d141b"));Foreground=Brushes.LightGray;
  layout=new TimelineLayout(project);timeline=new TimelineControl(layout){MinHeight=240,LightWaveforms=VisualPreferences.LoadLightWaveforms()};
  tempoLane=new TempoLaneControl(layout);

@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
         // Fires on any property change; the status message is set only while the pointer is over
         // the button.
         addLabel.PropertyChanged += (_, _) => { if (addLabel.IsPointerOver) status.Text = Loc.T("Command.AddLabelTooltip"); };
-        global::Avalonia.Automation.AutomationProperties.SetName(addLabel, Loc.T("Command.AddLabel"));
+        Avalonia.Automation.AutomationProperties.SetName(addLabel, Loc.T("Command.AddLabel"));
         var copy = MakeIconButton("CopyRange", "⧉", Loc.T("Ui.CopySegmentCtrlC"), timeline.CopyRange);
         var cut = MakeIconButton("CutRange", "✂", Loc.T("Ui.CutSegmentCtrlX"), timeline.CutRange);
         var paste = MakeIconButton("PasteRange", "▣", Loc.T("Ui.PasteSegmentCtrlV"), timeline.PasteRange);
@@ -356,9 +356,9 @@ public sealed partial class MainWindow : Window
     }, Loc.T("Ui.CouldNotApplyTheINPoint"));
     private void ReturnTempoAuto(TransitionId id) => _ = GuardUiAsync(
         () => ReturnTempoAutoAsync(id), Loc.T("Ui.CouldNotRestoreAutomaticBPM"));
-    private void TempoEdit(TimelineTempoPoint p, Avalonia.PixelPoint position) => _ = GuardUiAsync(
+    private void TempoEdit(TimelineTempoPoint p, PixelPoint position) => _ = GuardUiAsync(
         () => EditTempoPointAsync(p, position), Loc.T("Ui.CouldNotEditBPM"));
-    private void TempoAdd(Guid id, double time, Avalonia.PixelPoint position) => _ = GuardUiAsync(
+    private void TempoAdd(Guid id, double time, PixelPoint position) => _ = GuardUiAsync(
         () => AddTempoPointAsync(id, time, position), Loc.T("Ui.CouldNotAddBPM"));
     private void TempoDelete(TimelineTempoPoint p) => _ = GuardUiAsync(
         () => DeleteTempoPointAsync(p), Loc.T("Ui.CouldNotDeleteBPM"));

@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
     private Button CreateHelpMenu()
     {
         Opened += (_, _) => _ = PublicStudioLinks.Shared.RefreshAsync();
-        var help = new Button { Name = "HelpMenu", Content = Loc.T("Ui.Help_F9F74A"), Height = 28, Padding = new Avalonia.Thickness(8, 3), FontSize = 12 };
+        var help = new Button { Name = "HelpMenu", Content = Loc.T("Ui.Help_F9F74A"), Height = 28, Padding = new Thickness(8, 3), FontSize = 12 };
         var tutorial = new MenuItem { Header = Loc.T("Ui.Premier360StudioTutorial") };
         tutorial.Click += (_, _) => GuardUi(() => Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, Loc.Language == "pt-BR" ? "Tutorial Premier 360 Studio.txt" : $"Tutorial Premier 360 Studio.{Loc.Language}.txt")) { UseShellExecute = true }), Loc.T("Ui.CouldNotOpenTheTutorial"));
         var videos = new MenuItem
@@ -326,7 +326,7 @@ public sealed partial class MainWindow : Window
         AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Key.S && e.KeyModifiers.HasFlag(KeyModifiers.Control)) { e.Handled = true; _ = GuardUiAsync(() => SaveProjectAsync(e.KeyModifiers.HasFlag(KeyModifiers.Shift)), Loc.T("Ui.CouldNotSave")); } }, Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: false);
         // Recovery and autosave are only set up under a classic desktop lifetime; elsewhere only
         // the save shortcut is registered.
-        if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime)
+        if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime)
             return;
         recovery = new ProjectRecovery(Environment.GetEnvironmentVariable("TELLEZO_RECOVERY_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelleZo", "Recovery"));
         preservationReady = InitializePreservationAsync();

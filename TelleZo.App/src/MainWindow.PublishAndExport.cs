@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
 {
  void SaveQaProject(PremierProject project)
  {
-  string? path=Environment.GetEnvironmentVariable("TELLEZO_QA_PROJECT"); if(!string.IsNullOrWhiteSpace(path)) TelleZo.Project.PremierProjectCodec.Save(path,project);
+  string? path=Environment.GetEnvironmentVariable("TELLEZO_QA_PROJECT"); if(!string.IsNullOrWhiteSpace(path)) PremierProjectCodec.Save(path,project);
  }
  void ApplyVolumeCommit(VolumeEditCommit commit)
  {
@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
    // publishing; otherwise the newer edit owns the status and preview.
    if(ReferenceEquals(edits.Project,changed)&&ReferenceEquals(inEdits.Project,changed)){
     edits.AcceptPreview(changed,preview);inEdits.AcceptPreview(changed,preview);
-    string? path=Environment.GetEnvironmentVariable("TELLEZO_QA_PROJECT");if(!string.IsNullOrWhiteSpace(path))TelleZo.Project.PremierProjectCodec.Save(path,changed);
+    string? path=Environment.GetEnvironmentVariable("TELLEZO_QA_PROJECT");if(!string.IsNullOrWhiteSpace(path))PremierProjectCodec.Save(path,changed);
     UpdateStatus();
     status.Text=TelleZo.Localization.Loc.T("Ui.VolumeAppliedWithoutRestartingPlayback");
    }
@@ -294,9 +294,9 @@ public sealed partial class MainWindow : Window
     dialog.Content=new StackPanel{
      Margin=new Thickness(18),Spacing=14,
      Children={
-      new TextBlock{Text=message,TextWrapping=Avalonia.Media.TextWrapping.Wrap},
-      new TextBlock{Text=TelleZo.Localization.Loc.T("Export.FailureStage",TelleZo.Localization.Loc.T(lastStage)),TextWrapping=Avalonia.Media.TextWrapping.Wrap},
-      new TextBlock{Text=diagnostic==null?"":TelleZo.Localization.Loc.T("Export.DiagnosticSaved",diagnostic),TextWrapping=Avalonia.Media.TextWrapping.Wrap,FontSize=11},
+      new TextBlock{Text=message,TextWrapping=TextWrapping.Wrap},
+      new TextBlock{Text=TelleZo.Localization.Loc.T("Export.FailureStage",TelleZo.Localization.Loc.T(lastStage)),TextWrapping=TextWrapping.Wrap},
+      new TextBlock{Text=diagnostic==null?"":TelleZo.Localization.Loc.T("Export.DiagnosticSaved",diagnostic),TextWrapping=TextWrapping.Wrap,FontSize=11},
       ok
     }};
     await dialog.ShowDialog(this);

@@ -22,7 +22,7 @@ using Avalonia.Threading;
 using System.Text.Json;
 public sealed partial class MainWindow : Window
 {
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage(
+    [SuppressMessage(
         "Style",
         "IDE0060:Remove unused parameter",
         Justification = "Avalonia's event signature provides the unused caller.")]
@@ -32,10 +32,10 @@ public sealed partial class MainWindow : Window
         // once and passed to the task.
         if (playlist.SelectedIndex >= 0)
             GuardUiAsync(() => DeletePlaylistSongAsync(playlist.SelectedIndex),
-                TelleZo.Localization.Loc.T("Ui.CouldNotRemoveTheSong"));
+                Loc.T("Ui.CouldNotRemoveTheSong"));
     }
 
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage(
+    [SuppressMessage(
         "Style",
         "IDE0060:Remove unused parameter",
         Justification = "Avalonia's event signature provides the unused sender.")]
@@ -50,14 +50,14 @@ public sealed partial class MainWindow : Window
             spaceHeld = false;
         }
     }
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage(
+    [SuppressMessage(
         "Style",
         "IDE0060:Remove unused parameter",
         Justification = "Avalonia's event signature provides the unused sender and event argument.")]
     void WindowLostFocus(object? _, EventArgs __)
         => spaceHeld = false;
 
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage(
+    [SuppressMessage(
         "Style",
         "IDE0060:Remove unused parameter",
         Justification = "Avalonia's event signature provides the unused sender and event argument.")]
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         await LoadWaveformsAsync();
         StartAutomaticAnalysis();
     }
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage(
+    [SuppressMessage(
         "Style",
         "IDE0060:Remove unused parameter",
         Justification = "Avalonia's event signature provides the unused sender and event argument.")]
@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
             this.message = message;
         }
 
-        public Task<TelleZo.Contracts.AnalysisResult> AnalyzeAsync(string sourcePath, CancellationToken cancellationToken = default)
-            => Task.FromException<TelleZo.Contracts.AnalysisResult>(new InvalidOperationException(message));
+        public Task<AnalysisResult> AnalyzeAsync(string sourcePath, CancellationToken cancellationToken = default)
+            => Task.FromException<AnalysisResult>(new InvalidOperationException(message));
     }
 }

@@ -90,14 +90,14 @@ public sealed partial class MainWindow:Window{
     /// Only one tempo popup is open at a time; opening another closes the previous one, which
     /// completes its task with null.
     /// </summary>
-    Task<double?> AskBpmAsync(double initial,Avalonia.PixelPoint position,string title,Func<Task>delete=null){if(bpmPopup!=null)bpmPopup.IsOpen=false;
+    Task<double?> AskBpmAsync(double initial,PixelPoint position,string title,Func<Task>delete=null){if(bpmPopup!=null)bpmPopup.IsOpen=false;
         var result=new TaskCompletionSource<double?>();
         var panel=new BpmEditorPanel(initial,title,delete!=null){Cursor=Cursor.Default};
         Popup popup=null;
         var point=tempoLane.PointToClient(position);
         // The anchor's Y is clamped to the tempo lane's height so the popup stays attached to the
         // lane even when the position lies outside it.
-        popup=new Popup{PlacementTarget =tempoLane,Placement =PlacementMode.Bottom,PlacementRect =new Avalonia.Rect(point.X,Math.Clamp(point.Y,0,tempoLane.Bounds.Height),1,1),VerticalOffset =8,ShouldUseOverlayLayer =true,IsLightDismissEnabled =true,Child=panel};
+        popup=new Popup{PlacementTarget =tempoLane,Placement =PlacementMode.Bottom,PlacementRect =new Rect(point.X,Math.Clamp(point.Y,0,tempoLane.Bounds.Height),1,1),VerticalOffset =8,ShouldUseOverlayLayer =true,IsLightDismissEnabled =true,Child=panel};
         bpmPopup=popup;
         // Completion, delete and dismissal all go through TrySetResult, so only the first outcome
         // counts; delete and light dismiss both give null, and delete then runs the given action.
@@ -152,7 +152,7 @@ public sealed partial class MainWindow:Window{
         closeApproved=true;Close();}catch(Exception ex){status.Text=Loc.T("Ui.CouldNotSave")+": "+Loc.Error(ex);}finally{closePending=false;}}
     Task<int> AskCloseAsync(){
         var dialog=new Window{Name="UnsavedProjectDialog",Title=Loc.T("Close.Title"),Width=470,SizeToContent=SizeToContent.Height,CanResize=false,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Avalonia.Media.Brush.Parse("#152330")};
-        var root=new StackPanel{Margin=new Avalonia.Thickness(22),Spacing=18};
+        var root=new StackPanel{Margin=new Thickness(22),Spacing=18};
         root.Children.Add(new TextBlock{Text=Loc.T("Close.Message"),TextWrapping=Avalonia.Media.TextWrapping.Wrap,Foreground=Avalonia.Media.Brush.Parse("#E5EDF3")});
         var buttons=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8,HorizontalAlignment=HorizontalAlignment.Right};
         Button Add(string label,int value){var b=new Button{Content=Loc.T(label),MinWidth=100};b.Click+=(_,_)=>dialog.Close(value);buttons.Children.Add(b);return b;}
