@@ -273,10 +273,10 @@ classTotal=new TextBlock{Text=Loc.T("Ui.ClassDuration0",FormatClassDuration(layo
     MoveTempoPoint(point, source);
    tempoLane.MoveCompleted += () =>
     GuardUiAsync(CompleteTempoGestureAsync, Loc.T("Ui.CouldNotApplyTheBPMPosition"));
-var zoomOutFit=B(Loc.T("Ui.PreviewTransition"));
-      var restoreOut=B(Loc.T("Ui.RestoreAutomaticOUT"));
-      var restoreIn=B(Loc.T("Ui.RestoreAutomaticIN"));
-      var resetVolume=B(Loc.T("Ui.RestoreAutomaticTransitionVolume"));
+var previewTransition=TextButton(Loc.T("Ui.PreviewTransition"));
+      var restoreOut=TextButton(Loc.T("Ui.RestoreAutomaticOUT"));
+      var restoreIn=TextButton(Loc.T("Ui.RestoreAutomaticIN"));
+      var resetVolume=TextButton(Loc.T("Ui.RestoreAutomaticTransitionVolume"));
       var snapMusical=new MusicalSnapButton();
       snapMusical.PropertyChanged+=(_,e)=>
       {
@@ -296,7 +296,7 @@ var snapInterval=new ComboBox{Name="MusicalSnapInterval",ItemsSource=new[]{"1 be
        timeline.SnapBeatStep=snapInterval.SelectedIndex switch{1=>2,2=>4,_=>1};
        EditingPreferences.SaveSnapBeatStep(timeline.SnapBeatStep);
      };
-var snapVolume=new VolumeSnapButton();var zoomReset=B("100%");var zoom=new CompactZoomSlider{Minimum=1,Maximum=256,Value=1};
+var snapVolume=new VolumeSnapButton();var zoomReset=TextButton("100%");var zoom=new CompactZoomSlider{Minimum=1,Maximum=256,Value=1};
  timeline.WheelZoomRequested+=(value,anchorX)=>
  {
   layout.SetZoomAround(value,anchorX,Math.Max(100,timeline.Bounds.Width));
@@ -311,7 +311,7 @@ classPlay.Click+=(_,_)=>ToggleClassPlayback();
         timeline.PlayheadSeconds=0;
         timeline.InvalidateVisual();
     };
- zoomOutFit.Click+=(_,_)=>PreviewSelected();
+ previewTransition.Click+=(_,_)=>PreviewSelected();
  restoreOut.Click+=(_,_)=>GuardUiAsync(()=>RestoreInOutAsync(false),Loc.T("Ui.CouldNotRestoreOUT"));
  restoreIn.Click+=(_,_)=>GuardUiAsync(()=>RestoreInOutAsync(true),Loc.T("Ui.CouldNotRestoreIN"));
   resetVolume.Click+=(_,_)=>
@@ -336,7 +336,7 @@ var controlPanel=new StackPanel{Orientation=Orientation.Horizontal,Spacing=3};
 controlPanel.Children.Add(snapMusical);
 controlPanel.Children.Add(snapInterval);
 topBar.Children.Add(controlPanel);
-var editingTools=EditingTools(zoomOutFit,restoreIn,restoreOut,resetVolume,snapVolume);
+var editingTools=EditingTools(previewTransition,restoreIn,restoreOut,resetVolume,snapVolume);
 Grid.SetColumn(editingTools,1);
 topBar.Children.Add(editingTools);
      Grid.SetColumn(zoomReset,3);topBar.Children.Add(zoomReset);
@@ -355,7 +355,7 @@ main.Children.Add(new Border{Child=topBar,HorizontalAlignment=HorizontalAlignmen
  Grid.SetColumn(currentBpm,1);main.Children.Add(currentBpm);
  Grid.SetColumn(masterMeter,1);Grid.SetRow(masterMeter,1);Grid.SetRowSpan(masterMeter,2);main.Children.Add(masterMeter);
 var title=new TextBlock{Text=Loc.T("Ui.CLASSTRACKS"),FontSize=15,FontWeight=FontWeight.SemiBold,VerticalAlignment=VerticalAlignment.Center,Margin=new(9,7)};
-    var remove=B(Loc.T("Ui.Remove"));remove.HorizontalAlignment=HorizontalAlignment.Right;remove.Margin=new(5);remove.Click+=(_,_)=>{if(playlist.SelectedIndex>=0)GuardUiAsync(()=>DeletePlaylistSongAsync(playlist.SelectedIndex),Loc.T("Ui.CouldNotRemoveTheSong"));};
+    var remove=TextButton(Loc.T("Ui.Remove"));remove.HorizontalAlignment=HorizontalAlignment.Right;remove.Margin=new(5);remove.Click+=(_,_)=>{if(playlist.SelectedIndex>=0)GuardUiAsync(()=>DeletePlaylistSongAsync(playlist.SelectedIndex),Loc.T("Ui.CouldNotRemoveTheSong"));};
  var classHeader=new Grid{ColumnDefinitions=new("*,Auto")};
  classHeader.Children.Add(title);
  Grid.SetColumn(remove,1);
@@ -366,27 +366,27 @@ var title=new TextBlock{Text=Loc.T("Ui.CLASSTRACKS"),FontSize=15,FontWeight=Font
  trackBar.Children.Add(classStop);
  var trackTransport=CreatePlaylistBottomBar(trackBar);
  Grid.SetRow(trackTransport,3);
- var pl=new Grid{RowDefinitions=new("Auto,Auto,*,Auto"),Background=new SolidColorBrush(Color.Parse("#101a22"))};
-  pl.Children.Add(classHeader);
+ var classPanel=new Grid{RowDefinitions=new("Auto,Auto,*,Auto"),Background=new SolidColorBrush(Color.Parse("#101a22"))};
+  classPanel.Children.Add(classHeader);
   var classColumns=MusicTableVisuals.ClassHeader();
   classColumns.Margin=new(6,0,6,3);
   Grid.SetRow(classColumns,1);
-  pl.Children.Add(classColumns);
+  classPanel.Children.Add(classColumns);
   var playlistHost=new Grid{RowDefinitions=new("*,Auto")};
   playlistHost.Children.Add(playlist);
   playlistHost.Children.Add(playlist.DragOverlay);
   Grid.SetRow(playlist.EndDropZone,1);
   playlistHost.Children.Add(playlist.EndDropZone);
   Grid.SetRow(playlistHost,2);
-  pl.Children.Add(playlistHost);
-pl.Children.Add(trackTransport);
+  classPanel.Children.Add(playlistHost);
+classPanel.Children.Add(trackTransport);
 var trackSplitter=new GridSplitter{Width=6,Background=new SolidColorBrush(Color.Parse("#31414c")),ResizeDirection=GridResizeDirection.Columns};
   var division=new Grid{ColumnDefinitions=new("*,6,*")};
   division.Children.Add(libraryPane);
   Grid.SetColumn(trackSplitter,1);
   division.Children.Add(trackSplitter);
-  Grid.SetColumn(pl,2);
-  division.Children.Add(pl);
+  Grid.SetColumn(classPanel,2);
+  division.Children.Add(classPanel);
   var footer=CreateUserFooter();
   var body=new Grid{RowDefinitions=new("Auto,*,Auto")};
   body.Children.Add(CreateTopHeader(menu));

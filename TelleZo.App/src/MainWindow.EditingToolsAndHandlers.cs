@@ -247,13 +247,13 @@ public sealed partial class MainWindow : Window
     private void OutDragChanged(double seconds)
     {
         if (suppressOutDrag) return;
-        var p = outDrag.Update(edits.Project, seconds, musicalSnapEnabled, timeline.SnapBeatStep);
+        var preview = outDrag.Update(edits.Project, seconds, musicalSnapEnabled, timeline.SnapBeatStep);
         // The timeline preview line and status show the snapped candidate while dragging; nothing
         // is committed until completion.
-        timeline.PreviewLine = InOutLinePreview.From(layout, p);
+        timeline.PreviewLine = InOutLinePreview.From(layout, preview);
         timeline.InvalidateVisual();
-        status.Text = Loc.T("Ui.OUTBeat0Master12MmSsFff", p.Candidate.BeatIndex,
-            p.Candidate.MasterBeatIndex, TimeSpan.FromSeconds(p.Candidate.SourceTimeSeconds));
+        status.Text = Loc.T("Ui.OUTBeat0Master12MmSsFff", preview.Candidate.BeatIndex,
+            preview.Candidate.MasterBeatIndex, TimeSpan.FromSeconds(preview.Candidate.SourceTimeSeconds));
     }
     private void OutDragCanceled()
     {
@@ -312,12 +312,12 @@ public sealed partial class MainWindow : Window
     private void InDragChanged(double seconds)
     {
         if (suppressInDrag) return;
-        var p = inDrag.Update(inEdits.Project, seconds, musicalSnapEnabled, timeline.SnapBeatStep);
-        timeline.PreviewLine = InOutLinePreview.From(layout, p);
+        var preview = inDrag.Update(inEdits.Project, seconds, musicalSnapEnabled, timeline.SnapBeatStep);
+        timeline.PreviewLine = InOutLinePreview.From(layout, preview);
         timeline.InvalidateVisual();
         status.Text = Loc.T("Ui.INBeat0Master12MmSsFffFixedTransition30000S",
-            p.Candidate.BeatIndex, p.Candidate.MasterBeatIndex,
-            TimeSpan.FromSeconds(p.Candidate.SourceTimeSeconds), p.FixedTransitionSeconds);
+            preview.Candidate.BeatIndex, preview.Candidate.MasterBeatIndex,
+            TimeSpan.FromSeconds(preview.Candidate.SourceTimeSeconds), preview.FixedTransitionSeconds);
     }
     private void InDragCanceled()
     {

@@ -242,14 +242,14 @@ public sealed partial class MainWindow : Window
             point.Kind==TempoPointKind.Custom?()=>DeleteTempoPointAsync(point):null);
         if(bpm is null)return;
         var before=edits.Project;
-        var playlist=before.Playlist.Songs.Select(song=>{
+        var songs=before.Playlist.Songs.Select(song=>{
             if(song.InstanceId!=point.SongInstanceId)return song;
             if(point.Kind==TempoPointKind.In)return song with{InBpm=bpm};
             if(point.Kind==TempoPointKind.Out)return song with{OutBpm=bpm};
             return song with{TempoAutomation=song.TempoAutomation
                 .Select(p=>p.Id!=point.PointId?p:p with{Bpm=bpm.Value}).ToArray()};
         }).ToArray();
-        SynchronizeTempoProject(before with{Version=ProjectVersion.V8,Playlist=before.Playlist with{Songs=playlist}});
+        SynchronizeTempoProject(before with{Version=ProjectVersion.V8,Playlist=before.Playlist with{Songs=songs}});
         await RebuildTempoPreviewAsync(point.ProjectSeconds);
     }
 
@@ -262,12 +262,12 @@ public sealed partial class MainWindow : Window
         // and out 200, a click at 90 s is stored at source time 10.
         var source=Math.Clamp(projectSeconds-song.StartSeconds,song.InSeconds-song.StartSeconds,song.OutSeconds-song.StartSeconds);
         var before=edits.Project;
-        var playlist=before.Playlist.Songs.Select(item=>{
+        var songs=before.Playlist.Songs.Select(item=>{
             if(item.InstanceId!=songId)return item;
             var points=item.TempoAutomation.Append(new TempoAutomationPoint(Guid.NewGuid(),source,bpm.Value))
                 .OrderBy(p=>p.SourceTimeSeconds).ToArray();
             return item with{TempoAutomation=points};
-        }).ToArray();SynchronizeTempoProject(before with{Version=ProjectVersion.V8,Playlist=before.Playlist with{Songs=playlist}});
+        }).ToArray();SynchronizeTempoProject(before with{Version=ProjectVersion.V8,Playlist=before.Playlist with{Songs=songs}});
         await RebuildTempoPreviewAsync(projectSeconds);
     }
 
@@ -275,9 +275,9 @@ public sealed partial class MainWindow : Window
     {
         if(point.Kind!=TempoPointKind.Custom)return;
         var before=edits.Project;
-        var playlist=before.Playlist.Songs.Select(song=>song.InstanceId!=point.SongInstanceId?song:song with{
+        var songs=before.Playlist.Songs.Select(song=>song.InstanceId!=point.SongInstanceId?song:song with{
             TempoAutomation=song.TempoAutomation.Where(p=>p.Id!=point.PointId).ToArray()}).ToArray();
-        SynchronizeTempoProject(before with{Version=ProjectVersion.V8,Playlist=before.Playlist with{Songs=playlist}});
+        SynchronizeTempoProject(before with{Version=ProjectVersion.V8,Playlist=before.Playlist with{Songs=songs}});
         await RebuildTempoPreviewAsync(point.ProjectSeconds);
     }
 

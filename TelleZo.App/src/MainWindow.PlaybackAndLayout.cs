@@ -48,7 +48,7 @@ public sealed partial class MainWindow: Window
         UpdateStatus();
     }
 
-    private static Button B(string text)
+    private static Button TextButton(string text)
     {
         return new Button { Content = text };
     }
@@ -58,7 +58,7 @@ public sealed partial class MainWindow: Window
         return project.Playlist.Songs.Select((song, index) =>
         {
             var track = library.FindByPath(song.SourceReference);
-            var title = track?.DisplayTitle is { } title2 && title2 != "-" ? title2 : Path.GetFileNameWithoutExtension(song.SourceReference);
+            var title = track?.DisplayTitle is { } displayTitle && displayTitle != "-" ? displayTitle : Path.GetFileNameWithoutExtension(song.SourceReference);
             return MusicTableVisuals.ClassRow(
                 song.InstanceId,
                 index + 1,
@@ -142,32 +142,30 @@ private void PreviewSelected()
 
                 try
                 {
-                    var (extracted, sourceSeconds)
+                    var (values, sourceSeconds)
                         = NativeWaveformExtractor.ExtractDetailed(
                             s.SourceReference);
-
-                    var v = extracted;
 
                     // Peaks are normalised to the loudest value; the 0.0001 floor keeps an
                     // all-silent file from dividing by zero. A maximum of 0.5 turns 0.25 into 0.5.
                     var maximum =
                         Math.Max(
                             0.0001f,
-                            v.Max());
+                            values.Max());
 
                     for (var index = 0;
-                        index < v.Length;
+                        index < values.Length;
                         index++)
-                        v[index] =
+                        values[index] =
                             Math.Clamp(
-                                v[index] / maximum,
+                                values[index] / maximum,
                                 0f,
                                 1f);
 
                     return new WaveformPeaks(
-                        v,
+                        values,
                         stopwatch.Elapsed.TotalMilliseconds,
-                        (long)v.Length *
+                        (long)values.Length *
                             sizeof(float),
                         sourceSeconds);
                 }
@@ -417,14 +415,14 @@ private void PreviewSelected()
             volumeEdits.Synchronize(project);
         var transitionId = layout.SelectedTransitionId;
         var songId = layout.SelectedSongInstanceId;
-        var shared = layout;
+        var previous = layout;
         // The old layout is unsubscribed before being replaced so it cannot keep raising viewport
         // events after it is discarded.
-        shared.ViewportChanged -= OnViewportChanged;
+        previous.ViewportChanged -= OnViewportChanged;
         layout = new TimelineLayout(project, 1600, waveformCache);
         // Zoom and scroll carry over from the previous layout so a rebuild does not jump the view.
-        layout.SetZoom(shared.Zoom, Math.Max(100, timeline.Bounds.Width));
-        layout.SetScroll(shared.ScrollSeconds, Math.Max(100, timeline.Bounds.Width));
+        layout.SetZoom(previous.Zoom, Math.Max(100, timeline.Bounds.Width));
+        layout.SetScroll(previous.ScrollSeconds, Math.Max(100, timeline.Bounds.Width));
         navigator.Layout = layout;
         layout.ViewportChanged += OnViewportChanged;
 

@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         // a localized message and no partial WAV is written.
         if(source.Any(p=>!File.Exists(p)))throw new FileNotFoundException(Loc.T("Ui.AnOriginalTrackWasNotFoundRestoreTheFileBeforeExporting"));
         double[] bpm=project.Playlist.Songs.Select(s=>s.OriginalBpm).ToArray();
-        ulong[] mix=project.Playlist.Transitions.Select(t=>Frames(t.PlacementSeconds)).ToArray();
+        ulong[] placements=project.Playlist.Transitions.Select(t=>Frames(t.PlacementSeconds)).ToArray();
         // Each offset is in 48 kHz samples, measured from 480/BPM seconds before the IN point,
         // which is 8 beats at the track's own tempo. At 120 BPM that is 4 s, so an IN at 30 s
         // gives (30-4)*48000 = 1,248,000. Transition i's incoming track is Songs[i+1], so
@@ -53,10 +53,10 @@ public sealed partial class MainWindow : Window
         var state=new TimelineLayout(project);
         // Each transition gets 33 timeline instants, one per beat from 0 through 32 inclusive,
         // taken from its gain envelope. That covers a 32-beat window including both end points.
-        var mask=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(i=>(IReadOnlyList<ulong>)Enumerable.Range(0,33).Select(beat=>Frames(TimelineTransitionGain.Envelope(state,i).TimeAtBeat(beat))).ToArray()).ToArray();
+        var frames=Enumerable.Range(0,project.Playlist.Transitions.Count).Select(i=>(IReadOnlyList<ulong>)Enumerable.Range(0,33).Select(beat=>Frames(TimelineTransitionGain.Envelope(state,i).TimeAtBeat(beat))).ToArray()).ToArray();
         // Side is flattened to 1 for Out and 0 for any other side. Points keep the index of the
         // transition that owns them, so the renderer can regroup them.
-        var mixes=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Outgoing?1:0,p.RelativeBeat,p.Gain))).ToArray();
+        var volumePoints=project.Playlist.Transitions.SelectMany((t,i)=>t.VolumeEnvelope.Points.Select(p=>new NativePlaylistRenderer.TransitionVolumePoint(i,p.Side==TransitionVolumeSide.Outgoing?1:0,p.RelativeBeat,p.Gain))).ToArray();
         var grids=project.Playlist.Songs.Select(s=>(IReadOnlyList<double>)s.BeatGrid.Beats.Select(b=>b.SourceTime.TotalSeconds).ToArray()).ToArray();
         int[] incoming=project.Playlist.Transitions.Select(t=>t.In.Current.BeatIndex).ToArray();
         int[] outgoing=project.Playlist.Transitions.Select(t=>t.Out.Current.BeatIndex).ToArray();
@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
         using var scratch=new ExportScratchDirectory();
         // The continuous-volume flag is only set when segments exist, so ContinuousVolume alone
         // never enables it. The planned-out arguments are null when no outgoing plan is set.
-        NativePlaylistRenderer.Render(source,bpm,mix,output,scratch.DirectoryPath,inOffset,outOffset,volume,curve,mask,mixes,grids,incoming,outgoing,null,0,NativeSegments(project),project.AudioPremierEnabled,progress,token,null,project.ContinuousVolume&&project.Segments is not null,state.PlannedOutVolume?.Native,state.PlannedOutVolume?.Envelope.Points.Select(p=>(p.RelativeBeat,p.Gain)).ToArray());
+        NativePlaylistRenderer.Render(source,bpm,placements,output,scratch.DirectoryPath,inOffset,outOffset,volume,curve,frames,volumePoints,grids,incoming,outgoing,null,0,NativeSegments(project),project.AudioPremierEnabled,progress,token,null,project.ContinuousVolume&&project.Segments is not null,state.PlannedOutVolume?.Native,state.PlannedOutVolume?.Envelope.Points.Select(p=>(p.RelativeBeat,p.Gain)).ToArray());
         // Checked again after rendering so a cancel that arrives during the native call still
         // surfaces as an exception to the caller.
         token.ThrowIfCancellationRequested();
@@ -158,8 +158,8 @@ public sealed partial class MainWindow : Window
     {
         if(!CanEdit() || layout.SelectedTransitionId is not { } id)return;
         var before=edits.Project;
-        var t=before.Playlist.Transitions.First(t=>t.Id==id);
-        var (after,_)=incoming?TransitionEditing.MoveInToExactTarget(before,id,t.In.Auto):TransitionEditing.MoveOutToExactTarget(before,id,t.Out.Auto);
+        var transition=before.Playlist.Transitions.First(t=>t.Id==id);
+        var (after,_)=incoming?TransitionEditing.MoveInToExactTarget(before,id,transition.In.Auto):TransitionEditing.MoveOutToExactTarget(before,id,transition.Out.Auto);
         // loadingPreview stays set while the realtime publish runs. The finally block resets it
         // even if publishing throws.
         loadingPreview=true;
@@ -209,14 +209,14 @@ public sealed partial class MainWindow : Window
             // There are three layouts. At 1500 px and up, transport and export split one row
             // evenly. From 980 px, the export group stretches beside the transport. Below that, it
             // wraps to a second row.
-            bool two=width>=1500,one=two||width>=980;
-            shell.ColumnDefinitions=two?new("*,*"):new("Auto,*");
-            shell.RowDefinitions=one?new("Auto"):new("Auto,Auto");
+            bool splitEvenly=width>=1500,singleRow=splitEvenly||width>=980;
+            shell.ColumnDefinitions=splitEvenly?new("*,*"):new("Auto,*");
+            shell.RowDefinitions=singleRow?new("Auto"):new("Auto,Auto");
             Grid.SetRow(transport,0);Grid.SetColumn(transport,0);
-            if(two){Grid.SetColumn(group,1);Grid.SetRow(group,0);group.HorizontalAlignment=HorizontalAlignment.Right;}
-            else if(one){Grid.SetColumn(group,1);Grid.SetRow(group,0);group.HorizontalAlignment=HorizontalAlignment.Stretch;}
+            if(splitEvenly){Grid.SetColumn(group,1);Grid.SetRow(group,0);group.HorizontalAlignment=HorizontalAlignment.Right;}
+            else if(singleRow){Grid.SetColumn(group,1);Grid.SetRow(group,0);group.HorizontalAlignment=HorizontalAlignment.Stretch;}
             else {Grid.SetColumn(group,0);Grid.SetRow(group,1);group.HorizontalAlignment=HorizontalAlignment.Stretch;}
-            group.Margin=new Thickness(one ? 0 : 10,two ? 0 : 6,two ? 10 : 0,0);
+            group.Margin=new Thickness(singleRow ? 0 : 10,splitEvenly ? 0 : 6,splitEvenly ? 10 : 0,0);
         }
         // The layout starts in its narrowest form until the first SizeChanged reports a real
         // width.
