@@ -577,7 +577,7 @@ private void PreviewSelected()
             Header = Loc.T("Ui.WaveformAppearance"),
             ItemsSource = new[]
             {
-                (MenuItem)(dark = new MenuItem
+                (dark = new MenuItem
                 {
                     Name = "WaveformDark",
                     Header = Loc.T("Ui.WaveformDark"),
@@ -585,7 +585,7 @@ private void PreviewSelected()
                     GroupName = "WaveformAppearance",
                     IsChecked = !timeline.LightWaveforms
                 }),
-                (MenuItem)(light = new MenuItem
+                (light = new MenuItem
                 {
                     Name = "WaveformLight",
                     Header = Loc.T("Ui.WaveformLight"),
