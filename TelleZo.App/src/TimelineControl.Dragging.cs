@@ -187,7 +187,7 @@ public sealed partial class TimelineControl : Control
         // always be chosen.
         var tuple = MusicalSnapService.Resolve(song.Song.BeatGrid, raw, raw < limit && MusicalSnapEnabled, 0.65, SnapBeatStep);
         var projected = mapping.ProjectTime(tuple.SourceTimeSeconds);
-        TelleZo.Core.PremierProject playlist;
+        PremierProject playlist;
         // A selection the planner rejects leaves the previous candidate and preview unchanged.
         try { playlist = SongOutPlanning.Select(Layout.Project, song.Song.InstanceId, tuple, projected); }
         catch (InvalidOperationException) { return; }

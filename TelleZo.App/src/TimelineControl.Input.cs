@@ -107,7 +107,7 @@ public sealed partial class TimelineControl : Control
             {
                 var delete = new MenuItem { Header = Loc.T("Ui.DeleteVolumePoint") };
                 delete.Click += (_, _) => TransitionVolumePointDeleteRequested?.Invoke(transitionPoint.TransitionId, transitionPoint.PointId);
-                (WithRangePaste(new ContextMenu { ItemsSource = new[] { delete } })).Open(this);
+                WithRangePaste(new ContextMenu { ItemsSource = new[] { delete } }).Open(this);
             }
             else if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
             {
@@ -139,7 +139,7 @@ public sealed partial class TimelineControl : Control
             {
                 var delete = new MenuItem { Header = Loc.T("Ui.DeleteVolumePoint") };
                 delete.Click += (_, _) => VolumePointDeleteRequested?.Invoke(manualPoint.Song.Song.InstanceId, manualPoint.Point.Id);
-                (WithRangePaste(new ContextMenu { ItemsSource = new[] { delete } })).Open(this);
+                WithRangePaste(new ContextMenu { ItemsSource = new[] { delete } }).Open(this);
             }
             else if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
             {

@@ -11,8 +11,8 @@ using Avalonia.Layout;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using TelleZo.App;
 using TelleZo.Core;
+using TelleZo.Localization;
 
 namespace TelleZo.App;
 
@@ -31,7 +31,7 @@ public sealed partial class TimelineControl : Control
         LabelDraft = label;
         labelZone = new ZoneNumericUpDown {
             Name = "LabelZone", Minimum = 1, Maximum = 6, Increment = 0.1M,
-            NumberFormat = Localization.Loc.Culture.NumberFormat, ParsingNumberStyle = NumberStyles.AllowDecimalPoint,
+            NumberFormat = Loc.Culture.NumberFormat, ParsingNumberStyle = NumberStyles.AllowDecimalPoint,
             FormatString = "0.##",
             Value = decimal.TryParse(label.Zone, NumberStyles.Number, CultureInfo.InvariantCulture, out var zone) ? zone : 1,
             MinHeight = 28
@@ -88,7 +88,7 @@ public sealed partial class TimelineControl : Control
             };
             var item = new TextBlock
             {
-                Text = Localization.Loc.T(title),
+                Text = Loc.T(title),
                 Foreground = Brushes.WhiteSmoke,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -106,11 +106,11 @@ public sealed partial class TimelineControl : Control
         panel.Children.Add(Caption("Ui.Method", methodRow));
         labelError = new TextBlock { Foreground = Brushes.OrangeRed, FontSize = 11, IsVisible = false };
         panel.Children.Add(labelError);
-        var save = new Button { Name = "LabelSave", Content = Localization.Loc.T("Ui.Save"), Foreground = Brushes.WhiteSmoke, Background = new SolidColorBrush(Color.Parse("#31414c")), HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(10, 3) };
+        var save = new Button { Name = "LabelSave", Content = Loc.T("Ui.Save"), Foreground = Brushes.WhiteSmoke, Background = new SolidColorBrush(Color.Parse("#31414c")), HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(10, 3) };
         save.Click += (_, _) => SaveLabelInputs();
         panel.Children.Add(save);
         panel.AddHandler(KeyDownEvent, (_, e) => {
-            if (e.Key == Key.Enter && (e.KeyModifiers & global::Avalonia.Input.KeyModifiers.Meta) != 0) {
+            if (e.Key == Key.Enter && (e.KeyModifiers & KeyModifiers.Meta) != 0) {
                 SaveLabelInputs(); e.Handled = true;
             } else if (e.Key == Key.Escape) { CancelLabelEdit(); e.Handled = true; }
         }, RoutingStrategies.Tunnel);
@@ -204,7 +204,7 @@ public sealed partial class TimelineControl : Control
             labelPopupCleanup?.Invoke();
             Focus(NavigationMethod.Unspecified);
         }
-        labelPopup.Closed += new EventHandler<EventArgs>(HasTimelineDestroyedLinuxPopup);
+        labelPopup.Closed += HasTimelineDestroyedLinuxPopup;
         PositionLabelPopup();
         labelPopup.IsOpen = true;
         // Posted at Input priority so focus moves after the popup has opened and joined the visual
@@ -225,9 +225,9 @@ public sealed partial class TimelineControl : Control
         if (LabelDraft is null || labelTime is null || labelTempo is null) return;
         var m = LabelEditing.Derive(Layout!.Project, LabelDraft);
         var seconds = Math.Round(m.ProjectSeconds, 3);
-        labelTime.Text = Localization.Loc.T("Ui.Time000100", (int)(seconds / 60), (int)(seconds % 60));
-        labelTempo.Text = "BPM  " + m.Bpm.ToString("0.0", Localization.Loc.Culture) +
-            "     RPM  " + (m.Rpm?.ToString("0.#", Localization.Loc.Culture) ?? "—");
+        labelTime.Text = Loc.T("Ui.Time000100", (int)(seconds / 60), (int)(seconds % 60));
+        labelTempo.Text = "BPM  " + m.Bpm.ToString("0.0", Loc.Culture) +
+            "     RPM  " + (m.Rpm?.ToString("0.#", Loc.Culture) ?? "—");
     }
     private void SaveLabelInputs()
     {
@@ -236,7 +236,7 @@ public sealed partial class TimelineControl : Control
         bool valid = decimal.TryParse(labelZone?.Text?.Replace(',', '.'), NumberStyles.AllowDecimalPoint,
             CultureInfo.InvariantCulture, out var zone) && zone >= 1 && zone <= 6;
         if (valid == false || labelLoad?.SelectedItem is not LabelOption load) {
-            if (labelError is { } e) { e.Text = Localization.Loc.T("Ui.EnterAZoneFrom1To6AndALoad"); e.IsVisible = true; }
+            if (labelError is { } e) { e.Text = Loc.T("Ui.EnterAZoneFrom1To6AndALoad"); e.IsVisible = true; }
             return;
         }
         var method = LocalizedLabels.Methods.FirstOrDefault(o => o.Id == labelMethodPreset);
@@ -309,17 +309,17 @@ public sealed partial class TimelineControl : Control
     private void AddLoopMenu(List<MenuItem> items)
     {
         var repeat = new MenuItem {
-            Header = Localization.Loc.T("Ui.RepeatSegment"),
+            Header = Loc.T("Ui.RepeatSegment"),
             ItemsSource = new[]{1,2,4}.Select(count => {
                 var item = new MenuItem {
-                    Header = $"+{count} {(count == 1 ? Localization.Loc.T("Ui.Repeat_90078D") : Localization.Loc.T("Ui.Repeats"))}"
+                    Header = $"+{count} {(count == 1 ? Loc.T("Ui.Repeat_90078D") : Loc.T("Ui.Repeats"))}"
                 };
                 item.Click += (_, _) => RepeatSelected(count);
                 return item;
             }).ToArray()
         };
         var extend = new MenuItem {
-            Header = Localization.Loc.T("Ui.ExtendWithLoop")
+            Header = Loc.T("Ui.ExtendWithLoop")
         };
         extend.Click += (_, _) => EnableLoopExtension();
         items.Add(repeat);
@@ -327,23 +327,23 @@ public sealed partial class TimelineControl : Control
     }
     public void RepeatSelected(int additionalCopies)
     {
-        SegmentActionName = Localization.Loc.T("Ui.RepeatSegment01", additionalCopies,
-                additionalCopies == 1 ? Localization.Loc.T("Ui.Time") : Localization.Loc.T("Ui.Times"));
+        SegmentActionName = Loc.T("Ui.RepeatSegment01", additionalCopies,
+                additionalCopies == 1 ? Loc.T("Ui.Time") : Loc.T("Ui.Times"));
         if (SelectedRange is not { } range || range.EndQn - range.StartQn < 1e-7) return;
         CancelLoopExtension();
         try {
-            SegmentEditRequested?.Invoke(TelleZo.Core.SongSegmentEditing.Repeat(EditProject, range, additionalCopies) with { Before = Layout!.Project }); }
-        catch (Exception e) when (e is ArgumentException or InvalidOperationException) { RangeStatus?.Invoke(Localization.Loc.Error(e)); }
+            SegmentEditRequested?.Invoke(SongSegmentEditing.Repeat(EditProject, range, additionalCopies) with { Before = Layout!.Project }); }
+        catch (Exception e) when (e is ArgumentException or InvalidOperationException) { RangeStatus?.Invoke(Loc.Error(e)); }
     }
     public void EnableLoopExtension()
     {
         if (SelectedRange is not { } range || range.EndQn - range.StartQn < 1e-7) return;
         CancelLoopExtension();
-        var clip = TelleZo.Core.SongSegmentEditing.Copy(EditProject, range);
+        var clip = SongSegmentEditing.Copy(EditProject, range);
         // Disjoint selections can have equal bounds while naming several different source
         // families. The part list is copyable only when its total duration is contiguous.
         if (Math.Abs(clip.Parts.Sum(p => p.DurationQn()) - (range.EndQn - range.StartQn)) > 1e-6) {
-            RangeStatus?.Invoke(Localization.Loc.T("Ui.SelectAContinuousSegmentFromTheSameTrack"));
+            RangeStatus?.Invoke(Loc.T("Ui.SelectAContinuousSegmentFromTheSameTrack"));
             return;
         }
         (loopRange, loopReference, loopLayout) = (range, clip, Layout);
@@ -354,7 +354,7 @@ public sealed partial class TimelineControl : Control
         // Reserves room for four loop lengths past the range, so the handle can be dragged beyond
         // the right edge. Example: range end 12 with length 4 gives a preview end at beat 28.
         Layout.SetPreviewEnd(Layout.Clock.TimeAtBeat(range.EndQn + 4 * LoopLength));
-        RangeStatus?.Invoke(Localization.Loc.T("Ui.DragTheHandleToAddCompleteRepeatsEscCancels"));
+        RangeStatus?.Invoke(Loc.T("Ui.DragTheHandleToAddCompleteRepeatsEscCancels"));
         Focus();
         InvalidateVisual();
     }
@@ -423,8 +423,8 @@ public sealed partial class TimelineControl : Control
         // The 1e-7 lets a candidate that snaps exactly onto a copy boundary count as a full copy.
         // The count is kept between 0 and the per-drag limit.
         LoopPreviewCopies = (int)Math.Clamp(Math.Floor((candidate - range.EndQn + 1e-7) / LoopLength), 0, MaximumDragLoopCopies);
-        RangeStatus?.Invoke(Localization.Loc.T("Ui.Preview0Repeats10Beats", LoopPreviewCopies, LoopPreviewCopies * LoopLength) +
-            (LoopPreviewCopies == MaximumDragLoopCopies ? Localization.Loc.T("Ui.LimitPerDrag0", MaximumDragLoopCopies) : ""));
+        RangeStatus?.Invoke(Loc.T("Ui.Preview0Repeats10Beats", LoopPreviewCopies, LoopPreviewCopies * LoopLength) +
+            (LoopPreviewCopies == MaximumDragLoopCopies ? Loc.T("Ui.LimitPerDrag0", MaximumDragLoopCopies) : ""));
         InvalidateVisual();
         return true;
     }

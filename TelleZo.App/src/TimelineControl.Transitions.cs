@@ -27,7 +27,7 @@ public sealed partial class TimelineControl
         return VolumeEditing.ClampPointTime(points, p => p.Item2 == target, p => p.Item1, requested);
     }
 
-    private VolumeLine? HitVolumeSegment(Avalonia.Point pointer)
+    private VolumeLine? HitVolumeSegment(Point pointer)
     {
         var time = Layout.XToTime(pointer.X, Bounds.Width);
         // Layout.VolumeSong can map several visible songs to the same instance and start, so
@@ -78,7 +78,7 @@ public sealed partial class TimelineControl
         return null;
     }
 
-    private bool BeginVolumeSegment(Avalonia.Point pointer, IPointer device)
+    private bool BeginVolumeSegment(Point pointer, IPointer device)
     {
         var line = HitVolumeSegment(pointer);
         if (line is null) return false;
@@ -113,7 +113,7 @@ public sealed partial class TimelineControl
         return true;
     }
 
-    private bool MoveFinalVolume(Avalonia.Point pointer)
+    private bool MoveFinalVolume(Point pointer)
     {
         if (finalVolumeDrag is not { } drag || Layout.PlannedOutVolume is not { } final) return false;
         // Until the pointer has moved at least 2 pixels from the press, an unchanged edit stays
@@ -157,7 +157,7 @@ public sealed partial class TimelineControl
         return true;
     }
 
-    private bool CompleteFinalVolume(Avalonia.Point pointer)
+    private bool CompleteFinalVolume(Point pointer)
     {
         if (finalVolumeDrag is null) return false;
         // The last move is applied first so the commit reflects the release position.
@@ -183,7 +183,7 @@ public sealed partial class TimelineControl
         InvalidateVisual();
     }
 
-    private bool BeginMaskedVolume(TimelineTransitionVolumePoint hit, Avalonia.Point pointer,
+    private bool BeginMaskedVolume(TimelineTransitionVolumePoint hit, Point pointer,
         IPointer device)
     {
         var index = hit.SongIndex;
@@ -245,7 +245,7 @@ public sealed partial class TimelineControl
         return true;
     }
 
-    private bool MoveMaskedVolume(Avalonia.Point pointer)
+    private bool MoveMaskedVolume(Point pointer)
     {
         if (maskedVolumeDrag is not { } drag) return false;
         if (ReferenceEquals(drag.Commit.Before, drag.Commit.After) &&
@@ -285,7 +285,7 @@ public sealed partial class TimelineControl
         return true;
     }
 
-    private bool CompleteMaskedVolume(Avalonia.Point pointer)
+    private bool CompleteMaskedVolume(Point pointer)
     {
         if (maskedVolumeDrag is null) return false;
         MoveMaskedVolume(pointer);

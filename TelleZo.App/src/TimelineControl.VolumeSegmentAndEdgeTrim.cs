@@ -69,7 +69,7 @@ public sealed partial class TimelineControl : Control
             TimelineTransitionVolumeCurve.PointsForSong(Layout,index)
                 .Select(p=>p.ProjectSeconds))
             .Concat(Layout.PlannedOutVolume?.SongIndex==index
-                ?FinalVolumeHandles(Layout,Layout,base.Bounds.Width).Select(h=>h.Time)
+                ?FinalVolumeHandles(Layout,Layout,Bounds.Width).Select(h=>h.Time)
                 :[]);
         // Each manual, transition or final-fade point inside the segment gets a matching envelope
         // point first. This lets the segment scale every point between its ends, not just the
@@ -114,18 +114,18 @@ public sealed partial class TimelineControl : Control
         // Dragging upward raises gain. The pixel distance is divided by the line's amplitude, so
         // dragging by one full amplitude changes gain by 1.0.
         var delta=(drag.Press.Y-pointer.Y)/drag.Line.Amplitude;
-        var left=TelleZo.Core.VolumeSegmentEditing.Gain(drag.Prepared,drag.Line.Left);
-        var right=TelleZo.Core.VolumeSegmentEditing.Gain(drag.Prepared,drag.Line.Right);
+        var left=VolumeSegmentEditing.Gain(drag.Prepared,drag.Line.Left);
+        var right=VolumeSegmentEditing.Gain(drag.Prepared,drag.Line.Right);
         // When both ends have gain, the segment is scaled so the left end moves by delta while
         // keeping its ratio to the right end. A zero end cannot be scaled, so it is shifted
         // instead.
         var commit=left>0&&right>0
-            ?TelleZo.Core.VolumeSegmentEditing.Scale(drag.Prepared,drag.Line.Left,drag.Line.Right,
+            ?VolumeSegmentEditing.Scale(drag.Prepared,drag.Line.Left,drag.Line.Right,
                 Math.Max(0,left+delta)/left)
             :drag.Line.Left==drag.Line.Right
-                ?TelleZo.Core.VolumeSegmentEditing.MoveContinuation(drag.Prepared,
+                ?VolumeSegmentEditing.MoveContinuation(drag.Prepared,
                     drag.Line.Left,delta)
-                :TelleZo.Core.VolumeSegmentEditing.Move(drag.Prepared,
+                :VolumeSegmentEditing.Move(drag.Prepared,
                     drag.Line.Left,drag.Line.Right,delta);
         if(drag.Combined)
         {
@@ -153,19 +153,19 @@ public sealed partial class TimelineControl : Control
             // New combined gains are turned back into stored deltas by dividing by the factor. For
             // example, factor 0.5 and target 0.4 give stored 0.8, which minus the old stored gain
             // is the delta.
-            var next=TelleZo.Core.VolumeSegmentEditing.MoveContinuation(drag.Prepared,
+            var next=VolumeSegmentEditing.MoveContinuation(drag.Prepared,
                 drag.Line.Left,nextLeft/drag.LeftFactor-left).After;
             if(drag.Line.Right!=drag.Line.Left)
-                next=TelleZo.Core.VolumeSegmentEditing.MoveContinuation(next,
+                next=VolumeSegmentEditing.MoveContinuation(next,
                     drag.Line.Right,nextRight/drag.RightFactor-right).After;
             commit=new(drag.Prepared,next);
         }
-        var next2=TelleZo.Core.VolumeSegmentEditing.Gain(commit.After,drag.Line.Left);
+        var next2=VolumeSegmentEditing.Gain(commit.After,drag.Line.Left);
         // When the left gain is unchanged, redrawing and rebuilding projections is skipped.
         if(next2==drag.Gain)return true;
         // If editing returned the prepared project unchanged, Before is reported for both sides.
         // That way completion sees equal references and emits no edit.
-        var visibleCommit=new TelleZo.Core.VolumeEditCommit(drag.Before,
+        var visibleCommit=new VolumeEditCommit(drag.Before,
             ReferenceEquals(commit.After,drag.Prepared)?drag.Before:commit.After);
         volumeSegmentDrag=drag with{Commit=visibleCommit,Gain=next2};
         if(drag.Combined)volumeSegmentPreview=new TimelineLayout(visibleCommit.After,1);
@@ -182,7 +182,7 @@ public sealed partial class TimelineControl : Control
         Dictionary<VolumePointId,double> automation=[];
         foreach(var target in new[]{drag.Line.Left,drag.Line.Right})
         {
-            var value=TelleZo.Core.VolumeSegmentEditing.Gain(commit.After,target);
+            var value=VolumeSegmentEditing.Gain(commit.After,target);
             if(target.ManualPointId is {} id)manual[id]=value;
             else automation[target.TransitionPointId!.Value]=value;
         }
@@ -269,7 +269,7 @@ public sealed partial class TimelineControl : Control
         if(HitSongEdge(pointer) is not {} hit)return false;
         var project=EditProject!;
         var edit=new SongEdgeTrim(project,hit.Song.Song.InstanceId,hit.Start,hit.Song.Waveform.SourceDurationSeconds!.Value);
-        var raw=TelleZo.Core.SongSegmentEditing.StoredState(project).Segments.Where(s=>s.Reference.Source.InstanceId==hit.Song.Song.InstanceId).OrderBy(s=>s.StartProjectQn).ToArray();
+        var raw=SongSegmentEditing.StoredState(project).Segments.Where(s=>s.Reference.Source.InstanceId==hit.Song.Song.InstanceId).OrderBy(s=>s.StartProjectQn).ToArray();
         var basis=Layout!.Songs.Single(s=>s.Song.InstanceId==hit.Song.Song.InstanceId);
         var material=raw.Select((part,i)=>{
             var mapping=part.Mapping(Layout.Clock);

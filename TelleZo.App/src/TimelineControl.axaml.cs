@@ -58,7 +58,7 @@ public sealed partial class TimelineControl:Control
   // The curve is sampled only at breakpoint times and joined by straight segments, so every time
   // where gain changes slope must be in the set; non-finite times are dropped and duplicates
   // merged before sorting.
-  var grid=set.Where(double.IsFinite).Distinct().Order().Select(t=>(x:(double)coordinates.TimeToX(t,width),p:TimelineVolumeCurve.GainAt(automation,TimelineVisualMetrics.SourceTimeAtProjectTime(song,t),song.DurationSeconds)*TimelineTransitionGain.AutomaticGain(layout,songIndex,t,transitionVolumeProjection,sampleInOutPreview))).ToArray();
+  var grid=set.Where(double.IsFinite).Distinct().Order().Select(t=>(x:coordinates.TimeToX(t,width),p:TimelineVolumeCurve.GainAt(automation,TimelineVisualMetrics.SourceTimeAtProjectTime(song,t),song.DurationSeconds)*TimelineTransitionGain.AutomaticGain(layout,songIndex,t,transitionVolumeProjection,sampleInOutPreview))).ToArray();
   var pen=new Pen(new SolidColorBrush(LightWaveforms?Color.Parse("#0875b4"):Color.FromArgb(220,39,155,218),1),1.35);
   // Consecutive samples are joined by straight lines at their curve height.
   void LineSegments(DrawingContext target,IEnumerable<(double x,double p)> samples,IPen stroke)
