@@ -65,10 +65,10 @@ public sealed partial class TimelineControl : Control
         if (transitionVolumeProjection is not null)
         {
             var transitionIndex = Layout.Transitions.ToList().FindIndex(item => item.Transition.Id == transitionVolumeProjection.TransitionId);
-            var point2 = Layout.Transitions[transitionIndex].Transition.VolumeEnvelope.Points.First(point => point.Id == transitionVolumeProjection.PointId);
+            var envelopePoint = Layout.Transitions[transitionIndex].Transition.VolumeEnvelope.Points.First(point => point.Id == transitionVolumeProjection.PointId);
             // Out points belong to the outgoing song at the transition's own index, in points to
             // the following song at index + 1.
-            var songIndex = point2.Side == TransitionVolumeSide.Outgoing ? transitionIndex : transitionIndex + 1;
+            var songIndex = envelopePoint.Side == TransitionVolumeSide.Outgoing ? transitionIndex : transitionIndex + 1;
             var song = Layout.Songs[songIndex];
             var laneHeight = LaneHeight(song.Lane);
             var baselineY = LaneTop(song.Lane) + laneHeight - 22;
@@ -77,7 +77,7 @@ public sealed partial class TimelineControl : Control
             // The beat is snapped first, then clamped by the transition's own point rules, then
             // clamped again in time against the song's other volume points.
             var relativeBeat = VolumeEditing.ClampTransitionPointBeat(
-                Layout.Project, transitionVolumeProjection.TransitionId, point2,
+                Layout.Project, transitionVolumeProjection.TransitionId, envelopePoint,
                 MusicalSnapService.SnapTransitionBeat(
                 envelope.BeatAtTime(time),
                 VolumeSnapEnabled,
@@ -92,7 +92,7 @@ public sealed partial class TimelineControl : Control
             var clampedTime = envelope.TimeAtBeat(relativeBeat);
             // Companion gain combines the song's manual curve with the other side of the
             // transition, floored at 0.05 like the manual case.
-            var companionGain = Math.Max(.05, TimelineVolumeCurve.GainAt(song.Song.VolumeAutomation, TimelineVisualMetrics.SourceTimeAtProjectTime(song, clampedTime), song.DurationSeconds) * TimelineTransitionGain.CompanionGain(Layout, songIndex, point2.Side, clampedTime));
+            var companionGain = Math.Max(.05, TimelineVolumeCurve.GainAt(song.Song.VolumeAutomation, TimelineVisualMetrics.SourceTimeAtProjectTime(song, clampedTime), song.DurationSeconds) * TimelineTransitionGain.CompanionGain(Layout, songIndex, envelopePoint.Side, clampedTime));
             var gain = Math.Clamp((baselineY - point.Y) / (companionGain * amplitude), 0, 2);
             transitionVolumeProjection = transitionVolumeProjection with { RelativeBeat = relativeBeat, Gain = gain };
             // The preview renders the project as it would look after the move without committing

@@ -18,30 +18,30 @@ public sealed partial class TimelineControl : Control
     private void OnPointer(object? sender, PointerPressedEventArgs e)
     {
         var pointer = e.GetPosition(this);
-        var point = e.GetCurrentPoint(this).Properties;
+        var properties = e.GetCurrentPoint(this).Properties;
         // Presses in the strip left of x = 46 always go to monitoring and are swallowed, even when
         // monitoring does not claim them.
         if (pointer.X < 46)
         {
-            MonitoringPointer(pointer, point.PointerUpdateKind);
+            MonitoringPointer(pointer, properties.PointerUpdateKind);
             e.Handled = true;
             return;
         }
-        if (MeasurementPointer(pointer, point.PointerUpdateKind))
+        if (MeasurementPointer(pointer, properties.PointerUpdateKind))
         {
             e.Handled = true;
             return;
         }
-        if (MonitoringPointer(pointer, point.PointerUpdateKind))
+        if (MonitoringPointer(pointer, properties.PointerUpdateKind))
         {
             e.Handled = true;
             return;
         }
         // Focus is taken only after the measurement and monitoring handlers decline the press, and
         // before label handling, so label and later edits see the control as focused.
-        if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
+        if (properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
             Focus();
-        if (TryLabelPointer(pointer, point.PointerUpdateKind, e.Pointer))
+        if (TryLabelPointer(pointer, properties.PointerUpdateKind, e.Pointer))
         {
             e.Handled = true;
             return;
@@ -53,7 +53,7 @@ public sealed partial class TimelineControl : Control
             e.Handled = true;
             return;
         }
-        if (TryLoopPointer(pointer, point.PointerUpdateKind, e.Pointer))
+        if (TryLoopPointer(pointer, properties.PointerUpdateKind, e.Pointer))
         {
             e.Handled = true;
             return;
@@ -61,13 +61,13 @@ public sealed partial class TimelineControl : Control
         var time = Layout.XToTime(pointer.X, Bounds.Width);
         // The top 14 pixels act as a seek ruler for left presses; right presses there fall through
         // to the menus below.
-        if (pointer.Y < 14 && point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
+        if (pointer.Y < 14 && properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
         {
             SeekRequested?.Invoke(time);
             e.Handled = true;
             return;
         }
-        if (TryRangeMenu(pointer, point.PointerUpdateKind))
+        if (TryRangeMenu(pointer, properties.PointerUpdateKind))
         {
             e.Handled = true;
             return;
@@ -77,8 +77,8 @@ public sealed partial class TimelineControl : Control
         // beats have no grid to drag against and are skipped.
         var outMarker = Layout.Songs.Select((item, index) => (item, index))
             .FirstOrDefault(item => item.item.Song.BeatGrid.Beats.Count >= 2 && HitOutBadge(item.item, pointer));
-        if (point.PointerUpdateKind != PointerUpdateKind.LeftButtonPressed || outMarker.item is null)
-            if (BeginFinalVolume(pointer, point.PointerUpdateKind, e.Pointer))
+        if (properties.PointerUpdateKind != PointerUpdateKind.LeftButtonPressed || outMarker.item is null)
+            if (BeginFinalVolume(pointer, properties.PointerUpdateKind, e.Pointer))
             {
                 e.Handled = true;
                 return;
@@ -86,12 +86,12 @@ public sealed partial class TimelineControl : Control
 
         // Volume point hit testing is skipped only for a left press on an out badge; right presses
         // still reach the point menu.
-        var pointHit = point.PointerUpdateKind != PointerUpdateKind.LeftButtonPressed || outMarker.item is null ? HitVolumePoint(pointer) : null;
+        var pointHit = properties.PointerUpdateKind != PointerUpdateKind.LeftButtonPressed || outMarker.item is null ? HitVolumePoint(pointer) : null;
         if (pointHit is { Item1: { } transitionPoint })
         {
             // A masked volume drag, when it starts, replaces the normal transition point drag and
             // selection.
-            if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed
+            if (properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed
                 && BeginMaskedVolume(transitionPoint, pointer, e.Pointer))
             {
                 e.Handled = true;
@@ -103,13 +103,13 @@ public sealed partial class TimelineControl : Control
             selectedManualPointId = null;
             Layout.SelectTransition(transitionPoint.TransitionId);
             TransitionSelected?.Invoke(transitionPoint.TransitionId);
-            if (point.PointerUpdateKind == PointerUpdateKind.RightButtonPressed)
+            if (properties.PointerUpdateKind == PointerUpdateKind.RightButtonPressed)
             {
                 var delete = new MenuItem { Header = Loc.T("Ui.DeleteVolumePoint") };
                 delete.Click += (_, _) => TransitionVolumePointDeleteRequested?.Invoke(transitionPoint.TransitionId, transitionPoint.PointId);
                 WithRangePaste(new ContextMenu { ItemsSource = new[] { delete } }).Open(this);
             }
-            else if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
+            else if (properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
             {
                 // The projection holds the point's starting beat and gain so the curve can be
                 // drawn from the drag while the layout is unchanged.
@@ -135,13 +135,13 @@ public sealed partial class TimelineControl : Control
             // The transition point selection is cleared so only the manual point is selected.
             selectedManualPointId = manualPoint.Point.Id;
             selectedTransitionPointId = null;
-            if (point.PointerUpdateKind == PointerUpdateKind.RightButtonPressed)
+            if (properties.PointerUpdateKind == PointerUpdateKind.RightButtonPressed)
             {
                 var delete = new MenuItem { Header = Loc.T("Ui.DeleteVolumePoint") };
                 delete.Click += (_, _) => VolumePointDeleteRequested?.Invoke(manualPoint.Song.Song.InstanceId, manualPoint.Point.Id);
                 WithRangePaste(new ContextMenu { ItemsSource = new[] { delete } }).Open(this);
             }
-            else if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
+            else if (properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
             {
                 manualVolumeSong = manualPoint.Song;
                 manualVolumeProjection = new ManualVolumeDragProjection(
@@ -160,7 +160,7 @@ public sealed partial class TimelineControl : Control
             return;
         }
         else if (outMarker.item is null
-            && point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed
+            && properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed
             && e.ClickCount == 1
             && BeginVolumeSegment(pointer, e.Pointer))
         {
@@ -170,7 +170,7 @@ public sealed partial class TimelineControl : Control
         var lane = LaneAt(pointer.Y);
         // LastOrDefault picks the song drawn on top when clips on the same lane overlap in time.
         var song = Layout.VisibleSongs.LastOrDefault(item => item.Lane == lane && time >= item.ProjectStartSeconds && time <= item.ProjectEndSeconds);
-        if (song is not null && point.PointerUpdateKind == PointerUpdateKind.RightButtonPressed)
+        if (song is not null && properties.PointerUpdateKind == PointerUpdateKind.RightButtonPressed)
         {
             ContextMenu = WithRangePaste(CreateCalibrationMenu(song.Song));
             var labelItem = new MenuItem
@@ -195,9 +195,8 @@ public sealed partial class TimelineControl : Control
                 // Snapping applies only up to the last beat of the grid; past it the raw source
                 // time is kept. With no beats, volumeEnd is null, the comparison is false and no
                 // snapping happens.
-                var relativeSourceSeconds = source;
                 var volumeEnd = volume.Song.BeatGrid.Beats.LastOrDefault()?.SourceTime.TotalSeconds;
-                if (relativeSourceSeconds <= volumeEnd)
+                if (source <= volumeEnd)
                     source = MusicalSnapService.SnapSongSourceTime(song.Song.BeatGrid, source, enabled: true, beatStep: SnapBeatStep);
                 // The gain is read before the click so a new point adds no step to the curve.
                 var gain = TimelineVolumeCurve.GainAt(song.Song.VolumeAutomation, source, volume.DurationSeconds);
@@ -247,7 +246,7 @@ public sealed partial class TimelineControl : Control
             e.Handled = true;
             return;
         }
-        if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed
+        if (properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed
             && e.ClickCount == 1
             && BeginEdgeTrim(pointer, e.Pointer))
         {
@@ -319,7 +318,7 @@ public sealed partial class TimelineControl : Control
         }
         // Double clicks reach playback only after all marker and point targets miss, so a double
         // click on a marker still drags.
-        if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed && e.ClickCount >= 2)
+        if (properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed && e.ClickCount >= 2)
         {
             PlayFromRequested?.Invoke(time);
             e.Handled = true;
@@ -338,7 +337,7 @@ public sealed partial class TimelineControl : Control
             Layout.SelectTransition(transitionHit.Transition.Id);
             TransitionSelected?.Invoke(transitionHit.Transition.Id);
         }
-        if (point.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
+        if (properties.PointerUpdateKind == PointerUpdateKind.LeftButtonPressed)
             BeginRange(song, lane, time, pointer, e.Pointer);
         InvalidateVisual();
     }
@@ -367,13 +366,13 @@ public sealed partial class TimelineControl : Control
                     && point.ProjectSeconds >= s.ProjectStartSeconds - 1e-6
                     && point.ProjectSeconds <= s.ProjectEndSeconds + 1e-6))
                     continue;
-                var automaticGain = TimelineVolumeCurve.GainAt(
+                var manualGain = TimelineVolumeCurve.GainAt(
                     ProjectedManualPoints(song),
                     point.SourceTimeSeconds,
                     song.DurationSeconds);
                 // The y position must match the drawn curve, so the point's own gain is scaled by
                 // the manual automation and the partner song's transition gain.
-                var displayedGain = automaticGain * point.Gain
+                var displayedGain = manualGain * point.Gain
                     * TimelineTransitionGain.CompanionGain(Layout, songIndex, point.Side, point.ProjectSeconds, transitionVolumeProjection);
                 candidates.Add((Distance(
                     pointer,

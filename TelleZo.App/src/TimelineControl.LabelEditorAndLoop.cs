@@ -197,14 +197,14 @@ public sealed partial class TimelineControl : Control
             labelPopupCleanup = null;
             InvalidateLabels();
         };
-        void HasTimelineDestroyedLinuxPopup(object? sender, EventArgs e)
+        void LabelPopupClosed(object? sender, EventArgs e)
         {
             // Cleanup runs before focus moves back to the timeline, so the focus handler is gone
             // by the time that focus change fires.
             labelPopupCleanup?.Invoke();
             Focus(NavigationMethod.Unspecified);
         }
-        labelPopup.Closed += HasTimelineDestroyedLinuxPopup;
+        labelPopup.Closed += LabelPopupClosed;
         PositionLabelPopup();
         labelPopup.IsOpen = true;
         // Posted at Input priority so focus moves after the popup has opened and joined the visual
@@ -223,11 +223,11 @@ public sealed partial class TimelineControl : Control
     private void UpdateLabelReadouts()
     {
         if (LabelDraft is null || labelTime is null || labelTempo is null) return;
-        var m = LabelEditing.Derive(Layout!.Project, LabelDraft);
-        var seconds = Math.Round(m.ProjectSeconds, 3);
+        var metadata = LabelEditing.Derive(Layout!.Project, LabelDraft);
+        var seconds = Math.Round(metadata.ProjectSeconds, 3);
         labelTime.Text = Loc.T("Ui.Time000100", (int)(seconds / 60), (int)(seconds % 60));
-        labelTempo.Text = "BPM  " + m.Bpm.ToString("0.0", Loc.Culture) +
-            "     RPM  " + (m.Rpm?.ToString("0.#", Loc.Culture) ?? "—");
+        labelTempo.Text = "BPM  " + metadata.Bpm.ToString("0.0", Loc.Culture) +
+            "     RPM  " + (metadata.Rpm?.ToString("0.#", Loc.Culture) ?? "—");
     }
     private void SaveLabelInputs()
     {
@@ -417,9 +417,9 @@ public sealed partial class TimelineControl : Control
         if (Layout != loopLayout) { CancelLoopExtension(); return true; }
         // Turns the pointer x, minus the grab offset and a 54 px offset, into timeline seconds,
         // clamped at 0.
-        double maximumSeconds = Math.Max(0, Layout!.ScrollSeconds +
+        double pointerSeconds = Math.Max(0, Layout!.ScrollSeconds +
             (pointer.X - loopPointerOffset - 54) / Layout.PixelsPerSecond(Bounds.Width));
-        double candidate = SnapLoopCandidate(Layout.Clock.BeatsAt(maximumSeconds));
+        double candidate = SnapLoopCandidate(Layout.Clock.BeatsAt(pointerSeconds));
         // The 1e-7 lets a candidate that snaps exactly onto a copy boundary count as a full copy.
         // The count is kept between 0 and the per-drag limit.
         LoopPreviewCopies = (int)Math.Clamp(Math.Floor((candidate - range.EndQn + 1e-7) / LoopLength), 0, MaximumDragLoopCopies);

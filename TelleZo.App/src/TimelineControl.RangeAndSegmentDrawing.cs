@@ -90,29 +90,29 @@ public sealed partial class TimelineControl : Control
     private void DrawInternalSegments(DrawingContext context, double width)
     {
         var boundaryPen = new Pen(Brush.Parse("#b6bec5"), 1.5);
-        var selectedHaloPen = new Pen(Brush.Parse("#101820"), 4);
+        var haloPen = new Pen(Brush.Parse("#101820"), 4);
         var tick = new Pen(Brush.Parse("#63717d"), 0.8);
-        foreach (var bpm in EdgePreviewSongs().GroupBy(s => s.Song.InstanceId))
+        foreach (var songParts in EdgePreviewSongs().GroupBy(s => s.Song.InstanceId))
         {
             // While an edge is being dragged, the boundaries are clipped to the previewed span of the song.
-            var lane = bpm.OrderBy(s => s.ProjectStartSeconds).Where(HasEdgePreviewSpan).ToArray();
+            var parts = songParts.OrderBy(s => s.ProjectStartSeconds).Where(HasEdgePreviewSpan).ToArray();
             // Songs whose every segment has no previewed span draw nothing.
-            if (lane.Length == 0) continue;
-            var start = Layout.TimeToX(EdgePreviewBounds(lane[0]).Start, width);
-            var end = Layout.TimeToX(EdgePreviewBounds(lane[^1]).End, width);
+            if (parts.Length == 0) continue;
+            var start = Layout.TimeToX(EdgePreviewBounds(parts[0]).Start, width);
+            var end = Layout.TimeToX(EdgePreviewBounds(parts[^1]).End, width);
             // The clip is pushed only while an edge drag has actually moved; otherwise default (a
             // null IDisposable) is disposed, which does nothing, so boundaries draw unclipped.
-            using (edgeGesture is null || !edgeMoved ? default : context.PushClip(new Rect(start, LaneTop(lane[0].Lane), Math.Max(0, end - start), LaneHeight(lane[0].Lane))))
+            using (edgeGesture is null || !edgeMoved ? default : context.PushClip(new Rect(start, LaneTop(parts[0].Lane), Math.Max(0, end - start), LaneHeight(parts[0].Lane))))
             {
                 // A song without segments has no internal boundaries; continue here also disposes
                 // the clip pushed for it.
-                if (lane.All(s => s.Segment is null))
+                if (parts.All(s => s.Segment is null))
                 {
                     continue;
                 }
-                var innerTop = LaneTop(lane[0].Lane) + 5;
-                var innerBottom = LaneTop(lane[0].Lane) + LaneHeight(lane[0].Lane) - 7;
-                foreach (var segment in lane.Where(s => s.Segment?.Inserted ?? false))
+                var innerTop = LaneTop(parts[0].Lane) + 5;
+                var innerBottom = LaneTop(parts[0].Lane) + LaneHeight(parts[0].Lane) - 7;
+                foreach (var segment in parts.Where(s => s.Segment?.Inserted ?? false))
                 {
                     var inner = Layout.TimeToX(segment.ProjectStartSeconds, width);
                     var innerEnd = Layout.TimeToX(segment.ProjectEndSeconds, width);
@@ -122,8 +122,8 @@ public sealed partial class TimelineControl : Control
                 // Internal boundaries are every start but the first and every end but the last,
                 // plus both edges of inserted segments; Distinct drops the shared times where one
                 // segment ends exactly as the next starts.
-                foreach (var internalBoundary in lane.Skip(1).Select(s => s.ProjectStartSeconds).Concat(lane.SkipLast(1).Select(s => s.ProjectEndSeconds))
-                    .Concat(lane.Where(s => s.Segment?.Inserted ?? false).SelectMany(s => new[] { s.ProjectStartSeconds, s.ProjectEndSeconds })).Distinct())
+                foreach (var internalBoundary in parts.Skip(1).Select(s => s.ProjectStartSeconds).Concat(parts.SkipLast(1).Select(s => s.ProjectEndSeconds))
+                    .Concat(parts.Where(s => s.Segment?.Inserted ?? false).SelectMany(s => new[] { s.ProjectStartSeconds, s.ProjectEndSeconds })).Distinct())
                 {
                     var boundaryX = Layout.TimeToX(internalBoundary, width);
                     // Boundaries more than 3 pixels outside the control are skipped, which still
@@ -131,7 +131,7 @@ public sealed partial class TimelineControl : Control
                     if (boundaryX < -3 || boundaryX > width + 3) continue;
                     // The wide dark halo is drawn first so the thinner light boundary line on top
                     // stays readable over waveforms.
-                    context.DrawLine(selectedHaloPen, new Point(boundaryX, innerTop), new Point(boundaryX, innerBottom));
+                    context.DrawLine(haloPen, new Point(boundaryX, innerTop), new Point(boundaryX, innerBottom));
                     context.DrawLine(boundaryPen, new Point(boundaryX, innerTop), new Point(boundaryX, innerBottom));
                     context.DrawLine(boundaryPen, new Point(boundaryX - 2, innerTop), new Point(boundaryX + 2, innerTop));
                     context.DrawLine(boundaryPen, new Point(boundaryX - 2, innerBottom), new Point(boundaryX + 2, innerBottom));
@@ -172,7 +172,7 @@ public sealed partial class TimelineControl : Control
     {
         var bounds = EdgePreviewBounds(s);
         // An empty or inverted preview span counts as no span.
-        return bounds.Item2 > bounds.Item1;
+        return bounds.End > bounds.Start;
     }
 
     private sealed record ManualHit(TimelineSong Song, int SongIndex, VolumeAutomationPoint Point);

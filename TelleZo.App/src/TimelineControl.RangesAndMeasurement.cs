@@ -161,8 +161,8 @@ public sealed partial class TimelineControl : Control
         var tuple = MusicalSnapService.Resolve(song.Song.BeatGrid, source, MusicalSnapEnabled, 0.65, SnapBeatStep);
         // Snapping can move the time outside the song's placement, so the result is clamped to the
         // song's project span before converting to beats.
-        var project = Math.Clamp(TimelineVisualMetrics.ProjectTimeAtSourceTime(song, tuple.SourceTimeSeconds), song.ProjectStartSeconds, song.ProjectEndSeconds);
-        return (Layout.Clock.BeatsAt(project), tuple);
+        var projectSeconds = Math.Clamp(TimelineVisualMetrics.ProjectTimeAtSourceTime(song, tuple.SourceTimeSeconds), song.ProjectStartSeconds, song.ProjectEndSeconds);
+        return (Layout.Clock.BeatsAt(projectSeconds), tuple);
     }
     void BeginRange(TimelineSong? song, int lane, double seconds, Point pointer, IPointer device)
     {
@@ -267,7 +267,7 @@ public sealed partial class TimelineControl : Control
     {
         if (!rangePointerDown) return;
         SelectedRange = rangeBefore; rangePointerDown = false; rangeSong = null;
-        InsertionBeat = insertionBefore.Item1; InsertionSongInstanceId = insertionBefore.Item2; InsertionLane = insertionBefore.Item3;
+        InsertionBeat = insertionBefore.Beat; InsertionSongInstanceId = insertionBefore.Song; InsertionLane = insertionBefore.Lane;
         ReleasePointer(); InvalidateVisual();
     }
     bool HandleRangeKey(KeyEventArgs e)

@@ -36,13 +36,13 @@ public sealed partial class TimelineControl
                      .DistinctBy(s => (s.Song.InstanceId, s.ProjectStartSeconds))
                      .Where(s => time >= s.ProjectStartSeconds && time <= s.ProjectEndSeconds))
         {
-            var lane = LaneTop(song.Lane);
+            var top = LaneTop(song.Lane);
             var height = LaneHeight(song.Lane);
-            if (pointer.Y < lane || pointer.Y > lane + height) continue;
+            if (pointer.Y < top || pointer.Y > top + height) continue;
             // Curve range in pixels is the lane height minus 44, kept within 12..42; the same
             // formula is used by the drags so hit-testing and editing agree.
             var range = Math.Max(12, Math.Min(42, height - 44));
-            var audioBottom = lane + height - 22;
+            var audioBottom = top + height - 22;
             var songIndex = Layout.Songs.ToList().FindIndex(s => s.Song.InstanceId == song.Song.InstanceId);
             var sourceTime = TimelineVisualMetrics.SourceTimeAtProjectTime(song, time);
             var gain = TimelineVolumeCurve.GainAt(song.Song.VolumeAutomation, sourceTime,
@@ -84,7 +84,7 @@ public sealed partial class TimelineControl
         if (line is null) return false;
         var before = Layout.Project;
         var prepared = before;
-        var commit = PrepareCombinedSegment(ref line, ref prepared);
+        var factors = PrepareCombinedSegment(ref line, ref prepared);
         // An open end beside a manual point, or in a song without points, gets a manual point at
         // that end with the gain drawn there, so the segment has a point on each side to move.
         VolumePointTarget Boundary(double at)
@@ -105,8 +105,8 @@ public sealed partial class TimelineControl
                 ? line.Left : Boundary(line.End)
         };
         volumeSegmentDrag = new(line, pointer, before, prepared, new(before, before),
-            VolumeSegmentEditing.Gain(prepared, line.Left), commit.LeftFactor, commit.RightFactor,
-            commit.Changed);
+            VolumeSegmentEditing.Gain(prepared, line.Left), factors.LeftFactor, factors.RightFactor,
+            factors.Changed);
         capturedPointer = device;
         device.Capture(this);
         Cursor = new(StandardCursorType.SizeNorthSouth);

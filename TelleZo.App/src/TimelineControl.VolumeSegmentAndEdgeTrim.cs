@@ -50,22 +50,22 @@ public sealed partial class TimelineControl : Control
             :line.Left?.TransitionId??line.Right?.TransitionId;
         // Without a chosen transition id, the song index is clamped to the last transition. For
         // example, song 5 with 3 transitions uses transition 2.
-        var ti=selected is {} chosen
+        var transitionIndex=selected is {} chosen
             ?Layout.Transitions.ToList().FindIndex(transition=>transition.Transition.Id==chosen)
             :Math.Min(index,Layout.Transitions.Count-1);
         // A transition counts as outgoing only when it sits at the song's own index; any other
         // transition feeds this song as incoming.
-        var side=ti==index?TransitionVolumeSide.Outgoing:TransitionVolumeSide.Incoming;
-        var transition=prepared.Playlist.Transitions[ti];
-        var clock=TimelineTransitionGain.Envelope(Layout,ti);
-        var left0=Around(line.Start,side);
-        var right0=Around(line.End,side);
-        if(left0<=0||right0<=0)return(1,1,false);
+        var side=transitionIndex==index?TransitionVolumeSide.Outgoing:TransitionVolumeSide.Incoming;
+        var transition=prepared.Playlist.Transitions[transitionIndex];
+        var clock=TimelineTransitionGain.Envelope(Layout,transitionIndex);
+        var leftFactor=Around(line.Start,side);
+        var rightFactor=Around(line.End,side);
+        if(leftFactor<=0||rightFactor<=0)return(1,1,false);
         var points=transition.VolumeEnvelope.Points.ToList();
         var aligned=TransitionEnvelopeAlignment.EnsureBoundaryPointIds(points,transition,side);
         var adjusted=transition with{VolumeEnvelope=transition.VolumeEnvelope with{Points=aligned}};
-        var points2=adjusted.VolumeEnvelope.Points;
-        var xs=line.Song.Song.VolumeAutomation.Select(p=>TimelineVisualMetrics.ProjectTimeAtSourceTime(segment.Song,p.SourceTimeSeconds)).Concat(
+        var adjustedPoints=adjusted.VolumeEnvelope.Points;
+        var pointTimes=line.Song.Song.VolumeAutomation.Select(p=>TimelineVisualMetrics.ProjectTimeAtSourceTime(segment.Song,p.SourceTimeSeconds)).Concat(
             TimelineTransitionVolumeCurve.PointsForSong(Layout,index)
                 .Select(p=>p.ProjectSeconds))
             .Concat(Layout.PlannedOutVolume?.SongIndex==index
@@ -74,7 +74,7 @@ public sealed partial class TimelineControl : Control
         // Each manual, transition or final-fade point inside the segment gets a matching envelope
         // point first. This lets the segment scale every point between its ends, not just the
         // endpoints.
-        foreach(var at in xs.Where(x=>x>=Math.Min(segment.Start,segment.End)&&x<=Math.Max(segment.Start,segment.End)).Distinct())
+        foreach(var at in pointTimes.Where(x=>x>=Math.Min(segment.Start,segment.End)&&x<=Math.Max(segment.Start,segment.End)).Distinct())
             Ensure(at,true,null);
         // This returns the existing manual point when its beat is the boundary beat. Otherwise it
         // appends a new envelope point at the manual point's beat, at the envelope's gain there so
@@ -87,26 +87,26 @@ public sealed partial class TimelineControl : Control
             var source=TimelineVisualMetrics.SourceTimeAtProjectTime(segment.Song,x);
             var manual=segment.Song.Song.VolumeAutomation
                 .FirstOrDefault(p=>Math.Abs(p.SourceTimeSeconds-source)<1e-9);
-            // The boundary point must exist in points2. EnsureBoundaryPointIds above is what adds
+            // The boundary point must exist in adjustedPoints. EnsureBoundaryPointIds above is what adds
             // it for this side.
-            if(manual is null)return fallback??new(segment.Song.Song.InstanceId,null,transition.Id,points2.First(p=>p.Side==side&&p.RelativeBeat==boundary).Id);
+            if(manual is null)return fallback??new(segment.Song.Song.InstanceId,null,transition.Id,adjustedPoints.First(p=>p.Side==side&&p.RelativeBeat==boundary).Id);
             var beat=clock.BeatAtTime(x)-boundary;
             if(Math.Abs(beat)<1e-6)
                 return new(segment.Song.Song.InstanceId,manual.Id);
-            if(points2.FirstOrDefault(p=>p.Side==side&&Math.Abs(p.RelativeBeat-beat)<1e-9) is {} existing)
+            if(adjustedPoints.FirstOrDefault(p=>p.Side==side&&Math.Abs(p.RelativeBeat-beat)<1e-9) is {} existing)
                 return new(segment.Song.Song.InstanceId,null,transition.Id,existing.Id);
             var id=VolumePointId.New();
-            points2=points2.Append(new(id,side,beat,adjusted.VolumeEnvelope.GainAt(side,beat),VolumePointMode.Manual)).ToList();
-            adjusted=adjusted with{VolumeEnvelope=adjusted.VolumeEnvelope with{Points=points2.ToArray()}};
+            adjustedPoints=adjustedPoints.Append(new(id,side,beat,adjusted.VolumeEnvelope.GainAt(side,beat),VolumePointMode.Manual)).ToList();
+            adjusted=adjusted with{VolumeEnvelope=adjusted.VolumeEnvelope with{Points=adjustedPoints.ToArray()}};
             return new(segment.Song.Song.InstanceId,null,transition.Id,id);
         }
         var leftTarget=Ensure(line.Start,true,line.Left);
         var rightTarget=Ensure(line.End,false,line.Right);
-        // Only transition ti is replaced, so the other transitions stay the same instances.
+        // Only the transition at transitionIndex is replaced, so the other transitions stay the same instances.
         prepared=prepared with{Playlist=prepared.Playlist with{Transitions=prepared.Playlist.Transitions.Select(
-            (item,i)=>i==ti?adjusted:item).ToArray()}};
+            (item,i)=>i==transitionIndex?adjusted:item).ToArray()}};
         line=line with{Left=leftTarget,Right=rightTarget};
-        return(left0,right0,true);
+        return(leftFactor,rightFactor,true);
     }
     private bool MoveVolumeSegment(Point pointer)
     {
@@ -160,14 +160,14 @@ public sealed partial class TimelineControl : Control
                     drag.Line.Right,nextRight/drag.RightFactor-right).After;
             commit=new(drag.Prepared,next);
         }
-        var next2=VolumeSegmentEditing.Gain(commit.After,drag.Line.Left);
+        var newGain=VolumeSegmentEditing.Gain(commit.After,drag.Line.Left);
         // When the left gain is unchanged, redrawing and rebuilding projections is skipped.
-        if(next2==drag.Gain)return true;
+        if(newGain==drag.Gain)return true;
         // If editing returned the prepared project unchanged, Before is reported for both sides.
         // That way completion sees equal references and emits no edit.
         var visibleCommit=new VolumeEditCommit(drag.Before,
             ReferenceEquals(commit.After,drag.Prepared)?drag.Before:commit.After);
-        volumeSegmentDrag=drag with{Commit=visibleCommit,Gain=next2};
+        volumeSegmentDrag=drag with{Commit=visibleCommit,Gain=newGain};
         if(drag.Combined)volumeSegmentPreview=new TimelineLayout(visibleCommit.After,1);
         // Final-fade segments are previewed from a full layout rebuild, not from point
         // projections.

@@ -15,7 +15,7 @@ public sealed partial class TimelineControl:Control
 {
  void DrawVolume(DrawingContext context, TimelineLayout layout,TimelineLayout coordinates,int songIndex,double width,TimelineSong song)
  {
-  var dropMs=song.ProjectStartSeconds;
+  var songStartSec=song.ProjectStartSeconds;
   var songEndSec=song.ProjectEndSeconds;
   // While a volume segment is being previewed, its layout replaces the passed one, and the song
   // keeps its timing but takes the previewed song data.
@@ -28,7 +28,7 @@ public sealed partial class TimelineControl:Control
   song=layout.VolumeSong(song);
  // The clip spans the song's project range plus 3 px each side so point markers at the edges are
  // not cut off; the width never goes negative.
- using(context.PushClip(new(coordinates.TimeToX(dropMs,width)-3,LaneTop(song.Lane),Math.Max(0,coordinates.TimeToX(songEndSec,width)-coordinates.TimeToX(dropMs,width))+6,LaneHeight(song.Lane))))
+ using(context.PushClip(new(coordinates.TimeToX(songStartSec,width)-3,LaneTop(song.Lane),Math.Max(0,coordinates.TimeToX(songEndSec,width)-coordinates.TimeToX(songStartSec,width))+6,LaneHeight(song.Lane))))
  {
   // Curve amplitude stays between 12 and 42 px whatever the lane height.
   double top=LaneTop(song.Lane)+22,baseY=LaneTop(song.Lane)+LaneHeight(song.Lane)-22,amplitude=Math.Max(12,Math.Min(42,baseY-top));
@@ -144,20 +144,20 @@ public sealed partial class TimelineControl:Control
   // The neighbourhood spans about 35 ms each side, at least one peak, for comparing a pixel's peak
   // against local density.
   int n=Math.Max(1,(int)(0.035/song.DurationSeconds*song.Waveform.Peaks.Length));
-  var context2=WaveformEnvelope.Sample(song.Waveform.Peaks,a-n,b+n);
+  var neighbourhood=WaveformEnvelope.Sample(song.Waveform.Peaks,a-n,b+n);
   double yResult=TimelineVisualMetrics.CompactPeak((float)e.DisplayAmplitude);
   var p=new Point(x,baseY-yResult*normalization);var q=new Point(x,baseY);
   context.DrawLine(penRaw,p,q);
   // Peaks more than 30% above surrounding density use the contrasting outline pen.
-  var pen=e.Peak>context2.Density*1.3?penOverConRaw:penUnderConRaw;
+  var pen=e.Peak>neighbourhood.Density*1.3?penOverConRaw:penUnderConRaw;
   if(previous is{} last)context.DrawLine(pen,last,p);
   previous=p;
   }
-  double inx=layout.TimeToX(song.InSeconds,width),outx=layout.TimeToX(song.OutSeconds,width);
+  double inX=layout.TimeToX(song.InSeconds,width),outX=layout.TimeToX(song.OutSeconds,width);
   var dim=new SolidColorBrush(Color.FromArgb(LightWaveforms?(byte)24:(byte)100,8,14,19),1);
   // Shades the waveform outside the in and out points.
-  context.FillRectangle(dim,new(x0,waveTop,Math.Max(0,inx-x0),baseY-waveTop+1));
-  context.FillRectangle(dim,new(outx,waveTop,Math.Max(0,x1-outx),baseY-waveTop+1));
+  context.FillRectangle(dim,new(x0,waveTop,Math.Max(0,inX-x0),baseY-waveTop+1));
+  context.FillRectangle(dim,new(outX,waveTop,Math.Max(0,x1-outX),baseY-waveTop+1));
  }
  void DrawBeatGrid(DrawingContext context,TimelineLayout layout,TimelineSong song,double y,double baseY,double width)
  {
@@ -200,10 +200,10 @@ public sealed partial class TimelineControl:Control
  showIn&=song.InMarkerVisible;showOut&=song.OutMarkerVisible;
   var preview=PreviewLine?.SongInstanceId==song.Song.InstanceId?PreviewLine:null;
   // A previewed in/out line replaces the stored position of the side it affects.
-  double inx=layout.TimeToX(preview?.Side==TransitionSide.In?preview.ProjectSeconds:song.InSeconds,width),outx=layout.TimeToX(preview?.Side==TransitionSide.Out?preview.ProjectSeconds:song.OutMarkerSeconds,width);
+  double inX=layout.TimeToX(preview?.Side==TransitionSide.In?preview.ProjectSeconds:song.InSeconds,width),outX=layout.TimeToX(preview?.Side==TransitionSide.Out?preview.ProjectSeconds:song.OutMarkerSeconds,width);
   var orange=new SolidColorBrush(Color.Parse("#ff9f43"),1);var pen=new Pen(LightWaveforms?Brush.Parse("#a7540d"):orange,1.25);
-  if(showIn)context.DrawLine(pen,new Point(inx,waveTop-6),new Point(inx,baseY+2));if(showOut)context.DrawLine(pen,new Point(outx,waveTop-6),new Point(outx,baseY+2));
-  double inLeft=inx-5,outLeft=OutBadgeLeft(outx);
+  if(showIn)context.DrawLine(pen,new Point(inX,waveTop-6),new Point(inX,baseY+2));if(showOut)context.DrawLine(pen,new Point(outX,waveTop-6),new Point(outX,baseY+2));
+  double inLeft=inX-5,outLeft=OutBadgeLeft(outX);
   if(showIn)context.FillRectangle(orange,new Rect(inLeft,waveTop-6.5,10,6.5),1.5f);
   if(showOut)context.FillRectangle(orange,new(outLeft,baseY+2,11,6.5),1.5f);
   if(showIn)context.DrawText(new FormattedText("IN",System.Globalization.CultureInfo.InvariantCulture,FlowDirection.LeftToRight,Typeface.Default,4.5,Brush.Parse("#17232c")),new Point(inLeft+2.5,waveTop-6));
@@ -222,8 +222,8 @@ public sealed partial class TimelineControl:Control
   var layout=Layout!;
   // Hit test matches the out badge drawn at baseY+2, which is lane bottom minus 20, inflated by 3
   // px for easier grabbing.
-  double outx=OutBadgeLeft(layout.TimeToX(song.OutMarkerSeconds,Bounds.Width)),y=LaneTop(song.Lane)+LaneHeight(song.Lane)-20;
-  return new Rect(outx,y,11,6.5).Inflate(3).Contains(pointer);
+  double outLeft=OutBadgeLeft(layout.TimeToX(song.OutMarkerSeconds,Bounds.Width)),y=LaneTop(song.Lane)+LaneHeight(song.Lane)-20;
+  return new Rect(outLeft,y,11,6.5).Inflate(3).Contains(pointer);
  }
  void DrawPoint(DrawingContext context,double x,double y,bool selected,bool hover,bool active,double projectSeconds,double gain)
  {

@@ -250,5 +250,5 @@ public sealed partial class TimelineControl:Control
  public const int MaximumDragLoopCopies=128;
  SongRange loopRange;SongSegmentClipboard loopReference;TimelineLayout loopLayout;bool loopPointerDown;double loopPointerOffset,loopSavedScroll;
  TimelineSong rangeSong;SongRange rangeBefore;Point rangePointerStart;double rangeAnchor;bool rangePointerDown;
- (double? Anchor,Guid? Song,int Count)insertionBefore;
+ (double? Beat,Guid? Song,int Lane)insertionBefore;
 }
