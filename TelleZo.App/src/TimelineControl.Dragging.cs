@@ -109,7 +109,7 @@ public sealed partial class TimelineControl : Control
         if (draggingIn) { InDragMoved?.Invoke(inOriginalTime + time - inPressTime); return; }
         // The leftmost 46 pixels hold no hover targets, so all hover state, cursor and tooltip are
         // cleared there.
-        if (point.X < 46) { hoverTransitionPointId = null; hoverManualPointId = null; hoverFinalVolumePoint = null; hoverVolumeLine = null; Cursor = Cursor.Default; ToolTip.SetTip(this, null); InvalidateVisual(); return; }
+        if (point.X < TimelineLayout.LaneHeaderWidth) { hoverTransitionPointId = null; hoverManualPointId = null; hoverFinalVolumePoint = null; hoverVolumeLine = null; Cursor = Cursor.Default; ToolTip.SetTip(this, null); InvalidateVisual(); return; }
         var shownPoint = HitVolumePoint(point); hoverTransitionPointId = shownPoint?.Item1?.PointId; hoverManualPointId = shownPoint?.Item2?.Point.Id;
         hoverFinalVolumePoint = HitFinalVolume(point);
         // Volume points and final-fade handles take priority over segment lines, and these over

@@ -21,7 +21,7 @@ public sealed partial class TimelineControl : Control
         var properties = e.GetCurrentPoint(this).Properties;
         // Presses in the strip left of x = 46 always go to monitoring and are swallowed, even when
         // monitoring does not claim them.
-        if (pointer.X < 46)
+        if (pointer.X < TimelineLayout.LaneHeaderWidth)
         {
             MonitoringPointer(pointer, properties.PointerUpdateKind);
             e.Handled = true;

@@ -273,7 +273,7 @@ public sealed partial class TimelineControl : Control
     /// Four equal lanes share the height minus 28 px, and each lane is at least 1 px. For example,
     /// a height of 228 gives lanes of 50.
     /// </summary>
-    public double LaneHeight(int lane) => Math.Max(4, Bounds.Height - 28) / 4;
+    public double LaneHeight(int lane) => Math.Max(4, Bounds.Height - 28) / TimelineLayout.LaneCount;
     /// <summary>
     /// The first lane starts 14 px down. With 50 px lanes, LaneTop(2) = 14 + 50 + 50 = 114.
     /// </summary>
@@ -418,7 +418,7 @@ public sealed partial class TimelineControl : Control
         // Turns the pointer x, minus the grab offset and a 54 px offset, into timeline seconds,
         // clamped at 0.
         double pointerSeconds = Math.Max(0, Layout!.ScrollSeconds +
-            (pointer.X - loopPointerOffset - 54) / Layout.PixelsPerSecond(Bounds.Width));
+            (pointer.X - loopPointerOffset - TimelineLayout.LeftPadding) / Layout.PixelsPerSecond(Bounds.Width));
         double candidate = SnapLoopCandidate(Layout.Clock.BeatsAt(pointerSeconds));
         // The 1e-7 lets a candidate that snaps exactly onto a copy boundary count as a full copy.
         // The count is kept between 0 and the per-drag limit.

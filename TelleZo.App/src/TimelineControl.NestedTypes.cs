@@ -29,7 +29,7 @@ public sealed partial class TimelineControl : Control
             // The clip starts 46 units in, so playhead and labels never paint over the left
             // margin; Math.Max keeps the width at zero rather than negative when the layer is
             // narrower than 46.
-            using var clip = context.PushClip(new Rect(46, 0, Math.Max(0, Bounds.Width - 46), Bounds.Height));
+            using var clip = context.PushClip(new Rect(TimelineLayout.LaneHeaderWidth, 0, Math.Max(0, Bounds.Width - TimelineLayout.LaneHeaderWidth), Bounds.Height));
             timeline.DrawPlayhead(context); timeline.DrawLabels(context); timeline.LastLabelPaintMs = Stopwatch.GetElapsedTime(start).TotalMilliseconds;
         }
     }

@@ -105,7 +105,7 @@ public sealed partial class TimelineControl : Control
     public event Action? MonitoringChanged;
     public void ToggleMonitoring(int lane)
     {
-        if (lane is < 0 or >= 4) throw new ArgumentOutOfRangeException(nameof(lane));
+        if (lane is < 0 or >= TimelineLayout.LaneCount) throw new ArgumentOutOfRangeException(nameof(lane));
         // Add returns false when the lane is already muted, so the same call toggles it back on.
         if (!monitoringMutedLanes.Add(lane)) monitoringMutedLanes.Remove(lane);
         MonitoringChanged?.Invoke();
@@ -115,14 +115,14 @@ public sealed partial class TimelineControl : Control
     bool MonitoringPointer(Point pointer, PointerUpdateKind kind)
     {
         if (kind != PointerUpdateKind.LeftButtonPressed) return false;
-        for (var lane = 0; lane < 4; lane++) if (MonitoringBounds(lane).Contains(pointer)) { ToggleMonitoring(lane); return true; }
+        for (var lane = 0; lane < TimelineLayout.LaneCount; lane++) if (MonitoringBounds(lane).Contains(pointer)) { ToggleMonitoring(lane); return true; }
         return false;
     }
     void DrawLaneHeaders(DrawingContext context)
     {
-        context.FillRectangle(Brush.Parse("#101a22"), new(0, 0, 46, Bounds.Height));
+        context.FillRectangle(Brush.Parse("#101a22"), new(0, 0, TimelineLayout.LaneHeaderWidth, Bounds.Height));
         context.DrawLine(new Pen(Brush.Parse("#344854")), new(45.5, 0), new(45.5, Bounds.Height));
-        for (var lane = 0; lane < 4; lane++)
+        for (var lane = 0; lane < TimelineLayout.LaneCount; lane++)
         {
             var text = new FormattedText($"{lane + 1}", System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Typeface.Default, 11, Brush.Parse("#a9bac4"));
             context.DrawText(text, new(15, LaneTop(lane) + 7));

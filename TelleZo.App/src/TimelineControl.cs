@@ -103,16 +103,16 @@ public sealed partial class TimelineControl:Control
   context.FillRectangle(new SolidColorBrush(Color.Parse("#0f171e")),new Rect(Bounds.Size));
   // Four equal lane heights come from the height minus 28 pixels; for example a 428-pixel control
   // gives lanes of 100 pixels each.
-  double laneHeight=(height-28)/4;
+  double laneHeight=(height-28)/TimelineLayout.LaneCount;
   DrawLanes(context,width,laneHeight);
   // Content is clipped to start at x=46 so that waveforms and overlays do not paint under the lane
   // headers, which are drawn after the clip is released.
-  using(context.PushClip(new Rect(46,0,Math.Max(0,width-46),height)))
+  using(context.PushClip(new Rect(TimelineLayout.LaneHeaderWidth,0,Math.Max(0,width-TimelineLayout.LaneHeaderWidth),height)))
   {
    foreach(var transition in layout.Transitions)
    {
     double start=layout.TimeToX(transition.StartSeconds,width),end=layout.TimeToX(transition.EndSeconds,width);
-    context.FillRectangle(new SolidColorBrush(Color.FromArgb(32,67,180,190)),new Rect(start,14,Math.Max(2,end-start),laneHeight*4-4));
+    context.FillRectangle(new SolidColorBrush(Color.FromArgb(32,67,180,190)),new Rect(start,14,Math.Max(2,end-start),laneHeight*TimelineLayout.LaneCount-4));
    }
    foreach(var visible in EdgePreviewSongs())
    {
@@ -177,7 +177,7 @@ public sealed partial class TimelineControl:Control
   double step=Math.Pow(10,Math.Floor(Math.Log10(Math.Max(0.001,span/16))));
   while(span/step>24)step*=2;
   var gridPen=new Pen(new SolidColorBrush(Color.FromArgb(13,180,205,216)),0.5);
-  for(int lane=0;lane<4;lane++)
+  for(int lane=0;lane<TimelineLayout.LaneCount;lane++)
   {
    // The parameter passed in is replaced by each lane's own height, so lanes may differ from the
    // equal split.

@@ -87,7 +87,7 @@ public sealed class TimelineTimeRuler : Grid
             base.Render(context);
             double playhead = ruler.PlayheadX;
             // The playhead is hidden in the same left 46 pixels that carry no ticks.
-            if (playhead >= 46 && playhead <= Bounds.Width)
+            if (playhead >= TimelineLayout.LaneHeaderWidth && playhead <= Bounds.Width)
                 context.DrawLine(HeadPen, new(playhead, 0), new(playhead, 18));
             if (ruler.InsertionX is { } insertion)
                 context.DrawLine(InsertionPen, new(insertion, 0), new(insertion, 18));

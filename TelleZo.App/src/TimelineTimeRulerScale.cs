@@ -51,8 +51,8 @@ public static class TimelineTimeRulerScale
         if (minor == 0) minor = major;
         // The range starts 54 pixels early so a tick just left of the view is still considered,
         // and is cut at the navigation duration.
-        double left = Math.Max(0, layout.ScrollSeconds - 54 / scale);
-        double right = Math.Min(duration, layout.ScrollSeconds + (width - 54) / scale);
+        double left = Math.Max(0, layout.ScrollSeconds - TimelineLayout.LeftPadding / scale);
+        double right = Math.Min(duration, layout.ScrollSeconds + (width - TimelineLayout.LeftPadding) / scale);
         double start = Math.Ceiling(left / minor);
         List<TimelineTimeTick> ticks = [];
         // The bound limits ticks to about one per 8 pixels of width, which caps the loop on bad
@@ -63,7 +63,7 @@ public static class TimelineTimeRulerScale
             if (seconds > right + 0.00000001) break;
             double x = layout.TimeToX(seconds, width);
             // The first 46 pixels stay free of ticks.
-            if (x < 46 || x > width) continue;
+            if (x < TimelineLayout.LaneHeaderWidth || x > width) continue;
             bool majorTick = Math.Abs(seconds / major - Math.Round(seconds / major)) < 0.00000001;
             ticks.Add(new(seconds, x, majorTick ? Format(seconds) : null));
         }

@@ -34,7 +34,7 @@ public static class TimelineTransitionGain
                 new TempoMapPoint(transition.StartSeconds, outgoing.OutBpm ?? outgoing.OriginalBpm),
                 new TempoMapPoint(transition.EndSeconds, incoming.InBpm ?? incoming.OriginalBpm)
             ],
-            32);
+            TransitionGainEnvelope.DefaultTransitionBeats);
     }
 
     public static double AutomaticGain(
